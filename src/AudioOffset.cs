@@ -33,7 +33,7 @@ namespace CustomSong;
 /// first resume — see NotesLate — so the seek lands at the deficit the hold opened, in
 /// every situation, and the notes, whose times sit after the deficit, spawn exactly as
 /// they spawn for a timer that held at the deficit of its own and counts up from it.
-internal static class AudioOffset
+internal static partial class AudioOffset
 {
     /// The FMOD channel's handle, captured at the controller's constructor (see
     /// `Install`). The constructor's return is assigned the same call, read the same

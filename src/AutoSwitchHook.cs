@@ -15,7 +15,7 @@ namespace CustomSong;
 /// The setup's native address is patched: a detour in front of the original,
 /// which always runs first.
 /// </summary>
-internal static class AutoSwitchHook
+internal static partial class AutoSwitchHook
 {
     // The settings scene's setup method.
     private const int RvaSettingsAwake = 0x6CBF20;

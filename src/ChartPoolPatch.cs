@@ -168,7 +168,7 @@ internal static partial class ChartPoolPatch
             }
             // VirtualAddress at +12 is relative to the image base. VirtualSize at +8 is the mapped
             // length scanned.
-            byte* start = image + (nuint)*(uint*)(section + 12);
+            byte* start = image + (nuint)(*(uint*)(section + 12));
             uint size = *(uint*)(section + 8);
             if (size == 0 || start == null)
             {

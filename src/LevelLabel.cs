@@ -13,7 +13,7 @@ namespace CustomSong;
 /// transition, the results jacket and the pack screen's cards. Ratings come
 /// from the song catalog; a chart it does not know keeps the game's label.
 /// </summary>
-internal static class LevelLabel
+internal static partial class LevelLabel
 {
     // Field offsets on the song cards, the difficulty button, the HUD and the transition container.
     private const int CardLevels = 0xA8;

@@ -6,7 +6,7 @@ namespace CustomSong;
 /// <summary>
 /// Redirects whole-file reads and their metadata for the mod's own files.
 /// </summary>
-internal static class StreamingAssets
+internal static partial class StreamingAssets
 {
     private static bool _fieldsAsked;
     private static bool _fieldsMissing;

@@ -340,6 +340,10 @@ static partial class VideoBackground
     static bool Set(string name, int parameters, string value, out string reason)
         => SetArgument(name, IL2CPP.ManagedStringToIl2Cpp(value), out reason);
 
+    /// <summary>A value-type argument is handed to the runtime as a pointer to the value.</summary>
+    static unsafe bool Set(string name, int parameters, double value, out string reason)
+        => SetArgument(name, (IntPtr)(&value), out reason);
+
     static unsafe bool SetArgument(string name, IntPtr argument, out string reason)
     {
         reason = null;

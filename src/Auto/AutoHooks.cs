@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace CustomSong.Auto;
 
-internal static class AutoHooks
+internal static partial class AutoHooks
 {
     // The first fault has shown the cause every time it happened; more of the
     // same line add nothing.

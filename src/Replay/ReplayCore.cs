@@ -8,7 +8,7 @@ namespace CustomSong.Replay;
 /// run. The recording is kept while the player stays on the results screen
 /// or restarts, and is dropped when the session is left.
 /// </summary>
-internal static class ReplayCore
+internal static partial class ReplayCore
 {
     internal static bool Pending, Playing, Ran;
     internal static ReplayData? Data;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace CustomSong.Replay;
 
-internal sealed class ReplayPlayer
+internal sealed partial class ReplayPlayer
 {
     /// <summary>
     /// The forward scans in Window only work when Notes is sorted by StartMs.

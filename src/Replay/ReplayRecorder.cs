@@ -8,7 +8,7 @@ namespace CustomSong.Replay;
 /// Records one human run: which lanes were held at each rendered frame, and which
 /// notes the engine judged.
 /// </summary>
-internal sealed class ReplayRecorder
+internal sealed partial class ReplayRecorder
 {
     private const double BackMs = 500.0;
     private const double AheadMs = 250.0;

@@ -1,0 +1,6 @@
+namespace CustomSong;
+
+static partial class BinaryReadback
+{
+    internal static void NormalizeLines(nint tuple, string seed) { } // TODO(#4)
+}

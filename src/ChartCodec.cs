@@ -1,0 +1,10 @@
+namespace CustomSong;
+
+/// <summary>
+/// The game's chart decoder, which is served the custom charts.
+/// </summary>
+internal static class ChartCodec
+{
+    /// <summary>False when the decoder cannot be reached.</summary>
+    internal static bool Resolve() => default; // TODO(#4)
+}

@@ -1,0 +1,50 @@
+// The stand-in game's boot, frame loop and commands. Each scene adds its commands to Commands.
+using Il2CppInterop.Runtime.Injection;
+using Il2CppInterop.Runtime.Runtime;
+using Il2CppInterop.Runtime.Startup;
+using UnityEngine;
+
+namespace StandInGame;
+
+internal static partial class Game
+{
+    /// <summary>The game's own code, as IL2CPP compiled it.</summary>
+    internal static readonly Il2CppRegistry.Image Image = Il2CppRegistry.DefineImage("Game.dll");
+
+    internal static string Folder { get; private set; }
+
+    private static readonly Dictionary<string, Action<string[]>> Commands = new();
+
+    internal static void Boot(string folder)
+    {
+        Folder = folder;
+        // The game runs in its own folder.
+        Environment.CurrentDirectory = folder;
+        Native.Start();
+        // BepInEx sets the detour provider before any plug-in loads.
+        Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
+        Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
+        Frames(3);
+    }
+
+    internal static void Frames(int count)
+    {
+        for (int i = 0; i < count; i++)
+            PlayerLoop.RunFrame();
+    }
+
+    internal static void Command(string[] words)
+    {
+        if (Commands.TryGetValue(words[0], out Action<string[]> run))
+            run(words);
+        else
+            Console.WriteLine("unknown command: " + words[0]);
+        Console.Out.Flush();
+    }
+
+    internal static void Quit()
+    {
+        Loader.UnloadPlugins();
+        Console.WriteLine("game closed");
+    }
+}
