@@ -6,5 +6,6 @@ namespace CustomSong;
 internal static class ChartCodec
 {
     /// <summary>False when the decoder cannot be reached.</summary>
-    internal static bool Resolve() => default; // TODO(#4)
+    internal static bool Resolve() =>
+        MethodResolver.ByRuntime("ChartDecoder", "Decode", "Game.dll", "ifapp.Game.Data") != IntPtr.Zero; // TODO(#4): the hook
 }

@@ -6,7 +6,7 @@ namespace CustomSong;
 /// <summary>
 /// The plug-in's own hooks on the game, and their release.
 /// </summary>
-internal static partial class Hooks
+internal static unsafe partial class Hooks
 {
     private static readonly HashSet<string> _alive = new();
 
@@ -24,7 +24,20 @@ internal static partial class Hooks
         _alive.Clear();
     }
 
-    internal static void TickNewTags() { } // TODO(#3)
+    /// <summary>
+    /// The game tags a song NEW until its unlock table marks it seen, and that table never holds a
+    /// custom song; the tag is taken off the custom songs each frame, as the game sets it again
+    /// whenever it rebuilds its list.
+    /// </summary>
+    internal static void TickNewTags()
+    {
+        try
+        {
+            foreach ((ChartInfo _, nint song) in SongCatalog.Injected)
+                *(byte*)(song + SongCatalog.SongNew) = 0;
+        }
+        catch (Exception) { }
+    }
 
     internal static void InstallFont() { } // TODO(#12)
 

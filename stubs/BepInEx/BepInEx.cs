@@ -1,4 +1,4 @@
-// Stand-in for BepInEx 6 (IL2CPP): the plug-in attributes, the plug-in base class and logging.
+// Stand-in for BepInEx 6 (IL2CPP): the plug-in attributes, its paths, the plug-in base class and logging.
 using UnityEngine;
 
 namespace BepInEx
@@ -16,6 +16,14 @@ namespace BepInEx
         public string GUID { get; }
         public string Name { get; }
         public string Version { get; }
+    }
+
+    /// <summary>BepInEx's paths: the game's folder (set by the host at start).</summary>
+    public static class Paths
+    {
+        public static string GameRootPath { get; set; }
+
+        public static string CachePath => System.IO.Path.Combine(GameRootPath, "BepInEx", "cache");
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

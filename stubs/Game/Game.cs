@@ -20,17 +20,25 @@ internal static partial class Game
         Folder = folder;
         // The game runs in its own folder.
         Environment.CurrentDirectory = folder;
+        BepInEx.Paths.GameRootPath = folder;
         Native.Start();
+        DefineSongData();
+        ChartDecoder.Define();
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
         Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
-        Frames(3);
+        Frames(10);
     }
 
     internal static void Frames(int count)
     {
+        // A frame lasts 1/60 s.
         for (int i = 0; i < count; i++)
+        {
+            GameFrame();
             PlayerLoop.RunFrame();
+            Thread.Sleep(16);
+        }
     }
 
     internal static void Command(string[] words)

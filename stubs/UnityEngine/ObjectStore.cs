@@ -1,7 +1,8 @@
 // Stand-in for Unity's UnityEngine native side: the managed state Unity keeps for each native object
 // (name, destroyed flag, a GameObject's active flag and components, a component's owner, a
-// Transform's parent, children and local pose, a material's colours, a renderer's materials and
-// property block), kept by the object's pointer so every wrapper of one pointer sees the same state.
+// Transform's parent, children and local pose, a material's colours and main texture, a texture's
+// size and pixels, a renderer's materials and property block), kept by the object's pointer so every
+// wrapper of one pointer sees the same state.
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Runtime;
 
@@ -35,6 +36,9 @@ internal static unsafe class ObjectStore
     internal static readonly Dictionary<nint, Dictionary<string, Color>> MaterialColors = new();
     internal static readonly Dictionary<nint, nint[]> RendererMaterials = new();
     internal static readonly Dictionary<nint, Dictionary<string, Color>> RendererBlocks = new();
+    internal static readonly Dictionary<nint, (int W, int H)> TextureSizes = new();
+    internal static readonly Dictionary<nint, byte[]> TexturePixels = new();
+    internal static readonly Dictionary<nint, nint> MaterialTextures = new();
 
     /// <summary>A class of UnityEngine.CoreModule, defined the first time it is asked for.</summary>
     internal static nint CoreClass(string name)
@@ -206,6 +210,8 @@ internal static unsafe class ObjectStore
             Names[copy] = name;
         if (MaterialColors.TryGetValue(original, out Dictionary<string, Color> colors))
             MaterialColors[copy] = new Dictionary<string, Color>(colors);
+        if (MaterialTextures.TryGetValue(original, out nint texture))
+            MaterialTextures[copy] = texture;
         if (RendererMaterials.TryGetValue(original, out nint[] materials))
             RendererMaterials[copy] = (nint[])materials.Clone();
         return copy;
