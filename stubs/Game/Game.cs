@@ -24,6 +24,7 @@ internal static partial class Game
         Native.Start();
         DefineSongData();
         ChartDecoder.Define();
+        StyleCommands();
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
         Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
