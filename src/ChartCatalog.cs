@@ -23,6 +23,17 @@ static class ChartCatalog
     internal static void Reset() => ByBase.Clear();
 
     /// <summary>
+    /// A chart opens: the directives published for it become current, and a chart file gets its
+    /// text lines.
+    /// </summary>
+    internal static void Open(string actionFile)
+    {
+        SceneDirectives.Activate(actionFile);
+        if (actionFile != null && Split(System.IO.Path.GetFileName(actionFile), out _, out _))
+            AddShowTexts(actionFile);
+    }
+
+    /// <summary>
     /// The chart's text lines, placed at the times its ShowText directives name.
     /// </summary>
     static void AddShowTexts(string chartPath)

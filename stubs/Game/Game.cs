@@ -23,6 +23,7 @@ internal static partial class Game
         Native.Start();
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
+        DefinePlayScene();
         Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
         Frames(3);
     }

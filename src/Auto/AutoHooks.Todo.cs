@@ -1,6 +1,0 @@
-namespace CustomSong.Auto;
-
-internal static partial class AutoHooks
-{
-    internal static void Install() { } // TODO(#4)
-}

@@ -1,0 +1,228 @@
+// The play scene (ifapp.Game.Scenes.Game): `play <song> <difficulty> [press]` opens the chart as the
+// game does (its bytes and key to the chart decoder), builds the Track with its music engine
+// (ifapp.Game.System.M3GMusicEngine), then runs frames to the chart's end: the input read (_VD.Qz),
+// the driver's frame (_VD._Oz) whose timer (_VD._oz) advances the engine's chart time, the note pass
+// (LogicalNotePlayer._hb) whose judge (_nz) grades a note whose lane is held within the window, and
+// Track.Update; then the results. With `press`, a player presses each note's lane at its time.
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime.Injection;
+using Il2CppInterop.Runtime.Runtime;
+using TrackProxy = ifapp.Game.Scenes.Game.Track;
+using DriverProxy = ifapp.Game.Scenes.Game._VD;
+
+namespace StandInGame;
+
+internal static unsafe partial class Game
+{
+    internal const string Scene = "ifapp.Game.Scenes.Game";
+    // Track: the notes container (its notes at 0x10), the two note pools, the music engine.
+    private const int TrackNotesContainer = 0x1F0, TrackPoolA = 712, TrackPoolB = 720, TrackEngine = 2096;
+    private const int EngineChartTime = 208;
+    private const double FrameSeconds = 1.0 / 60;
+    private const int PureMs = 50, WindowMs = 100;
+
+    private static nint _trackClass, _engineClass, _containerClass, _poolClass, _driverClass, _playerClass;
+    private static nint _onEnable, _hb, _nz, _oz;
+    private static nint _track, _engine, _driver, _player, _notes;
+    private static bool _pressing;
+    private static readonly HashSet<int> Held = new();
+    private static readonly int[] Grades = new int[3];
+
+    /// <summary>The play scene's classes and methods; before the plug-ins load.</summary>
+    private static void DefinePlayScene()
+    {
+        ChartDecoder.Define();
+        _trackClass = Il2CppRegistry.DefineClass(Image, Scene, "Track", TrackEngine + 8);
+        Il2CppRegistry.AddField(_trackClass, "_notesContainer", TrackNotesContainer);
+        Il2CppRegistry.AddField(_trackClass, "_notePool", TrackPoolA);
+        Il2CppRegistry.AddField(_trackClass, "_skyNotePool", TrackPoolB);
+        Il2CppRegistry.AddField(_trackClass, "_engine", TrackEngine);
+        _onEnable = (nint)(delegate* unmanaged[Cdecl]<nint, void>)&OnEnable;
+        Il2CppRegistry.AddMethod(_trackClass, "OnEnable", 0, _onEnable);
+        _engineClass = Il2CppRegistry.DefineClass(Image, "ifapp.Game.System", "M3GMusicEngine", EngineChartTime + 8);
+        Il2CppRegistry.AddField(_engineClass, "_chartTime", EngineChartTime);
+        _containerClass = Il2CppRegistry.DefineClass(Image, Scene, "NotesContainer", 0x18);
+        _poolClass = Il2CppRegistry.DefineClass(Image, Scene, "NotePool", 0x10);
+        _driverClass = Il2CppRegistry.DefineClass(Image, Scene, "_VD", 0x10);
+        _oz = (nint)(delegate* unmanaged[Cdecl]<nint, double, byte, nint, void>)&Oz;
+        Il2CppRegistry.AddMethod(_driverClass, "_oz", 2, _oz);
+        _playerClass = Il2CppRegistry.DefineClass(Image, Scene, "LogicalNotePlayer", 0x10);
+        _hb = (nint)(delegate* unmanaged[Cdecl]<nint, double, double, double, nint, double, void>)&Hb;
+        Il2CppRegistry.AddMethod(_playerClass, "_hb", 5, _hb);
+        _nz = (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, byte, nint, nint, byte>)&Nz;
+        Il2CppRegistry.AddMethod(_playerClass, "_nz", 4, _nz);
+        Commands["play"] = Play;
+    }
+
+    /// <summary>Where the song's chart of that difficulty is (its key) and its bytes: for now the
+    /// file `song` + `difficulty` + `.spc` anywhere in the game folder.</summary>
+    internal static (byte[] Bytes, string Key) ChartBytes(string song, string difficulty)
+    {
+        string path = Directory.EnumerateFiles(Folder, song + difficulty + ".spc", SearchOption.AllDirectories).FirstOrDefault();
+        return path == null ? (null, null) : (File.ReadAllBytes(path), Path.GetRelativePath(Folder, path).Replace('\\', '/'));
+    }
+
+    private static void Play(string[] words)
+    {
+        if (words.Length < 3)
+        {
+            Console.WriteLine("usage: play <song> <difficulty> [press]");
+            return;
+        }
+        (byte[] bytes, string key) = ChartBytes(words[1], words[2]);
+        if (bytes == null)
+        {
+            Console.WriteLine($"no chart {words[1]} difficulty {words[2]}");
+            return;
+        }
+        nint chart = ChartDecoder.Open(bytes, key);
+        if (chart == 0)
+        {
+            Console.WriteLine($"the chart {key} could not be read");
+            return;
+        }
+        _pressing = words.Length > 3 && words[3] == "press";
+        _notes = *(nint*)(chart + ChartDecoder.Item1);
+        ShowChart(key, chart);
+        ShowDirectives();
+        BuildTrack();
+        int last = 0;
+        for (long i = 0; i < ChartDecoder.Count(_notes); i++)
+            last = Math.Max(last, *(int*)(ChartDecoder.Record(_notes, i, ChartDecoder.NoteSize) + ChartDecoder.End));
+        Array.Clear(Grades);
+        var track = new TrackProxy(_track);
+        var driver = new DriverProxy(_driver);
+        while (ChartMs() <= last + WindowMs + 200)
+        {
+            driver.Qz();
+            driver._Oz(ChartMs() / 1000.0);
+            ((delegate* unmanaged[Cdecl]<nint, double, double, double, nint, double, void>)DetourTable.Resolve(_hb))(
+                _player, ChartMs() / 1000.0, ChartMs() / 1000.0, 1.0, _notes, WindowMs / 1000.0);
+            track.Update();
+            Frames(1);
+        }
+        track.OnDestroy();
+        Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
+    }
+
+    private static void ShowChart(string key, nint chart)
+    {
+        nint events = *(nint*)(chart + ChartDecoder.Item2);
+        Console.WriteLine($"chart {key}: {ChartDecoder.Count(_notes)} notes, {ChartDecoder.Count(events)} events, " +
+            $"bpm {*(float*)(*(nint*)(chart + ChartDecoder.Item3) + 0x10)}");
+        for (long i = 0; i < ChartDecoder.Count(_notes); i++)
+        {
+            nint n = ChartDecoder.Record(_notes, i, ChartDecoder.NoteSize);
+            Console.WriteLine($"  note {*(long*)n}: type {*(int*)(n + ChartDecoder.Type)} at {*(int*)(n + ChartDecoder.Start)}" +
+                $"-{*(int*)(n + ChartDecoder.End)} lane {Lane(n)} line {*(long*)(n + ChartDecoder.Line)}");
+        }
+        for (long i = 0; i < ChartDecoder.Count(events); i++)
+        {
+            nint e = ChartDecoder.Record(events, i, ChartDecoder.EventSize);
+            Console.WriteLine($"  event: type {*(int*)(e + ChartDecoder.EventType)} at {*(int*)(e + ChartDecoder.EventTime)}" +
+                $" value {BitConverter.Int64BitsToDouble(*(long*)(e + ChartDecoder.EventValue1))}");
+        }
+    }
+
+    /// <summary>The effects now current, as the plug-in holds them for the scene.</summary>
+    private static void ShowDirectives()
+    {
+        Type directives = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "CustomSong")
+            ?.GetType("CustomSong.SceneDirectives");
+        if (directives == null)
+            return;
+        foreach (string name in new[] { "Current", "CurrentTexts" })
+            foreach (object item in (Array)directives.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+                Console.WriteLine("  directive: " + string.Join(" ", item.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Select(f => (f.Name, Value: f.GetValue(item)))
+                    .Where(f => f.Value is not (0 or 0f or 0L or 0u or false or null)).Select(f => $"{f.Name}={f.Value}")));
+    }
+
+    private static void BuildTrack()
+    {
+        _engine = Il2CppRegistry.New(_engineClass);
+        _track = Il2CppRegistry.New(_trackClass);
+        nint container = Il2CppRegistry.New(_containerClass);
+        *(nint*)(container + 0x10) = _notes;
+        *(nint*)(_track + TrackNotesContainer) = container;
+        *(nint*)(_track + TrackPoolA) = Il2CppRegistry.New(_poolClass);
+        *(nint*)(_track + TrackPoolB) = Il2CppRegistry.New(_poolClass);
+        *(nint*)(_track + TrackEngine) = _engine;
+        *(double*)(_engine + EngineChartTime) = -0.5;
+        _driver = Il2CppRegistry.New(_driverClass);
+        _player = Il2CppRegistry.New(_playerClass);
+        ((delegate* unmanaged[Cdecl]<nint, void>)DetourTable.Resolve(_onEnable))(_track);
+    }
+
+    private static double ChartMs() => *(double*)(_engine + EngineChartTime) * 1000.0;
+
+    /// <summary>A note's lane: its side and its start centre in quarters.</summary>
+    private static int Lane(nint note) =>
+        *(int*)(note + ChartDecoder.Side) * 10 + (int)MathF.Round(*(float*)(note + ChartDecoder.Fractions + 8) * 4);
+
+    private static bool Judged(nint note) => *(int*)(note + ChartDecoder.Type) == 3 || *(byte*)(note + ChartDecoder.Consumed) != 0;
+
+    internal static void TrackUpdate(nint track) { }
+
+    /// <summary>The driver's frame runs the timer.</summary>
+    internal static void Timer(nint driver) =>
+        ((delegate* unmanaged[Cdecl]<nint, double, byte, nint, void>)DetourTable.Resolve(_oz))(driver, FrameSeconds, 1, 0);
+
+    /// <summary>The lanes held this frame: with `press`, each note's lane within a frame of its time.</summary>
+    internal static void ReadInput()
+    {
+        Held.Clear();
+        if (!_pressing)
+            return;
+        for (long i = 0; i < ChartDecoder.Count(_notes); i++)
+        {
+            nint n = ChartDecoder.Record(_notes, i, ChartDecoder.NoteSize);
+            if (Math.Abs(*(int*)(n + ChartDecoder.Start) - ChartMs()) <= FrameSeconds * 1000)
+                Held.Add(Lane(n));
+        }
+    }
+
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static void OnEnable(nint track) { }
+
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static void Oz(nint driver, double delta, byte inWindow, nint methodInfo) =>
+        *(double*)(_engine + EngineChartTime) += delta;
+
+    /// <summary>The note pass: each note still open is judged while its lane is held in the window,
+    /// and lost once the window has passed.</summary>
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static void Hb(nint player, double chartTime, double trackTime, double unitsPerSecond, nint notes, double window)
+    {
+        var judge = (delegate* unmanaged[Cdecl]<nint, nint, nint, byte, nint, nint, byte>)DetourTable.Resolve(_nz);
+        for (long i = 0; i < ChartDecoder.Count(notes); i++)
+        {
+            nint n = ChartDecoder.Record(notes, i, ChartDecoder.NoteSize);
+            if (Judged(n))
+                continue;
+            double late = chartTime * 1000 - *(int*)(n + ChartDecoder.Start);
+            int grade;
+            if (late > window * 1000)
+            {
+                *(byte*)(n + ChartDecoder.Consumed) = 1;
+                Grades[2]++;
+            }
+            else if (Math.Abs(late) <= window * 1000 && judge(player, notes, n, (byte)(Held.Contains(Lane(n)) ? 1 : 0), (nint)(&grade), 0) != 0)
+                Grades[grade]++;
+        }
+    }
+
+    /// <summary>The judge of one note: a held lane within the window is pure or far.</summary>
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static byte Nz(nint player, nint notes, nint note, byte cursorOnNote, nint outGrade, nint methodInfo)
+    {
+        double off = Math.Abs(ChartMs() - *(int*)(note + ChartDecoder.Start));
+        if (cursorOnNote == 0 || off > WindowMs)
+            return 0;
+        *(int*)outGrade = off <= PureMs ? 0 : 1;
+        *(byte*)(note + ChartDecoder.Consumed) = 1;
+        return 1;
+    }
+}
