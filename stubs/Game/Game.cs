@@ -23,10 +23,10 @@ internal static partial class Game
         BepInEx.Paths.GameRootPath = folder;
         Native.Start();
         DefineSongData();
-        ChartDecoder.Define();
         StyleCommands();
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
+        DefinePlayScene();
         Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
         Frames(10);
     }

@@ -196,6 +196,20 @@ internal static partial class Game
         return IL2CPP.Il2CppStringToManaged(Mem.Element(Mem.Element(names, id), *(int*)Il2CppRegistry.ClassOf(_settings).Statics));
     }
 
+    /// <summary>The ActionFile of the song (by its internal name) for that difficulty, or null.</summary>
+    private static unsafe string ActionFile(string song, int difficulty)
+    {
+        nint all = _songs == 0 ? 0 : *(nint*)(_songs + 0x10);
+        for (int i = 0; i < Mem.Length(all); i++)
+        {
+            nint info = Mem.Element(all, i);
+            nint charts = *(nint*)(info + 0x18);
+            if (Mem.Str(info + 0x20) == song && difficulty >= 0 && difficulty < Mem.Length(charts))
+                return Mem.Str(Mem.At(charts, difficulty, 0x30) + 0x08);
+        }
+        return null;
+    }
+
     /// <summary>The song select screen: each song of the shown list, then the pack cards.</summary>
     private static unsafe void SongSelect()
     {
