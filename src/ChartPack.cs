@@ -10,4 +10,6 @@ internal sealed class ChartPack
     internal string Name;
     internal string[] Names;
     internal List<ChartInfo> Charts;
+    /// <summary>The pack's folder in the charts folder.</summary>
+    internal string Folder;
 }

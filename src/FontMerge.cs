@@ -22,6 +22,21 @@ internal static class FontMerge
         }
     }
 
+    /// <summary>The characters the font's cmap maps; none when the font is malformed.</summary>
+    internal static ICollection<int> Characters(byte[] font)
+    {
+        try
+        {
+            var tables = ReadTables(font);
+            byte[]? cmap = tables is null ? null : Slice(font, tables, Tag("cmap"));
+            return cmap is null ? Array.Empty<int>() : ReadCmap(cmap).Keys;
+        }
+        catch (Exception)
+        {
+            return Array.Empty<int>();
+        }
+    }
+
     // One entry of the font's table directory.
     private sealed class Table
     {

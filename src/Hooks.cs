@@ -26,7 +26,13 @@ internal static partial class Hooks
 
     internal static void TickNewTags() { } // TODO(#3)
 
-    internal static void InstallFont() { } // TODO(#12)
+    /// <summary>The game's font, when it loads, takes the glyphs the packs' fonts add.</summary>
+    internal static void InstallFont()
+    {
+        HarmonyHooks.Patch(
+            HarmonyHooks.Target(SongFont.GameFontClass, SongFont.GameFontMethod, SongFont.GameFontNamespace),
+            postfix: SongFont.Handler);
+    }
 
     /// <summary>A hook reports that it ran.</summary>
     internal static void Alive(string name) => _alive.Add(name);

@@ -21,6 +21,7 @@ internal static partial class Game
         // The game runs in its own folder.
         Environment.CurrentDirectory = folder;
         Native.Start();
+        AddTextCommands();
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
         Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
