@@ -61,7 +61,7 @@ internal static class ChartFolderLibrary
             ModLog.Error($"pack '{label}' was left out: its {PackFile} has no \"{missing}\"");
             return null;
         }
-        ChartPack pack = new ChartPack { PackId = -1, Name = name, Names = names, Charts = new List<ChartInfo>() };
+        ChartPack pack = new ChartPack { PackId = -1, Name = name, Names = names, Folder = folder, Charts = new List<ChartInfo>() };
         for (int i = 0; i < songs.Count; i++)
         {
             ChartInfo chart = ReadSong(folder, Json.Object(songs[i]), out missing);

@@ -65,6 +65,13 @@ internal static unsafe class ChartDecoder
         {
             if (!Icp1Reader.TryRead(bytes, IL2CPP.Il2CppStringToManaged(key), out Icp1Reader chart, out _))
                 return 0;
+            // Each note charges two points, its start and its end.
+            string refused = ChartPool.Check(2 * chart.Notes.Count, chart.Notes.Count, chart.Events.Count);
+            if (refused != null)
+            {
+                Console.WriteLine(refused);
+                return 0;
+            }
             nint notes = Il2CppArrayBase.New(_notes, chart.Notes.Count, NoteSize);
             for (int i = 0; i < chart.Notes.Count; i++)
             {
