@@ -18,6 +18,18 @@ internal static partial class AutoRowHooks
         _hoveredTramp = _hovered?.Trampoline;
     }
 
+    /// <summary>Unload: both detours go and a later Install hooks again.</summary>
+    internal static void Detach()
+    {
+        _pressed?.Detach();
+        _pressed = null;
+        _pressedTramp = null;
+        _hovered?.Detach();
+        _hovered = null;
+        _hoveredTramp = null;
+        _asked = false;
+    }
+
     // A press on the AUTO row toggles autoplay instead of the game's option; any other row is the game's.
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     private static void PressDetour(nint closure, nint button, nint hit, nint methodInfo)

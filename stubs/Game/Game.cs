@@ -25,6 +25,7 @@ internal static partial class Game
         DefineSongData();
         ChartDecoder.Define();
         StyleCommands();
+        ifapp.Game.Scenes.SceneManager.Define();
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
         Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
@@ -37,6 +38,7 @@ internal static partial class Game
         for (int i = 0; i < count; i++)
         {
             GameFrame();
+            ifapp.Game.Scenes.SceneManager.Frame();
             PlayerLoop.RunFrame();
             Thread.Sleep(16);
         }
@@ -54,6 +56,12 @@ internal static partial class Game
     internal static void Quit()
     {
         Loader.UnloadPlugins();
+        // What any plug-in left patched or detoured in the game.
+        string patched = string.Join(", ", HarmonyLib.Harmony.GetAllPatchedMethods()
+            .Where(m => HarmonyLib.Harmony.GetPatchInfo(m)?.Owners.Count > 0).Select(m => m.DeclaringType.Name + "." + m.Name));
+        string detoured = string.Join(", ", DetourTable.Targets.Select(a => $"GameAssembly+0x{a - Native.ImageBase:X}"));
+        Console.WriteLine("patched after unload: " + (patched.Length > 0 ? patched : "none"));
+        Console.WriteLine("detoured after unload: " + (detoured.Length > 0 ? detoured : "none"));
         Console.WriteLine("game closed");
     }
 }

@@ -85,7 +85,7 @@ internal static unsafe class Scores
         *(nint*)Il2CppRegistry.ClassOf(_holder).Statics = _table;
     }
 
-    private static nint Save()
+    internal static nint Save()
     {
         List<string> lines = new();
         foreach ((nint key, int score) in Dictionaries[*(nint*)(_table + 0x10)])

@@ -14,7 +14,8 @@
 // A difficulty's flag (SongListItem._Flag) is 1 << difficulty.
 // The pack table: PackTable.Instance; Packs (0x10): array of PackInfo { Id (0x10, int) };
 //   Refresh() rebuilds its lookup by id. Pack names: PackNames.Names (static 0x0), an array by pack
-//   id of string arrays, one a language; the language is GameSettings.Language (static 0x0, 0..4).
+//   id of string arrays, one a language; the language is GameSettings.Language (static 0x0, 0..4),
+//   set by `language <n>`, and the game then loads its own pack names again.
 // The pack visual table: PackVisuals.Instance; Rows (0x10): array by pack id of PackVisualRow
 //   { Cover (0x10, Material), SongCount (0x18, int) }.
 using System.Text;
@@ -29,6 +30,7 @@ internal static partial class Game
     internal const string Data = "ifapp.Game.Data";
 
     private static readonly string[] DifficultyNames = { "MIN", "EVO", "ULT", "FBD" };
+    private static readonly string[] Languages = { "简体中文", "繁體中文", "English", "日本語", "한국어" };
     private static int _frame;
     private static nint _songs, _packs, _visuals, _names, _settings, _songClass, _packClass, _rowClass;
     private static readonly Dictionary<int, int> PackLookup = new();
@@ -53,7 +55,12 @@ internal static partial class Game
         Assets.Define();
         Scores.Define();
         Texture2D.Define();
-        Commands["songselect"] = _ => SongSelect();
+        Commands["songselect"] = _ => { ifapp.Game.Scenes.SceneManager.Enter("SongSelectScene"); SongSelect(); };
+        Commands["language"] = words =>
+        {
+            ifapp.Game.Data.GameSettings.Language = Math.Clamp(int.Parse(words[1]), 0, Languages.Length - 1);
+            Console.WriteLine("language: " + Languages[Language]);
+        };
     }
 
     private static nint Class(string name, int size, params (string Name, int Offset)[] fields)
@@ -131,9 +138,7 @@ internal static partial class Game
         nint packs = Mem.Array(1, 8);
         Mem.SetElement(packs, 0, pack);
         *(nint*)(_packs + 0x10) = packs;
-        nint names = Mem.Array(1, 8);
-        Mem.SetElement(names, 0, Strings("主线", "主線", "Main Story", "メインストーリー", "메인 스토리"));
-        *(nint*)Il2CppRegistry.ClassOf(_names).Statics = names;
+        LoadPackNames();
         nint row = Il2CppRegistry.New(_rowClass);
         *(nint*)(row + 0x10) = new Material("PackCover").Pointer;
         *(int*)(row + 0x18) = OwnSongs.Length;
@@ -143,6 +148,24 @@ internal static partial class Game
         Scores.Load();
         RefreshSongs();
         RefreshPacks();
+    }
+
+    /// <summary>The game's own pack names, one a language; they are loaded again when the language changes.</summary>
+    private static unsafe void LoadPackNames()
+    {
+        nint names = Mem.Array(1, 8);
+        Mem.SetElement(names, 0, Strings("主线", "主線", "Main Story", "メインストーリー", "메인 스토리"));
+        *(nint*)Il2CppRegistry.ClassOf(_names).Statics = names;
+    }
+
+    internal static unsafe int Language
+    {
+        get => *(int*)Il2CppRegistry.ClassOf(_settings).Statics;
+        set
+        {
+            *(int*)Il2CppRegistry.ClassOf(_settings).Statics = value;
+            LoadPackNames();
+        }
     }
 
     private static unsafe void SetTexture(Material material, Texture2D texture)

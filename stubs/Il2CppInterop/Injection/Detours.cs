@@ -32,7 +32,8 @@ public sealed class DetourTable : IDetourProvider
     public static nint Resolve(nint address) =>
         _attached.TryGetValue(address, out Entry e) ? e.Detour : Original(address);
 
-    public static bool Attached(nint address) => _attached.ContainsKey(address);
+    /// <summary>Every address a detour is attached at.</summary>
+    public static IEnumerable<nint> Targets => _attached.Keys;
 
     private static nint Original(nint address) => _originals.TryGetValue(address, out nint code) ? code : address;
 
