@@ -37,6 +37,14 @@ internal static unsafe class ChartCodec
         return true;
     }
 
+    /// <summary>The decoder's hook is released.</summary>
+    internal static void Detach()
+    {
+        _decode?.Detach();
+        _decode = null;
+        _decodeTramp = null;
+    }
+
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     private static nint DecodeDetour(nint file, nint key, nint methodInfo)
     {

@@ -77,6 +77,7 @@ internal static unsafe partial class Game
             Console.WriteLine($"no chart {words[1]} difficulty {words[2]}");
             return;
         }
+        ifapp.Game.Scenes.SceneManager.Enter("GameScene");
         nint chart = ChartDecoder.Open(bytes, key);
         if (chart == 0)
         {
@@ -107,6 +108,7 @@ internal static unsafe partial class Game
             Frames(1);
         }
         track.OnDestroy();
+        ifapp.Game.Scenes.SceneManager.Enter("ResultsScene");
         Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
     }
 
