@@ -68,9 +68,7 @@ internal static partial class AutoRow
             MethodResolver.ByRuntime("StylePanel", "ShowTooltip", GameImage, Screens);
         _hideTooltip = (delegate* unmanaged[Cdecl]<nint, nint, void>)
             MethodResolver.ByRuntime("StylePanel", "HideTooltip", GameImage, Screens);
-        nint text = MethodResolver.ClassByFullName(Widgets, "FastText");
-        _setTextParameters = text == IntPtr.Zero ? IntPtr.Zero : IL2CPP.il2cpp_class_get_method_from_name(text, "SetTextParameters", 1);
-        if (_wire == null || _showTooltip == null || _hideTooltip == null || _setTextParameters == IntPtr.Zero)
+        if (_wire == null || _showTooltip == null || _hideTooltip == null || TextSetter() == IntPtr.Zero)
             return Fail("the STYLE screen's helpers were not found");
         _resolved = true;
         return true;
@@ -140,10 +138,19 @@ internal static partial class AutoRow
         return Memory.LooksLikeObject(text) ? text : IntPtr.Zero;
     }
 
-    // Stages the words as the text's direct parameter and hands it to the game's own setter.
-    private static unsafe bool Write(nint text, string words)
+    // The game's text setter, FastText.SetTextParameters, looked up until found.
+    private static nint TextSetter()
     {
-        if (text == IntPtr.Zero)
+        if (_setTextParameters != IntPtr.Zero)
+            return _setTextParameters;
+        nint text = MethodResolver.ClassByFullName(Widgets, "FastText");
+        return _setTextParameters = text == IntPtr.Zero ? IntPtr.Zero : IL2CPP.il2cpp_class_get_method_from_name(text, "SetTextParameters", 1);
+    }
+
+    /// <summary>Stages the words as the text's direct parameter and hands it to the game's own setter.</summary>
+    internal static unsafe bool Write(nint text, string words)
+    {
+        if (text == IntPtr.Zero || TextSetter() == IntPtr.Zero)
             return false;
         // stackalloc zeroes the block: the keys and runtime slots start clear.
         byte* block = stackalloc byte[TextParametersSize];

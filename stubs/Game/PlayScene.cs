@@ -3,12 +3,15 @@
 // (ifapp.Game.System.M3GMusicEngine), then runs frames to the chart's end: the input read (_VD.Qz),
 // the driver's frame (_VD._Oz) whose timer (_VD._oz) advances the engine's chart time, the note pass
 // (LogicalNotePlayer._hb) whose judge (_nz) grades a note whose lane is held within the window, and
-// Track.Update; then the results. With `press`, a player presses each note's lane at its time.
+// Track.Update; then the results (ResultsScene.cs). With `press`, a player presses each note's lane
+// at its time. The held lanes are a bit each (side * 10 + quarter) in the driver's _heldLanes; the
+// note player knows its _track; the track shows its _judgementPoint while a lane is held.
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.Runtime;
+using UnityEngine;
 using TrackProxy = ifapp.Game.Scenes.Game.Track;
 using DriverProxy = ifapp.Game.Scenes.Game._VD;
 
@@ -22,33 +25,38 @@ internal static unsafe partial class Game
     private const int EngineChartTime = 208;
     private const double FrameSeconds = 1.0 / 60;
     private const int PureMs = 50, WindowMs = 100;
+    private const int DriverHeld = 0x10, PlayerTrack = 0x10, TrackPoint = 0x178;
 
-    private static nint _trackClass, _engineClass, _containerClass, _poolClass, _driverClass, _playerClass;
+    private static nint _trackClass, _engineClass, _containerClass, _poolClass, _driverClass, _playerClass, _pointClass;
     private static nint _onEnable, _hb, _nz, _oz;
     private static nint _track, _engine, _driver, _player, _notes;
     private static bool _pressing;
-    private static readonly HashSet<int> Held = new();
     private static readonly int[] Grades = new int[3];
 
     /// <summary>The play scene's classes and methods; before the plug-ins load.</summary>
     private static void DefinePlayScene()
     {
         ChartDecoder.Define();
+        ResultsScene.Define();
         _trackClass = Il2CppRegistry.DefineClass(Image, Scene, "Track", TrackEngine + 8);
         Il2CppRegistry.AddField(_trackClass, "_notesContainer", TrackNotesContainer);
         Il2CppRegistry.AddField(_trackClass, "_notePool", TrackPoolA);
         Il2CppRegistry.AddField(_trackClass, "_skyNotePool", TrackPoolB);
         Il2CppRegistry.AddField(_trackClass, "_engine", TrackEngine);
+        Il2CppRegistry.AddField(_trackClass, "_judgementPoint", TrackPoint);
+        _pointClass = Il2CppRegistry.DefineClass(Image, Scene, "JudgementPoint", 0x10);
         _onEnable = (nint)(delegate* unmanaged[Cdecl]<nint, void>)&OnEnable;
         Il2CppRegistry.AddMethod(_trackClass, "OnEnable", 0, _onEnable);
         _engineClass = Il2CppRegistry.DefineClass(Image, "ifapp.Game.System", "M3GMusicEngine", EngineChartTime + 8);
         Il2CppRegistry.AddField(_engineClass, "_chartTime", EngineChartTime);
         _containerClass = Il2CppRegistry.DefineClass(Image, Scene, "NotesContainer", 0x18);
         _poolClass = Il2CppRegistry.DefineClass(Image, Scene, "NotePool", 0x10);
-        _driverClass = Il2CppRegistry.DefineClass(Image, Scene, "_VD", 0x10);
+        _driverClass = Il2CppRegistry.DefineClass(Image, Scene, "_VD", DriverHeld + 8);
+        Il2CppRegistry.AddField(_driverClass, "_heldLanes", DriverHeld);
         _oz = (nint)(delegate* unmanaged[Cdecl]<nint, double, byte, nint, void>)&Oz;
         Il2CppRegistry.AddMethod(_driverClass, "_oz", 2, _oz);
-        _playerClass = Il2CppRegistry.DefineClass(Image, Scene, "LogicalNotePlayer", 0x10);
+        _playerClass = Il2CppRegistry.DefineClass(Image, Scene, "LogicalNotePlayer", PlayerTrack + 8);
+        Il2CppRegistry.AddField(_playerClass, "_track", PlayerTrack);
         _hb = (nint)(delegate* unmanaged[Cdecl]<nint, double, double, double, nint, double, void>)&Hb;
         Il2CppRegistry.AddMethod(_playerClass, "_hb", 5, _hb);
         _nz = (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, byte, nint, nint, byte>)&Nz;
@@ -97,6 +105,7 @@ internal static unsafe partial class Game
         Array.Clear(Grades);
         var track = new TrackProxy(_track);
         var driver = new DriverProxy(_driver);
+        int shown = 0;
         while (ChartMs() <= last + WindowMs + 200)
         {
             driver.Qz();
@@ -104,10 +113,13 @@ internal static unsafe partial class Game
             ((delegate* unmanaged[Cdecl]<nint, double, double, double, nint, double, void>)DetourTable.Resolve(_hb))(
                 _player, ChartMs() / 1000.0, ChartMs() / 1000.0, 1.0, _notes, WindowMs / 1000.0);
             track.Update();
+            shown += new Component(*(nint*)(_track + TrackPoint)).gameObject.activeSelf ? 1 : 0;
             Frames(1);
         }
         track.OnDestroy();
+        Console.WriteLine($"judgement point shown in {shown} frames");
         Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
+        ResultsScene.Show(Grades);
     }
 
     private static void ShowChart(string key, nint chart)
@@ -156,6 +168,10 @@ internal static unsafe partial class Game
         *(double*)(_engine + EngineChartTime) = -0.5;
         _driver = Il2CppRegistry.New(_driverClass);
         _player = Il2CppRegistry.New(_playerClass);
+        *(nint*)(_player + PlayerTrack) = _track;
+        GameObject point = new GameObject("JudgementPoint");
+        point.SetActive(false);
+        *(nint*)(_track + TrackPoint) = point.AddComponent(_pointClass);
         ((delegate* unmanaged[Cdecl]<nint, void>)DetourTable.Resolve(_onEnable))(_track);
     }
 
@@ -167,7 +183,9 @@ internal static unsafe partial class Game
 
     private static bool Judged(nint note) => *(int*)(note + ChartDecoder.Type) == 3 || *(byte*)(note + ChartDecoder.Consumed) != 0;
 
-    internal static void TrackUpdate(nint track) { }
+    /// <summary>The track shows its judgement point while a lane is held.</summary>
+    internal static void TrackUpdate(nint track) =>
+        new Component(*(nint*)(track + TrackPoint)).gameObject.SetActive(*(ulong*)(_driver + DriverHeld) != 0);
 
     /// <summary>The driver's frame runs the timer.</summary>
     internal static void Timer(nint driver) =>
@@ -176,15 +194,14 @@ internal static unsafe partial class Game
     /// <summary>The lanes held this frame: with `press`, each note's lane within a frame of its time.</summary>
     internal static void ReadInput()
     {
-        Held.Clear();
-        if (!_pressing)
-            return;
+        ulong held = 0;
         for (long i = 0; i < ChartDecoder.Count(_notes); i++)
         {
             nint n = ChartDecoder.Record(_notes, i, ChartDecoder.NoteSize);
-            if (Math.Abs(*(int*)(n + ChartDecoder.Start) - ChartMs()) <= FrameSeconds * 1000)
-                Held.Add(Lane(n));
+            if (_pressing && Math.Abs(*(int*)(n + ChartDecoder.Start) - ChartMs()) <= FrameSeconds * 1000)
+                held |= 1UL << Lane(n);
         }
+        *(ulong*)(_driver + DriverHeld) = held;
     }
 
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
@@ -212,7 +229,7 @@ internal static unsafe partial class Game
                 *(byte*)(n + ChartDecoder.Consumed) = 1;
                 Grades[2]++;
             }
-            else if (Math.Abs(late) <= window * 1000 && judge(player, notes, n, (byte)(Held.Contains(Lane(n)) ? 1 : 0), (nint)(&grade), 0) != 0)
+            else if (Math.Abs(late) <= window * 1000 && judge(player, notes, n, (byte)(*(ulong*)(_driver + DriverHeld) >> Lane(n) & 1), (nint)(&grade), 0) != 0)
                 Grades[grade]++;
         }
     }
