@@ -73,11 +73,70 @@ namespace CustomSong
         {
             // A non-positive duration makes the change instant, so the target holds from the
             // keyframe on.
-            if (durationMs <= 0 || toMs <= fromMs) return target;
+            if (durationMs <= 0) return target;
             // Progress is clamped to 0..1, so after the duration ends the value stays at the
             // target. Example: start 1, target 0, 250 ms into 1000 ms gives 0.75.
             float t = (float)Math.Max(0.0, Math.Min(1.0, (toMs - fromMs) / durationMs));
             return start + (target - start) * t;
+        }
+
+        /// <summary>
+        /// The track's frame at chart time nowMs: a new chart or track is adopted (the old tint put
+        /// back first), then its alpha is applied when it changed.
+        /// </summary>
+        internal static void Update(IntPtr track, double nowMs)
+        {
+            // A chart without trackdisplay rows stays retired until the next one opens.
+            if (_retiredGeneration == SceneDirectives.Generation) return;
+            if (track != _track || !ReferenceEquals(_source, SceneDirectives.Current))
+            {
+                ClearTint();
+                _renderers.Clear();
+                _track = track;
+                _source = SceneDirectives.Current;
+                BuildTimeline();
+                if (_timeline.Count == 0)
+                {
+                    Retire();
+                    return;
+                }
+                Collect(track);
+            }
+            float alpha = Evaluate(nowMs);
+            if (alpha != _applied) Apply(alpha);
+        }
+
+        // The master scene's renderers but the notes and the cursors, and the renderers the track
+        // made at run time.
+        private static void Collect(IntPtr track)
+        {
+            try
+            {
+                List<IntPtr> skip = new List<IntPtr>();
+                AddSkip(skip, track + TrackSkyCursor);
+                AddSkip(skip, track + TrackSkyGhostCursor);
+                AddSkip(skip, track + TrackCursorExtras);
+                IntPtr notes = Memory.Ptr(track + TrackNotesContainer);
+                IntPtr master = Memory.Ptr(track + TrackMasterScene);
+                if (Memory.LooksLikeObject(master))
+                {
+                    GameObject scene = new Transform(master).gameObject;
+                    if (scene != null)
+                        foreach (MeshRenderer renderer in scene.GetComponentsInChildren<MeshRenderer>(true))
+                        {
+                            Transform at = renderer.transform;
+                            if (Under(at, notes) || Under(at, skip)) continue;
+                            Add(renderer.Pointer);
+                        }
+                }
+                IntPtr runtime = Memory.Ptr(track + TrackRuntimeRenderers);
+                for (int i = 0; i < NativeArray.Length(runtime); i++)
+                {
+                    IntPtr renderer = NativeArray.Get(runtime, i);
+                    if (Memory.LooksLikeObject(renderer)) Add(renderer);
+                }
+            }
+            catch (Exception e) { NoteFailure("collect", e); }
         }
 
         private static void AddSkip(List<IntPtr> skip, IntPtr address)

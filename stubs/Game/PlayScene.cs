@@ -17,13 +17,13 @@ namespace StandInGame;
 internal static unsafe partial class Game
 {
     internal const string Scene = "ifapp.Game.Scenes.Game";
-    // Track: the notes container (its notes at 0x10), the two note pools, the music engine.
+    // Track: the notes container, the two note pools, the music engine.
     private const int TrackNotesContainer = 0x1F0, TrackPoolA = 712, TrackPoolB = 720, TrackEngine = 2096;
     private const int EngineChartTime = 208;
     private const double FrameSeconds = 1.0 / 60;
     private const int PureMs = 50, WindowMs = 100;
 
-    private static nint _trackClass, _engineClass, _containerClass, _poolClass, _driverClass, _playerClass;
+    private static nint _trackClass, _engineClass, _poolClass, _driverClass, _playerClass;
     private static nint _onEnable, _hb, _nz, _oz;
     private static nint _track, _engine, _driver, _player, _notes;
     private static bool _pressing;
@@ -43,8 +43,8 @@ internal static unsafe partial class Game
         Il2CppRegistry.AddMethod(_trackClass, "OnEnable", 0, _onEnable);
         _engineClass = Il2CppRegistry.DefineClass(Image, "ifapp.Game.System", "M3GMusicEngine", EngineChartTime + 8);
         Il2CppRegistry.AddField(_engineClass, "_chartTime", EngineChartTime);
-        _containerClass = Il2CppRegistry.DefineClass(Image, Scene, "NotesContainer", 0x18);
-        _poolClass = Il2CppRegistry.DefineClass(Image, Scene, "NotePool", 0x10);
+        _poolClass = Il2CppRegistry.DefineClass(Image, Scene, "NotePool", 0x20);
+        DefineTrackScene();
         _driverClass = Il2CppRegistry.DefineClass(Image, Scene, "_VD", 0x10);
         _oz = (nint)(delegate* unmanaged[Cdecl]<nint, double, byte, nint, void>)&Oz;
         Il2CppRegistry.AddMethod(_driverClass, "_oz", 2, _oz);
@@ -105,6 +105,7 @@ internal static unsafe partial class Game
                 _player, ChartMs() / 1000.0, ChartMs() / 1000.0, 1.0, _notes, WindowMs / 1000.0);
             track.Update();
             Frames(1);
+            ShowTrack();
         }
         track.OnDestroy();
         Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
@@ -147,12 +148,10 @@ internal static unsafe partial class Game
     {
         _engine = Il2CppRegistry.New(_engineClass);
         _track = Il2CppRegistry.New(_trackClass);
-        nint container = Il2CppRegistry.New(_containerClass);
-        *(nint*)(container + 0x10) = _notes;
-        *(nint*)(_track + TrackNotesContainer) = container;
         *(nint*)(_track + TrackPoolA) = Il2CppRegistry.New(_poolClass);
         *(nint*)(_track + TrackPoolB) = Il2CppRegistry.New(_poolClass);
         *(nint*)(_track + TrackEngine) = _engine;
+        BuildTrackScene();
         *(double*)(_engine + EngineChartTime) = -0.5;
         _driver = Il2CppRegistry.New(_driverClass);
         _player = Il2CppRegistry.New(_playerClass);
@@ -166,8 +165,6 @@ internal static unsafe partial class Game
         *(int*)(note + ChartDecoder.Side) * 10 + (int)MathF.Round(*(float*)(note + ChartDecoder.Fractions + 8) * 4);
 
     private static bool Judged(nint note) => *(int*)(note + ChartDecoder.Type) == 3 || *(byte*)(note + ChartDecoder.Consumed) != 0;
-
-    internal static void TrackUpdate(nint track) { }
 
     /// <summary>The driver's frame runs the timer.</summary>
     internal static void Timer(nint driver) =>

@@ -40,6 +40,10 @@ public static unsafe class IL2CPP
 
     public static bool il2cpp_class_is_valuetype(nint klass) => Il2CppRegistry.ClassOf(klass)?.ValueType ?? false;
 
+    public static nint il2cpp_class_get_element_class(nint klass) => Il2CppRegistry.ClassOf(klass)?.Element ?? 0;
+
+    public static int il2cpp_array_element_size(nint arrayClass) => Il2CppRegistry.ClassOf(arrayClass)?.ElementSize ?? 0;
+
     public static void il2cpp_runtime_class_init(nint klass) { }
 
     public static nint il2cpp_object_get_class(nint obj) => obj == 0 ? 0 : *(nint*)obj;

@@ -36,6 +36,7 @@ internal static unsafe class ObjectStore
     internal static readonly Dictionary<nint, Dictionary<string, Color>> MaterialColors = new();
     internal static readonly Dictionary<nint, nint[]> RendererMaterials = new();
     internal static readonly Dictionary<nint, Dictionary<string, Color>> RendererBlocks = new();
+    internal static readonly HashSet<nint> DisabledRenderers = new();
     internal static readonly Dictionary<nint, (int W, int H)> TextureSizes = new();
     internal static readonly Dictionary<nint, byte[]> TexturePixels = new();
     internal static readonly Dictionary<nint, nint> MaterialTextures = new();

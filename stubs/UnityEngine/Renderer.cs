@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Renderer and MeshRenderer: the materials a renderer draws with
-// and the last property block set on it (a copy, as Unity keeps).
+// and the last property block set on it (a copy, as Unity keeps), and whether it is enabled.
 namespace UnityEngine;
 
 public class Renderer : Component
@@ -33,6 +33,17 @@ public class Renderer : Component
                 all = new Material[1];
             all[0] = value;
             sharedMaterials = all;
+        }
+    }
+
+    /// <summary>A disabled renderer draws nothing.</summary>
+    public bool enabled
+    {
+        get => !ObjectStore.DisabledRenderers.Contains(Pointer);
+        set
+        {
+            if (value) ObjectStore.DisabledRenderers.Remove(Pointer);
+            else ObjectStore.DisabledRenderers.Add(Pointer);
         }
     }
 

@@ -2,6 +2,7 @@ using Xunit;
 
 namespace CustomSong.Tests;
 
+[Collection("SceneDirectives")]
 public class ChartRuleTests
 {
     [Theory]

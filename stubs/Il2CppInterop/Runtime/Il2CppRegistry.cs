@@ -30,6 +30,8 @@ public static unsafe class Il2CppRegistry
         public bool ValueType;
         public int InstanceSize;
         public nint Statics;
+        public nint Element;    // an array class's element class and the bytes one element takes
+        public int ElementSize;
         public readonly Dictionary<string, nint> Fields = new();
         public readonly List<Method> Methods = new();
     }
