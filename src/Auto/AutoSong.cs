@@ -6,18 +6,17 @@ namespace CustomSong.Auto;
 /// </summary>
 internal static unsafe class AutoSong
 {
-    // LogicalNotePlayer: its track. Track: the notes container (its Note[] at 0x10) and the music
-    // engine, whose chart time is in seconds.
-    private const int TrackNotesContainer = 0x1F0, ContainerNotes = 0x10;
+    // LogicalNotePlayer: its track and the chart's note records. Track: the music engine, whose
+    // chart time is in seconds.
     private const int TrackEngine = 2096;
     private const int EngineChartTime = 208;
     // _VD: the lanes held this frame, a bit for each lane (side * 10 + quarter of the track).
     private const string DriverHeld = "_heldLanes";
-    private const string PlayerTrack = "_track";
+    private const string PlayerTrack = "_track", PlayerNotes = "_notes";
     private const int TypeTap = 1, TypeHold = 2, TypeFlick = 4, TypeSkyArea = 5;
 
     // Looked up by name on first use; negative when the game has no such field.
-    private static int _held = int.MinValue, _track = int.MinValue;
+    private static int _held = int.MinValue, _track = int.MinValue, _notes = int.MinValue;
 
     /// <summary>The song being played.</summary>
     internal static readonly Run Current = new Run();
@@ -49,13 +48,16 @@ internal static unsafe class AutoSong
         if (lnp == Current.Player)
             return;
         if (_track == int.MinValue)
+        {
             _track = FieldResolver.Field("LogicalNotePlayer", PlayerTrack);
+            _notes = FieldResolver.Field("LogicalNotePlayer", PlayerNotes);
+        }
         nint track = _track < 0 ? IntPtr.Zero : Memory.Ptr(lnp + _track);
         if (!Memory.LooksLikeObject(track))
             return;
         Current.Player = lnp;
         Current.Engine = Memory.Ptr(track + TrackEngine);
-        Current.Chart = Chart.Read(Memory.Ptr(Memory.Ptr(track + TrackNotesContainer) + ContainerNotes));
+        Current.Chart = Chart.Read(_notes < 0 ? IntPtr.Zero : Memory.Ptr(lnp + _notes));
         Current.Bar.Floor = double.NegativeInfinity;
         // A new run: it is autoplay's once a frame of it is driven.
         AutoMark.Ran = false;

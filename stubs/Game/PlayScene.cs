@@ -20,14 +20,14 @@ namespace StandInGame;
 internal static unsafe partial class Game
 {
     internal const string Scene = "ifapp.Game.Scenes.Game";
-    // Track: the notes container (its notes at 0x10), the two note pools, the music engine.
+    // Track: the notes container, the two note pools, the music engine.
     private const int TrackNotesContainer = 0x1F0, TrackPoolA = 712, TrackPoolB = 720, TrackEngine = 2096;
     private const int EngineChartTime = 208;
     private const double FrameSeconds = 1.0 / 60;
     private const int PureMs = 50, WindowMs = 100;
-    private const int DriverHeld = 0x10, PlayerTrack = 0x10, TrackPoint = 0x178;
+    private const int DriverHeld = 0x10, PlayerTrack = 0x10, PlayerNotes = 0x18, TrackPoint = 0x178;
 
-    private static nint _trackClass, _engineClass, _containerClass, _poolClass, _driverClass, _playerClass, _pointClass;
+    private static nint _trackClass, _engineClass, _poolClass, _driverClass, _playerClass, _pointClass;
     private static nint _onEnable, _hb, _nz, _oz;
     private static nint _track, _engine, _driver, _player, _notes;
     private static bool _pressing;
@@ -49,14 +49,15 @@ internal static unsafe partial class Game
         Il2CppRegistry.AddMethod(_trackClass, "OnEnable", 0, _onEnable);
         _engineClass = Il2CppRegistry.DefineClass(Image, "ifapp.Game.System", "M3GMusicEngine", EngineChartTime + 8);
         Il2CppRegistry.AddField(_engineClass, "_chartTime", EngineChartTime);
-        _containerClass = Il2CppRegistry.DefineClass(Image, Scene, "NotesContainer", 0x18);
-        _poolClass = Il2CppRegistry.DefineClass(Image, Scene, "NotePool", 0x10);
+        _poolClass = Il2CppRegistry.DefineClass(Image, Scene, "NotePool", 0x20);
+        DefineTrackScene();
         _driverClass = Il2CppRegistry.DefineClass(Image, Scene, "_VD", DriverHeld + 8);
         Il2CppRegistry.AddField(_driverClass, "_heldLanes", DriverHeld);
         _oz = (nint)(delegate* unmanaged[Cdecl]<nint, double, byte, nint, void>)&Oz;
         Il2CppRegistry.AddMethod(_driverClass, "_oz", 2, _oz);
-        _playerClass = Il2CppRegistry.DefineClass(Image, Scene, "LogicalNotePlayer", PlayerTrack + 8);
+        _playerClass = Il2CppRegistry.DefineClass(Image, Scene, "LogicalNotePlayer", PlayerNotes + 8);
         Il2CppRegistry.AddField(_playerClass, "_track", PlayerTrack);
+        Il2CppRegistry.AddField(_playerClass, "_notes", PlayerNotes);
         _hb = (nint)(delegate* unmanaged[Cdecl]<nint, double, double, double, nint, double, void>)&Hb;
         Il2CppRegistry.AddMethod(_playerClass, "_hb", 5, _hb);
         _nz = (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, byte, nint, nint, byte>)&Nz;
@@ -116,6 +117,7 @@ internal static unsafe partial class Game
             track.Update();
             shown += new Component(*(nint*)(_track + TrackPoint)).gameObject.activeSelf ? 1 : 0;
             Frames(1);
+            ShowTrack();
         }
         track.OnDestroy();
         ifapp.Game.Scenes.SceneManager.Enter("ResultsScene");
@@ -161,16 +163,15 @@ internal static unsafe partial class Game
     {
         _engine = Il2CppRegistry.New(_engineClass);
         _track = Il2CppRegistry.New(_trackClass);
-        nint container = Il2CppRegistry.New(_containerClass);
-        *(nint*)(container + 0x10) = _notes;
-        *(nint*)(_track + TrackNotesContainer) = container;
         *(nint*)(_track + TrackPoolA) = Il2CppRegistry.New(_poolClass);
         *(nint*)(_track + TrackPoolB) = Il2CppRegistry.New(_poolClass);
         *(nint*)(_track + TrackEngine) = _engine;
+        BuildTrackScene();
         *(double*)(_engine + EngineChartTime) = -0.5;
         _driver = Il2CppRegistry.New(_driverClass);
         _player = Il2CppRegistry.New(_playerClass);
         *(nint*)(_player + PlayerTrack) = _track;
+        *(nint*)(_player + PlayerNotes) = _notes;
         GameObject point = new GameObject("JudgementPoint");
         point.SetActive(false);
         *(nint*)(_track + TrackPoint) = point.AddComponent(_pointClass);
@@ -186,7 +187,7 @@ internal static unsafe partial class Game
     private static bool Judged(nint note) => *(int*)(note + ChartDecoder.Type) == 3 || *(byte*)(note + ChartDecoder.Consumed) != 0;
 
     /// <summary>The track shows its judgement point while a lane is held.</summary>
-    internal static void TrackUpdate(nint track) =>
+    private static void ShowJudgementPoint(nint track) =>
         new Component(*(nint*)(track + TrackPoint)).gameObject.SetActive(*(ulong*)(_driver + DriverHeld) != 0);
 
     /// <summary>The driver's frame runs the timer.</summary>
