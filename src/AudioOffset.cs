@@ -94,6 +94,8 @@ internal static partial class AudioOffset
             null,
             HarmonyHooks.Handler(typeof(AudioOffset), nameof(Capture)),
             null);
+        HarmonyHooks.Patch(HarmonyHooks.Target("_zf", "_RHC", "_J"),
+            HarmonyHooks.Handler(typeof(AudioOffset), nameof(ResumePrefix)), null, null);
     }
 
     /// The only thread the managed caller reaches this from is the constructor's. The

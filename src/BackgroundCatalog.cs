@@ -42,6 +42,24 @@ static class BackgroundCatalog
     }
 
     /// <summary>
+    /// The film a difficulty's slot wears: its own, or for a slot with no art of its own the primary
+    /// (first) slot's; null when it wears none.
+    /// </summary>
+    internal static string Film(string baseName, int difficulty, out bool own)
+    {
+        own = false;
+        if (baseName == null || !ByBase.TryGetValue(baseName, out var slots) || difficulty < 0 || difficulty >= slots.Length)
+            return null;
+        own = slots[difficulty].Video != null || slots[difficulty].Still != null;
+        if (own)
+            return slots[difficulty].Video;
+        foreach (var slot in slots)
+            if (slot.Video != null || slot.Still != null)
+                return slot.Video;
+        return null;
+    }
+
+    /// <summary>
     /// Only ".mp4" counts as film, compared without regard to case; every other extension is
     /// treated as a still.
     /// </summary>

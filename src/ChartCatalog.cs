@@ -29,8 +29,11 @@ static class ChartCatalog
     internal static void Open(string actionFile)
     {
         SceneDirectives.Activate(actionFile);
-        if (actionFile != null && Split(System.IO.Path.GetFileName(actionFile), out _, out _))
+        string baseName = null;
+        int difficulty = 0;
+        if (actionFile != null && Split(System.IO.Path.GetFileName(actionFile), out baseName, out difficulty))
             AddShowTexts(actionFile);
+        VideoBackground.Choose(BackgroundCatalog.Film(baseName, difficulty, out bool own), own);
     }
 
     /// <summary>

@@ -175,6 +175,7 @@ namespace CustomSong
             PackText.Install();
             SceneControl.Install();
             AudioOffset.Install();
+            VideoBackground.Install();
         }
 
         internal static void OnSceneTransition(string destination)

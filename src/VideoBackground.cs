@@ -73,7 +73,7 @@ static partial class VideoBackground
 
     static int _clockField = -1;
     static double _lastClock = double.NaN;
-    static long _lastPlace = long.MinValue;
+    static long _lastPlace = -PlaceCooldownMs; // long.MinValue would overflow the cooldown test
 
     // -1 until the player reports a length.
     static double _length = -1;

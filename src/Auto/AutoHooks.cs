@@ -147,6 +147,8 @@ internal static partial class AutoHooks
         // The original OnEnable runs first. A failure goes to JudgementPoint instead of Fault, so
         // autoplay stays on.
         _trackOnEnableTramp(self);
+        GroupSpeed.Track = self;
+        VideoBackground.Load(self);
         try { JudgementPoint.SuppressAt(self); }
         catch (Exception e) { JudgementPoint.NoteFailure(e); }
     }

@@ -20,7 +20,7 @@ internal static unsafe partial class Native
     internal static nint ImageBase { get; private set; }
 
     [LibraryImport("win32", StringMarshalling = StringMarshalling.Utf8)]
-    private static partial void standin_set_module(string name, nint handle);
+    internal static partial void standin_set_module(string name, nint handle);
 
     [LibraryImport("win32", StringMarshalling = StringMarshalling.Utf8)]
     internal static partial void standin_set_export(nint module, string name, nint fn);

@@ -54,6 +54,7 @@ internal static unsafe partial class Game
         _nz = (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, byte, nint, nint, byte>)&Nz;
         Il2CppRegistry.AddMethod(_playerClass, "_nz", 4, _nz);
         Commands["play"] = Play;
+        DefineTiming();
     }
 
     /// <summary>The song's chart of that difficulty as the game opens it: its ActionFile in the song
@@ -68,7 +69,7 @@ internal static unsafe partial class Game
     {
         if (words.Length < 3)
         {
-            Console.WriteLine("usage: play <song> <difficulty> [press]");
+            Console.WriteLine("usage: play <song> <difficulty> [press] [pause <ms>]");
             return;
         }
         (byte[] bytes, string key) = ChartBytes(words[1], words[2]);
@@ -84,16 +85,17 @@ internal static unsafe partial class Game
             return;
         }
         _pressing = words.Length > 3 && words[3] == "press";
+        _pauseAt = PauseOption(words);
         _notes = *(nint*)(chart + ChartDecoder.Item1);
         ShowChart(key, chart);
         ShowDirectives();
-        BuildTrack();
         int last = 0;
         for (long i = 0; i < ChartDecoder.Count(_notes); i++)
         {
             nint note = ChartDecoder.Record(_notes, i, ChartDecoder.NoteSize);
             last = Math.Max(last, Math.Max(*(int*)(note + ChartDecoder.Start), *(int*)(note + ChartDecoder.End)));
         }
+        BuildTrack(last + WindowMs + 200);
         Array.Clear(Grades);
         var track = new TrackProxy(_track);
         var driver = new DriverProxy(_driver);
@@ -104,6 +106,7 @@ internal static unsafe partial class Game
             ((delegate* unmanaged[Cdecl]<nint, double, double, double, nint, double, void>)DetourTable.Resolve(_hb))(
                 _player, ChartMs() / 1000.0, ChartMs() / 1000.0, 1.0, _notes, WindowMs / 1000.0);
             track.Update();
+            TimingFrame();
             Frames(1);
         }
         track.OnDestroy();
@@ -143,7 +146,7 @@ internal static unsafe partial class Game
                     .Where(f => f.Value is not (0 or 0f or 0L or 0u or false or null)).Select(f => $"{f.Name}={f.Value}")));
     }
 
-    private static void BuildTrack()
+    private static void BuildTrack(int lengthMs)
     {
         _engine = Il2CppRegistry.New(_engineClass);
         _track = Il2CppRegistry.New(_trackClass);
@@ -156,6 +159,7 @@ internal static unsafe partial class Game
         *(double*)(_engine + EngineChartTime) = -0.5;
         _driver = Il2CppRegistry.New(_driverClass);
         _player = Il2CppRegistry.New(_playerClass);
+        BuildTiming(lengthMs);
         ((delegate* unmanaged[Cdecl]<nint, void>)DetourTable.Resolve(_onEnable))(_track);
     }
 
@@ -199,6 +203,11 @@ internal static unsafe partial class Game
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     private static void Hb(nint player, double chartTime, double trackTime, double unitsPerSecond, nint notes, double window)
     {
+        if (notes == RenderLanes)
+        {
+            Render(chartTime, unitsPerSecond, notes);
+            return;
+        }
         var judge = (delegate* unmanaged[Cdecl]<nint, nint, nint, byte, nint, nint, byte>)DetourTable.Resolve(_nz);
         for (long i = 0; i < ChartDecoder.Count(notes); i++)
         {

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace CustomSong.Tests;
 
+[Collection("registry")]
 public class AutoTests
 {
     [Fact]
