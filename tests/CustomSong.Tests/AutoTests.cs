@@ -7,6 +7,7 @@ using Xunit;
 
 namespace CustomSong.Tests;
 
+[Collection("registry")]
 public class AutoTests
 {
     [Fact]
