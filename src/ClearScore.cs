@@ -182,5 +182,6 @@ internal static partial class ClearScore
         // Only the first failure is recorded.
         if (_failed) return;
         _failed = true;
+        ModLog.Error("clear score: " + why + "; the row is left out");
     }
 }

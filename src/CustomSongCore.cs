@@ -175,6 +175,7 @@ namespace CustomSong
             PackText.Install();
             SceneControl.Install();
             AudioOffset.Install();
+            if (!ClearScore.Install()) ModLog.Error("clear score: the settings panel could not be patched; its row is left out");
         }
 
         internal static void OnSceneTransition(string destination)

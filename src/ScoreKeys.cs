@@ -75,6 +75,19 @@ internal static unsafe class ScoreKeys
         }
     }
 
+    /// <summary>The stored key with these bytes, or zero.</summary>
+    internal static nint Stored(nint highscores, byte[] key)
+    {
+        if (Entries(highscores, out nint keys, out _))
+            for (int i = 0; i < NativeArray.Length(keys); i++)
+            {
+                nint stored = NativeArray.Get(keys, i);
+                if (new ReadOnlySpan<byte>((void*)NativeArray.At(stored, 0, 1), NativeArray.Length(stored)).SequenceEqual(key))
+                    return stored;
+            }
+        return IntPtr.Zero;
+    }
+
     /// <summary>The dictionary's keys and values copied out, index for index.</summary>
     private static bool Entries(nint highscores, out nint keys, out nint values)
     {

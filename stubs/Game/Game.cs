@@ -24,6 +24,7 @@ internal static partial class Game
         Native.Start();
         DefineSongData();
         StyleCommands();
+        SettingsCommands();
         AddTextCommands();
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();

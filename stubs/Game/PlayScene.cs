@@ -108,6 +108,7 @@ internal static unsafe partial class Game
         }
         track.OnDestroy();
         Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
+        Recorded(words[1], int.Parse(words[2]));
     }
 
     private static void ShowChart(string key, nint chart)

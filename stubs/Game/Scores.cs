@@ -1,11 +1,16 @@
 // Stand-in for the game's saved scores: GameResultsV4.Current (static 0x0) is the score table
 // _tovMNAF, read from scores.txt in the game folder when the song data fills and written back by
 // GameResultsV4.Save(). The table: _cDM (0x10), the high scores, a Dictionary`2 from a key (a byte
-// array: song id low byte, high byte, difficulty) to the score; _ufL (0x18), the history, a List`1
+// array: song id low byte, high byte, difficulty flag) to the score; _ufL (0x18), the history, a List`1
 // (_items 0x10, _size 0x18) of _wovMNAF records (16 bytes: song id ushort _lxM at 0x0, difficulty
-// at 0x2, score int at 0x4). The dictionary compares keys by their bytes; its methods (get_Count,
+// flag at 0x2, score int at 0x4). The dictionary compares keys by their bytes; its methods (get_Count,
 // get_Keys, get_Values, Add, Remove) and its collections' CopyTo(array, index) are reached through
-// il2cpp_runtime_invoke, an int coming back boxed (value at 0x10).
+// il2cpp_runtime_invoke, an int coming back boxed (value at 0x10). The list's get_Length, get_Item
+// (the record's address) and RemoveAt are compiled code (at image base + 0x4FF8F0, 0xF9BB40, 0xF9B520).
+// A finished play is recorded (Played): a history entry, the high score kept if higher, then saved.
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.Runtime;
 
 namespace StandInGame;
@@ -28,6 +33,9 @@ internal static unsafe class Scores
         _listClass = Il2CppRegistry.DefineClass(corlib, "System.Collections.Generic", "List`1", 0x20);
         Il2CppRegistry.AddField(_listClass, "_items", 0x10);
         Il2CppRegistry.AddField(_listClass, "_size", 0x18);
+        ListMethod("get_Length", 0, 0x4FF8F0, (nint)(delegate* unmanaged[Cdecl]<nint, int>)&Length);
+        ListMethod("get_Item", 1, 0xF9BB40, (nint)(delegate* unmanaged[Cdecl]<nint, int, nint>)&Item);
+        ListMethod("RemoveAt", 1, 0xF9B520, (nint)(delegate* unmanaged[Cdecl]<nint, int, void>)&RemoveAt);
         Il2CppRegistry.AddMethod(_dictClass, "get_Count", 0, 0, (self, _) => Box(Dictionaries[self].Count));
         Il2CppRegistry.AddMethod(_dictClass, "get_Keys", 0, 0, (self, _) => View(_keysClass, self));
         Il2CppRegistry.AddMethod(_dictClass, "get_Values", 0, 0, (self, _) => View(_valuesClass, self));
@@ -83,6 +91,49 @@ internal static unsafe class Scores
         *(nint*)(_table + 0x10) = dict;
         *(nint*)(_table + 0x18) = list;
         *(nint*)Il2CppRegistry.ClassOf(_holder).Statics = _table;
+    }
+
+    private static void ListMethod(string name, int parameters, int rva, nint code)
+    {
+        Il2CppRegistry.AddMethod(_listClass, name, parameters, code);
+        DetourTable.Register(Native.ImageBase + rva, code);
+    }
+
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static int Length(nint list) => *(int*)(list + 0x18);
+
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static nint Item(nint list, int index) => Mem.At(*(nint*)(list + 0x10), index, Record);
+
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static void RemoveAt(nint list, int index)
+    {
+        int size = --*(int*)(list + 0x18);
+        nint items = *(nint*)(list + 0x10);
+        Buffer.MemoryCopy((void*)Mem.At(items, index + 1, Record), (void*)Mem.At(items, index, Record),
+            (size - index) * Record, (size - index) * Record);
+    }
+
+    /// <summary>A finished play: its history entry, its high score if higher, and the store saved.</summary>
+    internal static void Played(ushort song, byte flag, int score)
+    {
+        nint list = *(nint*)(_table + 0x18);
+        int size = *(int*)(list + 0x18);
+        nint items = Mem.Array(size + 1, Record);
+        Buffer.MemoryCopy((void*)Mem.At(*(nint*)(list + 0x10), 0, Record), (void*)Mem.At(items, 0, Record), size * Record, size * Record);
+        *(ushort*)Mem.At(items, size, Record) = song;
+        *(byte*)(Mem.At(items, size, Record) + 2) = flag;
+        *(int*)(Mem.At(items, size, Record) + 4) = score;
+        *(nint*)(list + 0x10) = items;
+        *(int*)(list + 0x18) = size + 1;
+        List<(nint Key, int Score)> highscores = Dictionaries[*(nint*)(_table + 0x10)];
+        nint key = Bytes(new[] { (byte)song, (byte)(song >> 8), flag });
+        int best = highscores.FindIndex(e => Same(e.Key, key));
+        if (best < 0)
+            highscores.Add((key, score));
+        else if (highscores[best].Score < score)
+            highscores[best] = (key, score);
+        Save();
     }
 
     private static nint Save()
