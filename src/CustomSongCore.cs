@@ -176,6 +176,7 @@ namespace CustomSong
             SceneControl.Install();
             AudioOffset.Install();
             VideoBackground.Install();
+            if (!ClearScore.Install()) ModLog.Error("clear score: the settings panel could not be patched; its row is left out");
         }
 
         internal static void OnSceneTransition(string destination)

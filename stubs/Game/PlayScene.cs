@@ -126,6 +126,7 @@ internal static unsafe partial class Game
         ifapp.Game.Scenes.SceneManager.Enter("ResultsScene");
         Console.WriteLine($"judgement point shown in {shown} frames");
         Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
+        Recorded(words[1], int.Parse(words[2]));
         ResultsScene.Show(Grades);
     }
 
