@@ -10,7 +10,14 @@ internal static unsafe partial class Hooks
 {
     private static readonly HashSet<string> _alive = new();
 
-    internal static void Install() { } // TODO(#5)
+    internal static void Install()
+    {
+        if (!LevelLabelHooks.Install(out int installed, out int attempted) || installed < attempted)
+            ModLog.WarnRelease($"level labels: {installed} of {attempted} hooks took; the rest keep the game's labels");
+        if (!Credit.Install())
+            ModLog.WarnRelease("the chart designer credit is off: the transition is not hooked");
+        // TODO(#5)
+    }
 
     /// <summary>Every Harmony patch and native hook the plug-in made is released.</summary>
     internal static void Uninstall()

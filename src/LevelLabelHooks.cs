@@ -110,6 +110,7 @@ internal static partial class LevelLabelHooks
             hook = null;
             return false;
         }
+        _kept.Add(detour);
         // Check compares the entry's current jump against this detour address.
         _entries.Add((target, Marshal.GetFunctionPointerForDelegate(detour)));
         return true;

@@ -28,6 +28,7 @@ internal static partial class Game
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
         DefinePlayScene();
+        LevelCommands();
         Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
         Frames(10);
     }

@@ -85,9 +85,11 @@ internal static unsafe partial class Game
         }
         _pressing = words.Length > 3 && words[3] == "press";
         _notes = *(nint*)(chart + ChartDecoder.Item1);
+        LevelScreens.Open(words[1], int.Parse(words[2]));
         ShowChart(key, chart);
         ShowDirectives();
         BuildTrack();
+        LevelScreens.ShowHud();
         int last = 0;
         for (long i = 0; i < ChartDecoder.Count(_notes); i++)
         {
@@ -108,6 +110,7 @@ internal static unsafe partial class Game
         }
         track.OnDestroy();
         Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
+        ResultsJacket.Show();
     }
 
     private static void ShowChart(string key, nint chart)

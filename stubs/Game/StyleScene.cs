@@ -113,7 +113,7 @@ internal static unsafe class StyleScene
         return bar;
     }
 
-    private static nint TextBox(GameObject go, string words)
+    internal static nint TextBox(GameObject go, string words)
     {
         nint c2d = go.AddComponent(_c2dClass);
         *(byte*)(c2d + C2dType) = TextType;
