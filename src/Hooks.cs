@@ -25,6 +25,10 @@ internal static unsafe partial class Hooks
         Hook("SongSelectScene", "OnPageArrived", "ifapp.Game.Scenes", nameof(PagePostfix), false, "the song select page");
         Hook("GameSettings", "set_Language", "ifapp.Game.Data", nameof(LanguagePostfix), false, "the language setting");
         Hook("GameResultsV4", "Save", "ifapp.Game.Data", nameof(SavedPostfix), false, "the score save");
+        if (!LevelLabelHooks.Install(out int installed, out int attempted) || installed < attempted)
+            ModLog.WarnRelease($"level labels: {installed} of {attempted} hooks took; the rest keep the game's labels");
+        if (!Credit.Install())
+            ModLog.WarnRelease("the chart designer credit is off: the transition is not hooked");
     }
 
     private static void Hook(string type, string method, string namespaze, string handler, bool before, string what)

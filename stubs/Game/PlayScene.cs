@@ -97,6 +97,7 @@ internal static unsafe partial class Game
         _pressing = words.Length > 3 && words[3] == "press";
         _pauseAt = PauseOption(words);
         _notes = *(nint*)(chart + ChartDecoder.Item1);
+        LevelScreens.Open(words[1], int.Parse(words[2]));
         ShowChart(key, chart);
         ShowDirectives();
         int last = 0;
@@ -106,6 +107,7 @@ internal static unsafe partial class Game
             last = Math.Max(last, Math.Max(*(int*)(note + ChartDecoder.Start), *(int*)(note + ChartDecoder.End)));
         }
         BuildTrack(last + WindowMs + 200);
+        LevelScreens.ShowHud();
         Array.Clear(Grades);
         var track = new TrackProxy(_track);
         var driver = new DriverProxy(_driver);
@@ -128,6 +130,7 @@ internal static unsafe partial class Game
         Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
         Recorded(words[1], int.Parse(words[2]));
         ResultsScene.Show(Grades);
+        ResultsJacket.Show();
     }
 
     private static void ShowChart(string key, nint chart)
