@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using CustomSong.Replay;
 
 namespace CustomSong.Auto;
 
@@ -61,6 +62,9 @@ internal static unsafe partial class AutoHooks
     private static byte NzDetour(nint self, nint noteDict, nint note, byte cursorOnNote, nint outGrade, nint methodInfo)
     {
         Hooks.Alive("LogicalNotePlayer._nz");
+        // A replay answers a flick note from the recording; 0 leaves the game's own test.
+        int flick = ReplayCore.Flick(note);
+        if (flick != 0) cursorOnNote = (byte)(flick > 0 ? 1 : 0);
         return _nzTramp(self, noteDict, note, cursorOnNote, outGrade, methodInfo);
     }
 }

@@ -93,6 +93,7 @@ internal static partial class ReplayCore
 
     internal static void OnTransition(string from, string to)
     {
+        if (from == "GameScene") ResultsSkip.GameplayRunning = false;
         if (from == "GameScene" && to == "ResultsScene")
         {
             // This is set first, so a song start fired during the calls below is ignored.

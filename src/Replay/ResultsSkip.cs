@@ -5,8 +5,14 @@ namespace CustomSong.Replay;
 /// </summary>
 internal static class ResultsSkip
 {
+    /// <summary>Set by each gameplay frame, cleared when the game leaves its play scene.</summary>
     internal static bool GameplayRunning;
 
-    /// <summary>False when gameplay could not be finished.</summary>
-    internal static bool FinishGameplay() => default; // TODO(#9)
+    /// <summary>The play driver ends the song now; false when gameplay could not be finished.</summary>
+    internal static bool FinishGameplay()
+    {
+        NativeArray.Invoke(ReplayCore.Driver, "FinishSong", out string reason);
+        if (reason != null) ModLog.WarnRelease("replay: gameplay could not be finished: " + reason);
+        return reason == null;
+    }
 }

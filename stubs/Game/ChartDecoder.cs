@@ -17,7 +17,7 @@ internal static unsafe class ChartDecoder
 {
     internal const int NoteSize = 128, EventSize = 32;
     // A note record: fractions of {numerator, denominator, value} for the start and end centre and
-    // width; Consumed is set once the judge has graded the note.
+    // width; Consumed holds the note's judgement once graded (1 pure, 2 far, 3 lost).
     internal const int Id = 0x00, Line = 0x08, Side = 0x10, Type = 0x14, Start = 0x18, End = 0x1C,
         Fractions = 0x20, Consumed = 0x70, Flags = 0x74;
     internal const int EventTime = 8, EventType = 12, EventValue1 = 16;

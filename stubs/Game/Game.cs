@@ -30,6 +30,7 @@ internal static partial class Game
         // BepInEx sets the detour provider before any plug-in loads.
         Il2CppInteropRuntime.Instance.DetourProvider = new DetourTable();
         DefinePlayScene();
+        KeyboardCommands();
         LevelCommands();
         Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
         Frames(10);
@@ -42,6 +43,7 @@ internal static partial class Game
         {
             GameFrame();
             ifapp.Game.Scenes.SceneManager.Frame();
+            ResultsScene.Frame();
             PlayerLoop.RunFrame();
             Thread.Sleep(16);
         }

@@ -3,8 +3,9 @@
 // (ifapp.Game.System.M3GMusicEngine), then runs frames to the chart's end: the input read (_VD.Qz),
 // the driver's frame (_VD._Oz) whose timer (_VD._oz) advances the engine's chart time, the note pass
 // (LogicalNotePlayer._hb) whose judge (_nz) grades a note whose lane is held within the window, and
-// Track.Update; then the results (ResultsScene.cs). With `press`, a player presses each note's lane
-// at its time. The held lanes are a bit each (side * 10 + quarter) in the driver's _heldLanes; the
+// Track.Update; then the results (ResultsScene.cs), counted from the notes' judgements. With `press`,
+// a player presses each note's lane at its time; with `manual`, a player presses a little early or
+// late and misses every fifth note. The driver's FinishSong ends the song early. The held lanes are a bit each (side * 10 + quarter) in the driver's _heldLanes; the
 // note player knows its _track; the track shows its _judgementPoint while a lane is held.
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -30,7 +31,11 @@ internal static unsafe partial class Game
     private static nint _trackClass, _engineClass, _poolClass, _driverClass, _playerClass, _pointClass;
     private static nint _onEnable, _hb, _nz, _oz;
     private static nint _track, _engine, _driver, _player, _notes;
-    private static bool _pressing;
+    private static bool _pressing, _manual, _finished;
+    private static int _presses;
+    private static ulong _lastHeld;
+    /// <summary>The last play's words, for a retry.</summary>
+    internal static string[] LastPlay;
     private static readonly int[] Grades = new int[3];
 
     /// <summary>The play scene's classes and methods; before the plug-ins load.</summary>
@@ -55,6 +60,7 @@ internal static unsafe partial class Game
         Il2CppRegistry.AddField(_driverClass, "_heldLanes", DriverHeld);
         _oz = (nint)(delegate* unmanaged[Cdecl]<nint, double, byte, nint, void>)&Oz;
         Il2CppRegistry.AddMethod(_driverClass, "_oz", 2, _oz);
+        Il2CppRegistry.AddMethod(_driverClass, "FinishSong", 0, 0, (_, _) => { _finished = true; return 0; });
         _playerClass = Il2CppRegistry.DefineClass(Image, Scene, "LogicalNotePlayer", PlayerNotes + 8);
         Il2CppRegistry.AddField(_playerClass, "_track", PlayerTrack);
         Il2CppRegistry.AddField(_playerClass, "_notes", PlayerNotes);
@@ -78,7 +84,7 @@ internal static unsafe partial class Game
     {
         if (words.Length < 3)
         {
-            Console.WriteLine("usage: play <song> <difficulty> [press] [pause <ms>]");
+            Console.WriteLine("usage: play <song> <difficulty> [press|manual] [pause <ms>]");
             return;
         }
         (byte[] bytes, string key) = ChartBytes(words[1], words[2]);
@@ -95,6 +101,10 @@ internal static unsafe partial class Game
             return;
         }
         _pressing = words.Length > 3 && words[3] == "press";
+        _manual = words.Length > 3 && words[3] == "manual";
+        _finished = false;
+        _presses = 0;
+        LastPlay = words;
         _pauseAt = PauseOption(words);
         _notes = *(nint*)(chart + ChartDecoder.Item1);
         LevelScreens.Open(words[1], int.Parse(words[2]));
@@ -112,7 +122,7 @@ internal static unsafe partial class Game
         var track = new TrackProxy(_track);
         var driver = new DriverProxy(_driver);
         int shown = 0;
-        while (ChartMs() <= last + WindowMs + 200)
+        while (!_finished && ChartMs() <= last + WindowMs + 200)
         {
             driver.Qz();
             driver._Oz(ChartMs() / 1000.0);
@@ -125,6 +135,16 @@ internal static unsafe partial class Game
             ShowTrack();
         }
         track.OnDestroy();
+        if (_finished)
+            Console.WriteLine($"the song ended early at {ChartMs():0} ms");
+        if (_manual)
+            Console.WriteLine($"the player pressed {_presses} times");
+        for (long i = 0; i < ChartDecoder.Count(_notes); i++)
+        {
+            byte judged = *(byte*)(ChartDecoder.Record(_notes, i, ChartDecoder.NoteSize) + ChartDecoder.Consumed);
+            if (judged != 0)
+                Grades[judged - 1]++;
+        }
         ifapp.Game.Scenes.SceneManager.Enter("ResultsScene");
         Console.WriteLine($"judgement point shown in {shown} frames");
         Console.WriteLine($"results: pure {Grades[0]}, far {Grades[1]}, lost {Grades[2]}");
@@ -202,16 +222,22 @@ internal static unsafe partial class Game
     internal static void Timer(nint driver) =>
         ((delegate* unmanaged[Cdecl]<nint, double, byte, nint, void>)DetourTable.Resolve(_oz))(driver, FrameSeconds, 1, 0);
 
-    /// <summary>The lanes held this frame: with `press`, each note's lane within a frame of its time.</summary>
+    /// <summary>The lanes held this frame: with `press`, each note's lane within a frame of its time;
+    /// with `manual`, for one frame from the note's time and its player's offset (up to 60 ms either
+    /// way), save every fifth note.</summary>
     internal static void ReadInput()
     {
         ulong held = 0;
         for (long i = 0; i < ChartDecoder.Count(_notes); i++)
         {
             nint n = ChartDecoder.Record(_notes, i, ChartDecoder.NoteSize);
-            if (_pressing && Math.Abs(*(int*)(n + ChartDecoder.Start) - ChartMs()) <= FrameSeconds * 1000)
+            double late = ChartMs() - *(int*)(n + ChartDecoder.Start) - (i * 37 % 11 - 5) * 12;
+            if (_pressing && Math.Abs(*(int*)(n + ChartDecoder.Start) - ChartMs()) <= FrameSeconds * 1000
+                || _manual && i % 5 != 3 && late >= 0 && late < FrameSeconds * 1000)
                 held |= 1UL << Lane(n);
         }
+        _presses += System.Numerics.BitOperations.PopCount(held & ~_lastHeld);
+        _lastHeld = held;
         *(ulong*)(_driver + DriverHeld) = held;
     }
 
@@ -241,16 +267,13 @@ internal static unsafe partial class Game
             double late = chartTime * 1000 - *(int*)(n + ChartDecoder.Start);
             int grade;
             if (late > window * 1000)
-            {
-                *(byte*)(n + ChartDecoder.Consumed) = 1;
-                Grades[2]++;
-            }
-            else if (Math.Abs(late) <= window * 1000 && judge(player, notes, n, (byte)(*(ulong*)(_driver + DriverHeld) >> Lane(n) & 1), (nint)(&grade), 0) != 0)
-                Grades[grade]++;
+                *(byte*)(n + ChartDecoder.Consumed) = 3;
+            else if (Math.Abs(late) <= window * 1000)
+                judge(player, notes, n, (byte)(*(ulong*)(_driver + DriverHeld) >> Lane(n) & 1), (nint)(&grade), 0);
         }
     }
 
-    /// <summary>The judge of one note: a held lane within the window is pure or far.</summary>
+    /// <summary>The judge of one note: a held lane within the window is pure or far (its judgement 1 or 2).</summary>
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     private static byte Nz(nint player, nint notes, nint note, byte cursorOnNote, nint outGrade, nint methodInfo)
     {
@@ -258,7 +281,7 @@ internal static unsafe partial class Game
         if (cursorOnNote == 0 || off > WindowMs)
             return 0;
         *(int*)outGrade = off <= PureMs ? 0 : 1;
-        *(byte*)(note + ChartDecoder.Consumed) = 1;
+        *(byte*)(note + ChartDecoder.Consumed) = (byte)(*(int*)outGrade + 1);
         return 1;
     }
 }
