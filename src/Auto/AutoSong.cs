@@ -10,9 +10,11 @@ internal static unsafe class AutoSong
     // chart time is in seconds.
     private const int TrackEngine = 2096;
     private const int EngineChartTime = 208;
-    // _VD: the lanes held this frame, a bit for each lane (side * 10 + quarter of the track).
+    // _VD: the lanes held this frame, a bit for each of the eight lanes: the four quarters of the
+    // track on the ground, then in the sky.
     private const string DriverHeld = "_heldLanes";
     private const string PlayerTrack = "_track", PlayerNotes = "_notes";
+    private const int SideSky = 4;
     private const int TypeTap = 1, TypeHold = 2, TypeFlick = 4, TypeSkyArea = 5;
 
     // Looked up by name on first use; negative when the game has no such field.
@@ -89,9 +91,7 @@ internal static unsafe class AutoSong
                 default:
                     continue;
             }
-            int lane = n.Side * 10 + (int)MathF.Round(centre * 4);
-            if (lane >= 0 && lane < 64)
-                held |= 1UL << lane;
+            held |= 1UL << (n.Side == SideSky ? 4 : 0) + Math.Clamp((int)MathF.Round(centre * 4), 0, 3);
         }
         return held;
     }

@@ -70,8 +70,8 @@ internal sealed class ReplayData
     internal struct Tick
     {
         internal double Ms;
-        internal ulong Held;
-        internal ulong Edges;
+        internal byte Held;
+        internal byte Edges;
         internal float Raw;
         internal float Clamped;
     }

@@ -8,8 +8,8 @@ internal sealed partial class ReplayRecorder
         var ticks = _data.Ticks;
         // The render pass repeats the judge pass's time; the ticks stay in time order.
         if (ticks.Count > 0 && chartMs <= ticks[^1].Ms) return;
-        ulong held = ReplayCore.Held;
-        _edges = held & ~_held;
+        byte held = (byte)ReplayCore.Held;
+        _edges = (byte)(held & ~_held);
         _held = held;
         ticks.Add(new ReplayData.Tick { Ms = chartMs, Held = _held, Edges = _edges, Raw = _raw, Clamped = _clamped });
         Window(chartMs);

@@ -15,7 +15,7 @@ internal sealed partial class ReplayRecorder
 
     private readonly ReplayData _data = new();
     private CustomSong.Auto.Chart _chart;
-    private ulong _held, _edges;
+    private byte _held, _edges;
     /// <summary>
     /// Header sizes this to the chart's note count, and every entry starts as NaN.
     /// </summary>

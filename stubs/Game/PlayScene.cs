@@ -5,7 +5,7 @@
 // (LogicalNotePlayer._hb) whose judge (_nz) grades a note whose lane is held within the window, and
 // Track.Update; then the results (ResultsScene.cs), counted from the notes' judgements. With `press`,
 // a player presses each note's lane at its time; with `manual`, a player presses a little early or
-// late and misses every fifth note. The driver's FinishSong ends the song early. The held lanes are a bit each (side * 10 + quarter) in the driver's _heldLanes; the
+// late and misses every fifth note. The driver's FinishSong ends the song early. The held lanes are a bit each (the track's four quarters on the ground, then in the sky) in the driver's _heldLanes; the
 // note player knows its _track; the track shows its _judgementPoint while a lane is held.
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -209,8 +209,8 @@ internal static unsafe partial class Game
     private static double ChartMs() => *(double*)(_engine + EngineChartTime) * 1000.0;
 
     /// <summary>A note's lane: its side and its start centre in quarters.</summary>
-    private static int Lane(nint note) =>
-        *(int*)(note + ChartDecoder.Side) * 10 + (int)MathF.Round(*(float*)(note + ChartDecoder.Fractions + 8) * 4);
+    private static int Lane(nint note) => (*(int*)(note + ChartDecoder.Side) == 4 ? 4 : 0)
+        + Math.Clamp((int)MathF.Round(*(float*)(note + ChartDecoder.Fractions + 8) * 4), 0, 3);
 
     private static bool Judged(nint note) => *(int*)(note + ChartDecoder.Type) == 3 || *(byte*)(note + ChartDecoder.Consumed) != 0;
 

@@ -30,14 +30,14 @@ public class AutoTests
     }
 
     [Theory]
-    [InlineData(1, 1, 1000, 1000, 0.5f, 0.5f, 990, 1005, 12)]      // a tap in its first pass
+    [InlineData(1, 1, 1000, 1000, 0.5f, 0.5f, 990, 1005, 2)]       // a tap in its first pass
     [InlineData(1, 1, 1000, 1000, 0.5f, 0.5f, 1000, 1016, -1)]     // and not again
     [InlineData(1, 1, 1000, 1000, 0.5f, 0.5f, 980, 995, -1)]       // nor before its time
-    [InlineData(4, 4, 2000, 2000, 0.25f, 0.25f, 1990, 2010, 41)]   // a flick as a tap, in the sky
-    [InlineData(2, 1, 1500, 2000, 0.25f, 0.25f, 1700, 1716, 11)]   // a hold through its length
+    [InlineData(4, 4, 2000, 2000, 0.25f, 0.25f, 1990, 2010, 5)]    // a flick as a tap, in the sky
+    [InlineData(2, 1, 1500, 2000, 0.25f, 0.25f, 1700, 1716, 1)]    // a hold through its length
     [InlineData(2, 1, 1500, 2000, 0.25f, 0.25f, 2000, 2016, -1)]   // let go at its end
-    [InlineData(5, 4, 3000, 3500, 0.25f, 0.75f, 3240, 3250, 42)]   // a sky area under its centre
-    [InlineData(5, 4, 3000, 3500, 0.25f, 0.75f, 3490, 3510, 43)]   // at its end
+    [InlineData(5, 4, 3000, 3500, 0.25f, 0.75f, 3240, 3250, 6)]    // a sky area under its centre
+    [InlineData(5, 4, 3000, 3500, 0.25f, 0.75f, 3490, 3510, 7)]    // at its end
     [InlineData(3, 0, 1000, 1000, 0.5f, 0.5f, 990, 1005, -1)]      // a carrier is no note to touch
     public void AutoplayHoldsEachNoteTypesLane(int type, int side, int start, int end, float from, float to,
         double floor, double ms, int lane)
