@@ -33,6 +33,7 @@ static class ChartCatalog
         int difficulty = 0;
         if (actionFile != null && Split(System.IO.Path.GetFileName(actionFile), out baseName, out difficulty))
             AddShowTexts(actionFile);
+        BackgroundCatalog.Open(baseName, difficulty);
         VideoBackground.Choose(BackgroundCatalog.Film(baseName, difficulty, out bool own), own);
     }
 

@@ -67,17 +67,19 @@ static unsafe partial class VideoBackground
 
     /// <summary>
     /// A track is set up: the chosen film is loaded and its slot, the track's background renderer,
-    /// wears it; without a film the last one stops.
+    /// wears it; without a film the last one stops and the chart's still, if it has one, is worn.
     /// </summary>
     internal static void Load(IntPtr track)
     {
         try {
             _track = track;
+            var slot = new Renderer(Memory.Ptr(track + Offset(IL2CPP.il2cpp_object_get_class(track), "_background")));
             if (_chosen == null) {
+                // Without a film the slot wears the chart's still, if it has one.
                 Stop();
+                BackgroundCatalog.WearStill(slot);
                 return;
             }
-            var slot = new Renderer(Memory.Ptr(track + Offset(IL2CPP.il2cpp_object_get_class(track), "_background")));
             var gameMaterial = slot.sharedMaterial?.Pointer ?? IntPtr.Zero;
             string reason = null;
             if (_chosen == _playing && Memory.LooksLikeObject(_player))

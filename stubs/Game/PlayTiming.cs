@@ -136,7 +136,9 @@ internal static unsafe partial class Game
             Console.WriteLine($"  film: {(film.Playing ? "playing" : film.Prepared ? "paused" : "loading")} at {film.Time:0.00} s" +
                 $" of {film.Length:0.00} s, chart {ChartMs() / 1000:0.00} s");
         Material worn = new MeshRenderer(*(nint*)(_track + TrackBackground)).sharedMaterial;
-        nint texture = worn == null ? 0 : Texture2D.MainTextureOf(worn)?.Pointer ?? 0;
-        Console.WriteLine($"  background: {IL2CPP.il2cpp_class_get_name_(IL2CPP.il2cpp_object_get_class(texture)) ?? "none"}");
+        Texture2D texture = worn == null ? null : Texture2D.MainTextureOf(worn);
+        nint pointer = texture?.Pointer ?? 0;
+        Console.WriteLine($"  background: {IL2CPP.il2cpp_class_get_name_(IL2CPP.il2cpp_object_get_class(pointer)) ?? "none"}" +
+            (pointer == 0 ? "" : $" {texture.width}x{texture.height}"));
     }
 }

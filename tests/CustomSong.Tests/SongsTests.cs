@@ -18,7 +18,7 @@ public class SongsTests
     }
 
     /// <summary>A 4x2 PNG (stb_image does not check the chunks' CRCs, so they are left zero).</summary>
-    private static byte[] Png()
+    internal static byte[] Png()
     {
         static byte[] Chunk(string type, byte[] data) =>
             [.. BitConverter.GetBytes(data.Length).Reverse(), .. type.Select(c => (byte)c), .. data, 0, 0, 0, 0];
