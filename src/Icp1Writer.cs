@@ -206,7 +206,7 @@ internal static class Icp1Writer
         internal void Advance(int[] fields, int[] plains, int index)
         {
             AdvanceNote(
-                (uint)fields[0], (uint)fields[1], fields[2], fields[3],
+                (uint)fields[0], (ulong)fields[1], fields[2], fields[3],
                 (uint)fields[4], (uint)fields[5], plains, plains, index);
         }
 

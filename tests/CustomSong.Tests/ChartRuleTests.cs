@@ -56,6 +56,12 @@ public class ChartRuleTests
         Assert.Equal((3, 8), (read.Notes[2].Num[0], read.Notes[2].Den[0]));
         Assert.Equal(2 << 8, read.Notes[2].Flags);
 
+        // A note on a negative line leaves the notes after it readable.
+        chart.Notes.Insert(0, new TextChart.Note { Type = 3, Line = -50, Plains = new int[8] });
+        Assert.True(Icp1Reader.TryRead(Icp1Writer.Build(chart, "key"), "key", out read, out _));
+        Assert.Equal(new long[] { -50, 0, 1, 2 }, read.Notes.Select(n => n.Line));
+        Assert.Equal(new[] { 0, 1000, 2000, 2600 }, read.Notes.Select(n => n.Start));
+
         Assert.False(Icp1Reader.TryRead(file[..^1], "key", out _, out string reason));
         Assert.Equal("the counts do not match the file length", reason);
         file[3] = (byte)'2';
