@@ -272,6 +272,7 @@ namespace CustomSong
                 ScoreStore.ScanResults(_songData);
                 _ = Timing.Now;
                 ApplyPackVisuals();
+                JacketCatalog.WarmAll();
                 ModLog.Load("charts reloaded");
             }
             catch (System.Exception ex)

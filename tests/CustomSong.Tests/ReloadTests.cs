@@ -11,7 +11,7 @@ public class ReloadTests
         $$"""{"names": ["样本", "樣本", "Sample Pack", "サンプル", "샘플"], "songs": [{{string.Join(", ", songs)}}]}""";
 
     private static string Song(string id, string title) =>
-        $$"""{"id": "{{id}}", "title": "{{title}}", "artist": "Ann", "levels": [3, 0, 0, 0], "audio": "a.ogg"}""";
+        $$"""{"id": "{{id}}", "title": "{{title}}", "artist": "Ann", "levels": [3, 0, 0, 0], "audio": "a.ogg", "jacket": "j.png"}""";
 
     [Fact]
     public void SongSelectTakesInTheChangedFolderAndNothingStaysPatchedAtQuit()
@@ -20,6 +20,7 @@ public class ReloadTests
         string pack = SongsTests.WritePack(game, Pack(Song("one", "First Light")), ("a.ogg", "OggS"), ("one0.spc", Chart));
 
         // The watcher is given a moment to notice each change before the next visit.
+        File.WriteAllBytes(Path.Combine(pack, "j.png"), SongsTests.Png());
         (int exit, string output) = GameProcess.Run(game,
             "songselect",
             ("pack Sample Pack:", (Action)(() =>
@@ -35,7 +36,8 @@ public class ReloadTests
         string[] visits = output.Split("song select\n");
         Assert.Equal(5, visits.Length);
         Assert.Contains("First Light / Ann [Sample Pack]", visits[1]);
-        Assert.Contains("Morning Light / Ann [Sample Pack]", visits[2]);
+        // The reloaded songs wear their jackets again.
+        Assert.Contains("Morning Light / Ann [Sample Pack] MIN 3 EVO - ULT - FBD - | jacket 4x2", visits[2]);
         Assert.Contains("Second / Ann [Sample Pack]", visits[2]);
         Assert.DoesNotContain("First Light", visits[2]);
         // The game loads its own pack names again for the new language; the custom pack's is written again.
