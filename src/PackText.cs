@@ -94,7 +94,8 @@ internal static unsafe class PackText
         nint rows = Memory.Ptr(assets + VisualRows);
         nint row = NativeArray.Get(rows, packId);
         *(int*)(row + RowSongCount) = pack.Charts.Count;
-        if (Memory.Ptr(row + RowCover) != IntPtr.Zero)
+        // a cover destroyed by a reload's JacketFactory.Reset is made again
+        if (new UnityEngine.Material(Memory.Ptr(row + RowCover)) != null)
             return;
         nint cover = JacketFactory.CloneFrom(Memory.Ptr(NativeArray.Get(rows, 0) + RowCover), out string reason);
         if (cover == IntPtr.Zero)

@@ -39,6 +39,7 @@ public class ReloadTests
         // The reloaded songs wear their jackets again.
         Assert.Contains("Morning Light / Ann [Sample Pack] MIN 3 EVO - ULT - FBD - | jacket 4x2", visits[2]);
         Assert.Contains("Second / Ann [Sample Pack]", visits[2]);
+        Assert.Contains("pack Sample Pack: 2 songs\n", visits[2]);
         Assert.DoesNotContain("First Light", visits[2]);
         // The game loads its own pack names again for the new language; the custom pack's is written again.
         Assert.Contains("Second / Ann [サンプル]", visits[3]);
