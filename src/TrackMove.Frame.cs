@@ -6,7 +6,8 @@ internal static partial class TrackMove
 {
     /// <summary>
     /// The track's frame at chart time nowMs: the poses are captured once, each trackmove row
-    /// reached starts its animation from where the track is, and the running one is applied.
+    /// reached starts its animation from where the running one is at the row's time, and the
+    /// running one is applied.
     /// </summary>
     internal static void Update(nint track, double nowMs)
     {
@@ -31,6 +32,8 @@ internal static partial class TrackMove
             {
                 SceneDirectives.Entry entry = _source[_cursor++];
                 if (entry.Kind != SceneDirectives.Kind.TrackMove) continue;
+                // a move still running is taken to where it is at the new row's own time
+                if (_animating) MoveTo(entry.Time);
                 _animFromPos = _offsetPos;
                 _animFromRot = _offsetRot;
                 _animToPos = new V3 { X = entry.X, Y = entry.Y, Z = entry.Z };
@@ -41,11 +44,7 @@ internal static partial class TrackMove
                 _animating = true;
             }
             if (!_animating) return;
-            double progress = _animDuration <= 0 ? 1.0 : (nowMs - _animStart) / _animDuration;
-            float t = Ease(_animEase, (float)Math.Clamp(progress, 0.0, 1.0));
-            _offsetPos = Lerp(_animFromPos, _animToPos, t);
-            _offsetRot = Nlerp(_animFromRot, _animToRot, t);
-            if (progress >= 1.0) _animating = false;
+            if (MoveTo(nowMs) >= 1.0) _animating = false;
             Place(Offset(_baseMasterPos), Multiply(_offsetRot, _baseMasterRot),
                 Offset(_baseNotesPos), Multiply(_offsetRot, _baseNotesRot));
             _applied = true;
@@ -54,6 +53,16 @@ internal static partial class TrackMove
         {
             NoteFailure("move", e);
         }
+    }
+
+    /// <summary>The running move's offset at ms; its progress, unclamped.</summary>
+    private static double MoveTo(double ms)
+    {
+        double progress = _animDuration <= 0 ? 1.0 : (ms - _animStart) / _animDuration;
+        float t = Ease(_animEase, (float)Math.Clamp(progress, 0.0, 1.0));
+        _offsetPos = Lerp(_animFromPos, _animToPos, t);
+        _offsetRot = Nlerp(_animFromRot, _animToRot, t);
+        return progress;
     }
 
     /// <summary>0 linear, 1 in, 2 out, 3 in and out (quadratic).</summary>

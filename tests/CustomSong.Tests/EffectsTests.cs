@@ -20,7 +20,8 @@ public class EffectsTests
             tap(1000, 1, 2)
             tap(1500, 1, 3)
             scenecontrol(500, trackdisplay, 500, 0)
-            trackmove(1000, 2, 0, 0, 90, 0, 0, 0, 500)
+            trackmove(1000, 2, 0, 0, 90, 0, 0, 0, 110)
+            trackmove(1110, 2, 0, 0, 90, 0, 0, 0, 1000)
             setcolor(1250, 0, #FF8000)
             timinggroup(1)
             tap(2500, 1, 1)
@@ -37,7 +38,7 @@ public class EffectsTests
         Assert.Equal(0, exit);
         Assert.Contains("at 250: track alpha 1.00, position (0.00, 0.00, 0.00), rotation (0.00000, 0.00000, 0.00000, 1.00000)", output);
         Assert.Contains("at 750: track alpha 0.50", output);
-        Assert.Contains("at 1500: track alpha 0.00, position (2.00, 0.00, 0.00), rotation (0.00000, -0.70711, 0.00000, 0.70711)", output);
+        Assert.Contains("at 1250: track alpha 0.00, position (2.00, 0.00, 0.00), rotation (0.00000, -0.70711, 0.00000, 0.70711)", output);
         Assert.DoesNotContain("at 1000: notes", output);
         Assert.Contains("at 1250: notes 1 RGBA(1.000, 0.502, 0.000, 1.000)\n", output);
         Assert.Contains("at 2000: notes 2 hidden\n", output);
