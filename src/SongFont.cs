@@ -57,12 +57,14 @@ internal static class SongFont
 
     internal static MethodInfo? Handler => HarmonyHooks.Handler(typeof(SongFont), nameof(Merge));
 
-    // The pack's names and its songs' titles, as code points.
+    // The pack's names and its songs' titles, artists, designers and special labels, as code points.
     private static IEnumerable<int> Codes(ChartPack pack)
     {
         var text = new List<string> { pack.Name };
         if (pack.Names != null) text.AddRange(pack.Names);
-        if (pack.Charts != null) text.AddRange(pack.Charts.Select(chart => chart.Name));
+        if (pack.Charts != null)
+            text.AddRange(pack.Charts.SelectMany(chart =>
+                new[] { chart.Name, chart.Artist, chart.Designer }.Concat(chart.Special ?? [])));
         foreach (string line in text)
         {
             foreach (System.Text.Rune rune in (line ?? "").EnumerateRunes())

@@ -5,10 +5,10 @@ namespace CustomSong.Tests;
 
 public class FontPoolTests
 {
-    private const string Pack = """{"name": "P", "songs": [{"id": "s", "title": "שיר", "levels": [1, 0, 0, 0], "audio": "a.ogg"}]}""";
+    private const string Pack = """{"name": "P", "songs": [{"id": "s", "title": "Plain", "artist": "דנה", "designer": "עמית", "levels": [1, 0, 0, 0], "audio": "a.ogg"}]}""";
 
     [Fact]
-    public void APacksFontGivesTheGameTheGlyphsItsTitleNeeds()
+    public void APacksFontGivesTheGameTheGlyphsItsSongTextNeeds()
     {
         string game = GameProcess.NewFolder();
         string pack = SongsTests.WritePack(game, Pack, ("a.ogg", "OggS"), ("s0.spc", "chart(120, 4)\n"));
@@ -16,8 +16,8 @@ public class FontPoolTests
         string without = GameProcess.NewFolder();
         SongsTests.WritePack(without, Pack, ("a.ogg", "OggS"), ("s0.spc", "chart(120, 4)\n"));
 
-        Assert.Contains("font maps: שיר", GameProcess.Run(game, "font שיר").Output);
-        Assert.Contains("font lacks: שיר", GameProcess.Run(without, "font שיר").Output);
+        Assert.Contains("font maps: דנה עמית", GameProcess.Run(game, "font דנה עמית").Output);
+        Assert.Contains("font lacks: דנהעמית", GameProcess.Run(without, "font דנה עמית").Output);
     }
 
     [Fact]
