@@ -19,6 +19,7 @@
 // The pack visual table: PackVisuals.Instance; Rows (0x10): array by pack id of PackVisualRow
 //   { Cover (0x10, Material), SongCount (0x18, int) }.
 using System.Text;
+using CustomSong;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Runtime;
 using UnityEngine;
@@ -103,6 +104,8 @@ internal static partial class Game
     private static unsafe void FillSongData()
     {
         List<(string, byte[], int)> files = new();
+        // The game's own charts: a few notes, written as ICP1 under each chart's own key (its ActionFile).
+        TextChart.TryParse("chart(120, 4)\ntap(1000, 1, 2)\ntap(1500, 1, 3)\n", out TextChart notes, out _);
         nint songs = Mem.Array(OwnSongs.Length, 8);
         for (int i = 0; i < OwnSongs.Length; i++)
         {
@@ -118,7 +121,7 @@ internal static partial class Game
                 string file = $"charts/{own.Base}{d}.spc";
                 Mem.SetStr(Mem.At(charts, d, 0x30) + 0x08, file);
                 Mem.SetStr(Mem.At(charts, d, 0x30) + 0x10, "Studio");
-                files.Add((file, Encoding.ASCII.GetBytes("ICP1"), 0));
+                files.Add((file, Icp1Writer.Build(notes, file), 0));
             }
             *(nint*)(song + 0x18) = charts;
             Mem.SetStr(song + 0x20, own.Base);

@@ -2,8 +2,9 @@
 // CoreModule's RenderTexture as IL2CPP code reaches them through il2cpp_runtime_invoke: set_url,
 // set_targetTexture, Prepare (reads the file's length from its MP4 movie header, `moov`/`mvhd`),
 // Play, Pause, Stop, get_isPrepared, get_isPlaying, get_time, set_time, get_length; bools and
-// doubles come back boxed (value at 0x10). A player's state is kept by pointer; Advance moves each
-// playing film on by a frame and ends one that has played through.
+// doubles come back boxed (value at 0x10). A new url or Stop leaves the player unprepared. A
+// player's state is kept by pointer; Advance moves each playing film on by a frame and ends one
+// that has played through.
 using System.Buffers.Binary;
 using Il2CppInterop.Runtime.Runtime;
 
@@ -36,12 +37,12 @@ public static unsafe class VideoPlayer
             return 0;
         });
         nint player = Il2CppRegistry.DefineClass(Il2CppRegistry.DefineImage(Image), "UnityEngine.Video", "VideoPlayer", 0x18);
-        Method(player, "set_url", 1, (s, a) => s.Url = Il2CppInterop.Runtime.IL2CPP.Il2CppStringToManaged(a[0]));
+        Method(player, "set_url", 1, (s, a) => { Unprepare(s); s.Url = Il2CppInterop.Runtime.IL2CPP.Il2CppStringToManaged(a[0]); });
         Method(player, "set_targetTexture", 1, (s, a) => s.Texture = a[0]);
         Method(player, "Prepare", 0, (s, _) => Prepare(s));
         Method(player, "Play", 0, (s, _) => { Prepare(s); s.Playing = s.Prepared; });
         Method(player, "Pause", 0, (s, _) => s.Playing = false);
-        Method(player, "Stop", 0, (s, _) => { s.Playing = false; s.Time = 0; });
+        Method(player, "Stop", 0, (s, _) => Unprepare(s));
         // Unity ignores a time set before the film is prepared.
         Method(player, "set_time", 1, (s, a) => s.Time = s.Prepared ? *(double*)a[0] : s.Time);
         Getter(player, "get_isPrepared", _bool, s => s.Prepared ? 1 : 0);
@@ -78,6 +79,9 @@ public static unsafe class VideoPlayer
             *(long*)(box + 0x10) = value(Of(self));
             return box;
         });
+
+    /// <summary>As Unity's, a new url or Stop leaves the player unprepared until it is prepared again.</summary>
+    private static void Unprepare(State s) => (s.Prepared, s.Playing, s.Time, s.Length) = (false, false, 0, 0);
 
     /// <summary>The film's length: the movie header's duration over its timescale.</summary>
     private static void Prepare(State s)

@@ -27,7 +27,7 @@ public class PlayTests
             """);
         File.WriteAllText(Path.Combine(song, "demo2.showtext.json"), """[{"id": 7, "text": "seven"}]""");
 
-        (int exit, string output) = GameProcess.Run(folder, "play demo 2 press");
+        (int exit, string output) = GameProcess.Run(folder, "play demo 2 press", "play opening 1 press");
 
         Assert.Equal(0, exit);
         Assert.Contains("demo2.spc: 5 notes, 2 events, bpm 120", output);
@@ -36,5 +36,7 @@ public class PlayTests
         Assert.Contains("directive: Kind=SetColor Time=1500 Rgba=4286578943 EdgeGlow=True", output);
         Assert.Contains("directive: Value=seven Start=1200", output);
         Assert.Contains("results: pure 5, far 0, lost 0", output);
+        // The game's own chart plays as well.
+        Assert.Contains("results: pure 2, far 0, lost 0", output[output.IndexOf("charts/opening1.spc: 2 notes")..]);
     }
 }
