@@ -20,6 +20,8 @@ internal static unsafe class JacketFactory
         Made.Clear();
     }
 
+    internal static bool Holds(nint made) => Made.Contains(made);
+
     internal static nint CloneFrom(nint gameMaterial, out string reason)
     {
         reason = null;

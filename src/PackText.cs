@@ -94,8 +94,8 @@ internal static unsafe class PackText
         nint rows = Memory.Ptr(assets + VisualRows);
         nint row = NativeArray.Get(rows, packId);
         *(int*)(row + RowSongCount) = pack.Charts.Count;
-        // a cover destroyed by a reload's JacketFactory.Reset is made again
-        if (new UnityEngine.Material(Memory.Ptr(row + RowCover)) != null)
+        // a new row has none, and a reload's JacketFactory.Reset lets go of the old one: make it again
+        if (JacketFactory.Holds(Memory.Ptr(row + RowCover)))
             return;
         nint cover = JacketFactory.CloneFrom(Memory.Ptr(NativeArray.Get(rows, 0) + RowCover), out string reason);
         if (cover == IntPtr.Zero)

@@ -264,7 +264,7 @@ internal static partial class Game
         {
             nint row = id < Mem.Length(rows) ? Mem.Element(rows, id) : 0;
             Console.WriteLine(row == 0 ? $"  pack {PackName(id)}: no card" :
-                $"  pack {PackName(id)}: {*(int*)(row + 0x18)} songs" + (new Material(*(nint*)(row + 0x10)) == null ? ", no cover" : ""));
+                $"  pack {PackName(id)}: {*(int*)(row + 0x18)} songs" + (*(nint*)(row + 0x10) == 0 || new Material(*(nint*)(row + 0x10)) == null ? ", no cover" : ""));
         }
     }
 }

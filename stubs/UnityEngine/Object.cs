@@ -28,11 +28,11 @@ public class Object : Il2CppObjectBase
         return (T)Activator.CreateInstance(typeof(T), clone);
     }
 
-    /// <summary>A GameObject goes with its components and children.</summary>
+    /// <summary>Goes at the end of the frame (a GameObject with its components and children).</summary>
     public static void Destroy(Object obj)
     {
         if (obj != null)
-            ObjectStore.Destroy(obj.Pointer);
+            PlayerLoop.DestroyAtEnd(obj.Pointer);
     }
 
     private static bool IsNull(Object o) => o is null || !ObjectStore.IsAlive(o.Pointer);

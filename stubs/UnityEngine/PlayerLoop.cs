@@ -1,6 +1,6 @@
 // Stand-in for Unity's player loop and its UnitySynchronizationContext: each frame, the work posted
 // to the main thread's context since the previous frame runs, then every registered behaviour's
-// Update, then every OnGUI (where GUI records what is drawn).
+// Update, then every OnGUI (where GUI records what is drawn), then what Object.Destroy marked goes.
 using System.Reflection;
 
 namespace UnityEngine;
@@ -9,6 +9,9 @@ public static class PlayerLoop
 {
     private static readonly List<MonoBehaviour> _behaviours = new();
     private static UnitySynchronizationContext _context;
+    private static readonly List<nint> _doomed = new();
+
+    internal static void DestroyAtEnd(nint obj) => _doomed.Add(obj);
 
     /// <summary>The behaviour's Update and OnGUI run from the next frame on.</summary>
     public static void Register(MonoBehaviour behaviour) => _behaviours.Add(behaviour);
@@ -31,6 +34,9 @@ public static class PlayerLoop
                 Call(b, "OnGUI");
         }
         finally { GUI.EndOnGUI(); }
+        foreach (nint obj in _doomed.ToArray())
+            ObjectStore.Destroy(obj);
+        _doomed.Clear();
     }
 
     // A destroyed behaviour no longer runs; an exception is logged and the other behaviours go on.

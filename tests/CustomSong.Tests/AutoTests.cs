@@ -79,6 +79,7 @@ public class AutoTests
         Assert.False(AutoSwitch.PageIsOpen);
         go.SetActive(true);
         UnityEngine.Object.Destroy(go);
+        PlayerLoop.RunFrame();
         Assert.False(AutoSwitch.PageIsOpen);
     }
 }
