@@ -187,6 +187,7 @@ internal static partial class Credit
 
     private static void Guard(string what, Exception e)
     {
-        _errors++;
+        // Only the first failure is logged, as the credit is written on every transition.
+        if (_errors++ == 0) ModLog.Error($"credit: {what} could not be written: {ModLog.Describe(e)}");
     }
 }

@@ -69,20 +69,19 @@ namespace CustomSong
                 StartWatcher(_root);
 
                 _ = Timing.Now;
-                _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
-                // The import just made already reflects the folder, so any change flagged while it
-                // ran is dropped here.
+                // The folder is marked before the import reads it, so a change flagged while it
+                // runs is taken in at the next visit.
                 _chartsDirty = false;
-
-                _ = Timing.Now;
-
                 // The fingerprint is only the fallback when the folder could not be watched.
                 if (_watcher == null)
                     _fingerprint = Fingerprint(_root);
+                _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
+
+                _ = Timing.Now;
 
                 // The font is only installed if a chart actually uses it: the default build pays nothing.
                 try { if (SongFont.Detect(_packs)) Hooks.InstallFont(); }
-                catch (System.Exception) { }
+                catch (System.Exception e) { ModLog.Error("the song font could not be installed: " + ModLog.Describe(e)); }
 
                 _ = Timing.Now;
                 ChartPoolPatch.Apply();
@@ -217,8 +216,8 @@ namespace CustomSong
             {
                 if (!_chartsDirty)
                     return;
-                // Cleared before the rebuild; the import below clears it again once the folder has
-                // been read.
+                // Cleared before the rebuild, so a change made while the folder is read is taken in
+                // at the next visit.
                 _chartsDirty = false;
             }
             else
@@ -234,9 +233,9 @@ namespace CustomSong
             {
                 // nothing has been registered, so there is nothing to restore
                 _ = Timing.Now;
-                _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
                 _chartsDirty = false;
                 if (_watcher == null) _fingerprint = Fingerprint(_root);
+                _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
                 return;
             }
 
@@ -255,9 +254,9 @@ namespace CustomSong
                 BackgroundCatalog.Reset();
 
                 _ = Timing.Now;
-                _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
                 _chartsDirty = false;
                 if (_watcher == null) _fingerprint = Fingerprint(_root);
+                _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
 
                 // every mod charts folder gone leaves just the base game's songs
                 if (_packs.Count == 0)
@@ -289,6 +288,7 @@ namespace CustomSong
             List<ChartPack> settled = SongCatalog.SettlePacks(_packs, _songData);
             if (settled.Count == 0)
             {
+                _packs = settled;
                 ModLog.Error("no custom song could be registered");
                 return;
             }
@@ -472,6 +472,7 @@ namespace CustomSong
             catch (System.Exception)
             {
                 // Any failure leaves no watcher, so the fingerprint poll takes over.
+                _watcher?.Dispose();
                 _watcher = null;
             }
         }

@@ -154,18 +154,13 @@ internal static class FontMerge
 
         var glyf = new List<byte>(baseGlyf);
         var added = new List<(int Offset, int Length, int Advance, int Lsb)>();
-        foreach (var mapping in ReadCmap(patchCmap))
+        // Each patch glyph is added once, under its new index.
+        var placed = new Dictionary<int, int>();
+        int Place(int glyph)
         {
-            int code = mapping.Key;
-            int glyph = mapping.Value;
-            if (charCode.ContainsKey(code)) continue;
-            // Glyph 0 and indices outside the patch's glyph count are skipped.
-            if (glyph <= 0 || glyph >= patchGlyphs) continue;
+            if (placed.TryGetValue(glyph, out int index)) return index;
             int from = patchLoca2[glyph];
             int to = patchLoca2[glyph + 1];
-            // Glyphs with no outline, such as a space, are skipped, so such characters are never
-            // added.
-            if (to <= from) continue;
 
             while ((glyf.Count & 3) != 0) glyf.Add(0);
             // Each added glyph starts on a four-byte boundary, because the base glyf table may end
@@ -183,12 +178,42 @@ internal static class FontMerge
                 adv = patchMetrics > 0 ? U16(patchHmtx, (patchMetrics - 1) * 4) : 0;
             }
             // Byte 2 of a glyph header is xMin, which is used as the left side bearing.
-            int lsb = (short)U16(patchGlyf, from + 2); // xMin of the glyph
+            int lsb = to > from ? (short)U16(patchGlyf, from + 2) : 0; // xMin of the glyph
             metrics.Add((adv, lsb));
             added.Add((offset, to - from, adv, lsb));
             // The new glyph sits just after the base glyphs. With 300 base glyphs, the first added
             // one gets index 300 and the next one 301.
-            charCode[code] = baseGlyphs + added.Count - 1;
+            placed[glyph] = index = baseGlyphs + added.Count - 1;
+            // A composite glyph (fewer than zero contours) names its components by patch index:
+            // each component is added too and renamed to its new index. A component record is
+            // flags, glyph, two arguments (words when flag 1) and an optional scale (flag 8), x
+            // and y scales (flag 0x40) or a two-by-two (flag 0x80); flag 0x20 means another follows.
+            if (to - from >= 10 && (short)U16(patchGlyf, from) < 0)
+            {
+                int at = from + 10, flags;
+                do
+                {
+                    flags = U16(patchGlyf, at);
+                    int component = Place(U16(patchGlyf, at + 2));
+                    glyf[offset + at - from + 2] = (byte)(component >> 8);
+                    glyf[offset + at - from + 3] = (byte)component;
+                    at += 4 + ((flags & 1) != 0 ? 4 : 2)
+                        + ((flags & 8) != 0 ? 2 : (flags & 0x40) != 0 ? 4 : (flags & 0x80) != 0 ? 8 : 0);
+                } while ((flags & 0x20) != 0);
+            }
+            return index;
+        }
+        foreach (var mapping in ReadCmap(patchCmap))
+        {
+            int code = mapping.Key;
+            int glyph = mapping.Value;
+            if (charCode.ContainsKey(code)) continue;
+            // Glyph 0 and indices outside the patch's glyph count are skipped.
+            if (glyph <= 0 || glyph >= patchGlyphs) continue;
+            // Glyphs with no outline, such as a space, are skipped, so such characters are never
+            // added.
+            if (patchLoca2[glyph + 1] <= patchLoca2[glyph]) continue;
+            charCode[code] = Place(glyph);
         }
         if (added.Count == 0) return baseFont;
 
@@ -324,14 +349,26 @@ internal static class FontMerge
             // codes are dropped.
             if (value.Key >= 0 && value.Key < 0xffff) usable.Add(value);
         }
-        // One segment per character; the last segment is the mandatory 0xffff
-        // terminator.
-        int segments = usable.Count + 1;
+        // One segment per run of consecutive characters on consecutive glyphs (one delta maps
+        // the run); the last segment is the mandatory 0xffff terminator.
+        var runs = new List<(int Start, int End, int Glyph)>();
+        foreach (var value in usable)
+        {
+            int last = runs.Count - 1;
+            if (last >= 0 && runs[last].End + 1 == value.Key
+                && runs[last].Glyph + value.Key - runs[last].Start == value.Value)
+                runs[last] = (runs[last].Start, value.Key, runs[last].Glyph);
+            else
+                runs.Add((value.Key, value.Key, value.Value));
+        }
+        int segments = runs.Count + 1;
         int endAt = 14;
         int startAt = endAt + segments * 2 + 2;
         int deltaAt = startAt + segments * 2;
         int rangeAt = deltaAt + segments * 2;
         int length = rangeAt + segments * 2;
+        // The subtable's length is a 16-bit field.
+        if (length > 0xffff) return null;
         var sub = new byte[length];
         WriteU16(sub, 0, 4);
         WriteU16(sub, 2, (ushort)length);
@@ -349,17 +386,17 @@ internal static class FontMerge
         WriteU16(sub, 8, (ushort)(pow * 2));
         WriteU16(sub, 10, (ushort)bits);
         WriteU16(sub, 12, (ushort)(segments * 2 - pow * 2));
-        for (int i = 0; i < usable.Count; i++)
+        for (int i = 0; i < runs.Count; i++)
         {
-            int code = usable[i].Key;
-            int glyph = usable[i].Value;
-            WriteU16(sub, endAt + i * 2, (ushort)code);
+            int code = runs[i].Start;
+            int glyph = runs[i].Glyph;
+            WriteU16(sub, endAt + i * 2, (ushort)runs[i].End);
             WriteU16(sub, startAt + i * 2, (ushort)code);
-            // The delta maps the single code straight to its glyph.
+            // The delta maps each code of the run straight to its glyph.
             WriteU16(sub, deltaAt + i * 2, (ushort)((glyph - code) & 0xffff));
             WriteU16(sub, rangeAt + i * 2, 0);
         }
-        int terminal = usable.Count;
+        int terminal = runs.Count;
         WriteU16(sub, endAt + terminal * 2, 0xffff);
         WriteU16(sub, startAt + terminal * 2, 0xffff);
         // A delta of 1 maps 0xffff to glyph 0.

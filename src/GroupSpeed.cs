@@ -305,6 +305,7 @@ internal static partial class GroupSpeed
         _probed = false;
         _calls = 0;
         _applies = 0;
+        _reports = 0;
         // Restore runs while the old curves are still in place, before they are cleared below.
         Restore();
         _curves.Clear();

@@ -277,6 +277,7 @@ internal static partial class LevelLabelHooks
 
     private static void Guard(string what, Exception e)
     {
-        _errors++;
+        // Only the first failure is logged, as the hooks run on every redraw.
+        if (_errors++ == 0) ModLog.Error($"level labels: {what} could not be labelled: {ModLog.Describe(e)}");
     }
 }

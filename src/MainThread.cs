@@ -41,9 +41,9 @@ namespace CustomSong
                 return;
             ctx.Post(_ =>
             {
-                // A throwing action is swallowed, so it cannot break the context's queue.
+                // A throwing action is logged here, so it cannot break the context's queue.
                 try { action(); }
-                catch (Exception) { }
+                catch (Exception e) { ModLog.Error("work on the main thread failed: " + ModLog.Describe(e)); }
             }, null);
         }
 

@@ -118,6 +118,10 @@ internal static class OverlayText
         {
             GUIStyle style = GUI.skin.label;
             if (style is null) return;
+            // The label style is shared with every other label: its size and wrap are put back
+            // after the rows.
+            int fontSize = style.fontSize;
+            bool wordWrap = style.wordWrap;
             style.wordWrap = false;
 
             foreach (Active active in _active)
@@ -160,6 +164,8 @@ internal static class OverlayText
 
             // GUI.color is global IMGUI state, so it is restored to white for later drawing.
             GUI.color = new Color(1f, 1f, 1f, 1f);
+            style.fontSize = fontSize;
+            style.wordWrap = wordWrap;
             if (!_reported)
             {
                 _reported = true;

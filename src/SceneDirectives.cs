@@ -33,9 +33,11 @@ internal static class SceneDirectives
         }
         else
         {
-            // Sorts the caller's list in place. List.Sort is unstable, so entries with equal Time
-            // may change order.
-            entries.Sort((a, b) => a.Time.CompareTo(b.Time));
+            // Sorts the caller's list in place, stably: of entries with equal Time the later one
+            // stays later, and wins.
+            var sorted = entries.OrderBy(e => e.Time).ToList();
+            entries.Clear();
+            entries.AddRange(sorted);
             // The array is a snapshot, but the group dictionaries below are stored by reference,
             // so later changes to them still show.
             BySeed[seed] = entries.ToArray();

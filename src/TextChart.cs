@@ -121,7 +121,7 @@ internal sealed class TextChart
     {
         chart = new TextChart();
         reason = null;
-        var root = Json.Parse(text, out reason);
+        var root = Json.Parse(text.TrimStart('\uFEFF'), out reason);
         if (root == null)
         {
             reason = "not JSON: " + reason;
@@ -601,7 +601,8 @@ internal sealed class TextChart
     {
         chart = new TextChart();
         reason = null;
-        var rows = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+        // A byte order mark an editor writes is not part of the first row.
+        var rows = text.TrimStart('\uFEFF').Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
 
         // Named timing groups are numbered after the highest numeric one. The headers
         // are read before any command row, so a name resolves wherever it is used.
@@ -1258,15 +1259,16 @@ internal sealed class TextChart
             var started = Notes[a].Start.CompareTo(Notes[b].Start);
             return started == 0 ? a.CompareTo(b) : started;
         });
-        var line = 0;
-        long source = int.MinValue;
+        // Each seam line gets its number on its first area, so lines that run side by side keep
+        // theirs when their areas interleave in time.
+        var lines = new Dictionary<long, int>();
         foreach (var at in order)
         {
             var one = Notes[at];
-            if (one.Line != source)
+            if (!lines.TryGetValue(one.Line, out var line))
             {
-                line++;
-                source = one.Line;
+                line = lines.Count + 1;
+                lines[one.Line] = line;
             }
             one.Line = line;
             Notes[at] = one;

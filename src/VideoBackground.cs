@@ -221,10 +221,11 @@ static partial class VideoBackground
         if (now - _lastPlace < PlaceCooldownMs)
             return;
         // A failed seek still starts the cooldown, so it is not retried every frame.
-        if (!Set("set_time", 1, clock, out _)) {
+        if (!Set("set_time", 1, clock, out string reason)) {
             _lastPlace = now;
             if (!_placeWarned)
-                _placeWarned = true;
+                ModLog.WarnRelease(PlaceFailed + ": " + reason);
+            _placeWarned = true;
             return;
         }
         _lastPlace = now;

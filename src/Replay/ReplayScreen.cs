@@ -241,7 +241,7 @@ internal static partial class ReplayScreen
             if (!_seeked && _finishFrames == 30)
                 _seeked = AudioOffset.FinishNow();
             if (_finishFrames > FinishFrames)
-                _finishing = false;
+                _finishing = _skipping = false;
         }
         if (_scene == nint.Zero) return;
         try

@@ -27,6 +27,29 @@ public class ChartRuleTests
         Assert.Contains("no chart(bpm, beats) row", reason);
     }
 
+    [Theory]
+    [InlineData("chart(120, 4)\ntap(1000, 1, 2)")]
+    [InlineData("""{"notes": [{"type": 1, "timeMs": 1000, "fractions": [[1,2],[1,2],[1,4],[1,4]]}]}""")]
+    public void AChartAfterAByteOrderMarkReads(string chart)
+    {
+        byte[] encoded = TextChart.Encoded([0xEF, 0xBB, 0xBF, .. System.Text.Encoding.UTF8.GetBytes(chart)], "bom", out string reason);
+
+        Assert.Null(reason);
+        Assert.True(Icp1Reader.TryRead(encoded, "bom", out Icp1Reader read, out _));
+        Assert.Equal(1000, read.Notes[0].Start);
+    }
+
+    [Fact]
+    public void SkyareaLinesRunningSideBySideKeepTheirNumbers()
+    {
+        // Two lines of two areas, each second area continuing the first.
+        Assert.True(TextChart.TryParse("chart(120, 4)\n" +
+            "skyarea(0, 1, 4, 1, 1, 4, 1, 0, 0, 500)\nskyarea(500, 1, 4, 1, 1, 4, 1, 0, 0, 500)\n" +
+            "skyarea(0, 3, 4, 1, 3, 4, 1, 0, 0, 500)\nskyarea(500, 3, 4, 1, 3, 4, 1, 0, 0, 500)", out TextChart chart, out _));
+
+        Assert.Equal(new[] { (0, 1), (0, 2), (500, 1), (500, 2) }, chart.Notes.Select(n => (n.Start, n.Line)));
+    }
+
     [Fact]
     public void JsonChartReadsAndEncodes()
     {
