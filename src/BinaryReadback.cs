@@ -37,8 +37,8 @@ static partial class BinaryReadback
                 return;
 
             var entries = new List<SceneDirectives.Entry>();
-            var lineOr = new Dictionary<long, int>();
-            var endCell = new Dictionary<long, long>();
+            var groups = new Dictionary<long, int>();
+            var skyGroups = new Dictionary<long, long>();
             int decays = 0;
             foreach (var note in icp1.Notes) {
                 // Only type 3 notes carry a container tag, in bits 8–31 of Flags; >> binds tighter
@@ -54,37 +54,37 @@ static partial class BinaryReadback
                     // becomes int.MinValue | 5.
                     uint track = (uint)(note.Line >>> 32);
                     if (track != 0)
-                        lineOr[note.Id] = (int)(track & TimingGroupMask)
+                        groups[note.Id] = (int)(track & TimingGroupMask)
                             | ((track & TimingGroupNoInput) != 0 ? int.MinValue : 0)
                             | ((track & TimingGroupNoClip) != 0 ? 0x4000_0000 : 0);
                     if (note.Type == 5) {
-                        endCell[note.Id] = note.Line & 0xFFFF_FFFFL;
+                        skyGroups[note.Id] = note.Line & 0xFFFF_FFFFL;
                         if ((note.Flags & 0x8000) != 0)
                             decays++;
                     }
                 }
             }
-            foreach (var line in icp1.Events) {
+            foreach (var evt in icp1.Events) {
                 // Types 0 and 5 are speed changes. Non-finite speeds are skipped. Type 5 names its
                 // group as float bits in Value2, truncated to an int; type 0 applies to group 0.
-                if (line.Type is 0 or 5) {
-                    double scale = line.Number;
+                if (evt.Type is 0 or 5) {
+                    double scale = evt.Number;
                     if (double.IsNaN(scale) || double.IsInfinity(scale))
                         continue;
-                    int cell = line.Type == 5 ? (int)BitConverter.Int32BitsToSingle((int)(uint)line.Value2) : 0;
+                    int group = evt.Type == 5 ? (int)BitConverter.Int32BitsToSingle((int)(uint)evt.Value2) : 0;
                     entries.Add(new SceneDirectives.Entry {
                         Kind = SceneDirectives.Kind.GroupSpeed,
-                        Time = line.Time,
-                        Group = cell,
+                        Time = evt.Time,
+                        Group = group,
                         X = (float)scale,
                     });
                 }
             }
-            // End cells alone never cause a publish.
-            if (entries.Count == 0 && lineOr.Count == 0)
+            // Sky groups alone never cause a publish.
+            if (entries.Count == 0 && groups.Count == 0)
                 return;
 
-            SceneDirectives.Publish(seed, entries, lineOr, endCell,
+            SceneDirectives.Publish(seed, entries, groups, skyGroups,
                 new List<SceneDirectives.SkyVisual>(), null);
         } catch (Exception) {
         }
@@ -128,19 +128,16 @@ static partial class BinaryReadback
                 EdgeGlow = note.Num[0] != 0,
             };
         case TrackMoveMagic:
-            {
-                var item = new SceneDirectives.Entry {
-                    Kind = SceneDirectives.Kind.TrackMove,
-                    Time = note.Start,
-                    X = note.Num[0] / 1_000_000f, Y = note.Num[1] / 1_000_000f, Z = note.Num[2] / 1_000_000f,
-                    Xoz = note.Num[3] / 1_000_000f,
-                    Yoz = (int)(uint)note.Line / 1000f,
-                    Xoy = (int)((uint)(note.Line >> 32)) / 1000f,
-                    Mode = note.Flags & 0xFF,
-                    Duration = note.End - note.Start,
-                };
-                return item;
-            }
+            return new SceneDirectives.Entry {
+                Kind = SceneDirectives.Kind.TrackMove,
+                Time = note.Start,
+                X = note.Num[0] / 1_000_000f, Y = note.Num[1] / 1_000_000f, Z = note.Num[2] / 1_000_000f,
+                Xoz = note.Num[3] / 1_000_000f,
+                Yoz = (int)(uint)note.Line / 1000f,
+                Xoy = (int)((uint)(note.Line >> 32)) / 1000f,
+                Mode = note.Flags & 0xFF,
+                Duration = note.End - note.Start,
+            };
         case ShowTextMagic:
             return new SceneDirectives.Entry {
                 Kind = SceneDirectives.Kind.ShowText,

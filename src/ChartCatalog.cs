@@ -52,10 +52,10 @@ static class ChartCatalog
         foreach (var line in lines)
             byId[line.Id] = line;
 
-        var graphs = new List<SceneDirectives.Text>();
+        var texts = new List<SceneDirectives.Text>();
         foreach (var entry in SceneDirectives.Current) {
             if (entry.Kind == SceneDirectives.Kind.ShowText && byId.TryGetValue(entry.Value, out var line))
-                graphs.Add(new SceneDirectives.Text {
+                texts.Add(new SceneDirectives.Text {
                     Value = line.Text,
                     Start = entry.Time,
                     End = entry.Time + Math.Max(0, line.Duration),
@@ -67,7 +67,7 @@ static class ChartCatalog
                     Fill = line.Color, Shadow = 0xa6, ShadowPx = 3f,
                 });
         }
-        SceneDirectives.AddTexts(graphs);
+        SceneDirectives.AddTexts(texts);
     }
 
     /// <summary>

@@ -42,13 +42,13 @@ internal static class Json
     /// Only parsed numbers count. A quoted "3" gives `fallback`; use Scalar for values that may be
     /// strings.
     /// </summary>
-    internal static double Number(Dictionary<string, object>? at, string key, double fallback = 0) =>
-        at != null && at.TryGetValue(key, out var value) && value is double number ? number : fallback;
+    internal static double Number(Dictionary<string, object>? map, string key, double fallback = 0) =>
+        map != null && map.TryGetValue(key, out var value) && value is double number ? number : fallback;
 
-    internal static bool Has(Dictionary<string, object>? at, string key) => at != null && at.ContainsKey(key);
+    internal static bool Has(Dictionary<string, object>? map, string key) => map != null && map.ContainsKey(key);
 
-    internal static object? Field(Dictionary<string, object>? at, string key) =>
-        at != null && at.TryGetValue(key, out var value) ? value : null;
+    internal static object? Field(Dictionary<string, object>? map, string key) =>
+        map != null && map.TryGetValue(key, out var value) ? value : null;
 
     /// <summary>
     /// Strings are read with invariant culture, so "1.5" works under any locale. Text that isn't a

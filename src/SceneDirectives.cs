@@ -71,8 +71,8 @@ internal static class SceneDirectives
             ? groups : new Dictionary<long, int>();
         CurrentSkyGroups = any && SkyBySeed.TryGetValue(seed!, out var skyGroups) && skyGroups != null
             ? skyGroups : new Dictionary<long, long>();
-        CurrentVisuals = seed != null && VisualsBySeed.TryGetValue(seed, out var visually) && visually != null
-            ? visually : Array.Empty<SkyVisual>();
+        CurrentVisuals = seed != null && VisualsBySeed.TryGetValue(seed, out var visuals) && visuals != null
+            ? visuals : Array.Empty<SkyVisual>();
         CurrentTexts = seed != null && TextsBySeed.TryGetValue(seed, out var captions) && captions != null
             ? captions : Array.Empty<Text>();
     }

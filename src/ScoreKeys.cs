@@ -94,13 +94,12 @@ internal static unsafe class ScoreKeys
         keys = values = IntPtr.Zero;
         if (highscores == IntPtr.Zero)
             return false;
-        nint count = Method(IL2CPP.il2cpp_object_get_class(highscores), "get_Count", 0, Records);
+        nint getCount = Method(IL2CPP.il2cpp_object_get_class(highscores), "get_Count", 0, Records);
         nint keyView = Get(highscores, "get_Keys");
         nint valueView = Get(highscores, "get_Values");
-        if (count == IntPtr.Zero || keyView == IntPtr.Zero || valueView == IntPtr.Zero)
+        if (getCount == IntPtr.Zero || keyView == IntPtr.Zero || valueView == IntPtr.Zero)
             return false;
-        nint boxed = IntPtr.Zero;
-        if (!Call(count, highscores, out boxed))
+        if (!Call(getCount, highscores, out nint boxed))
             return false;
         int n = *(int*)(boxed + 0x10);
         keys = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase.New(IL2CPP.il2cpp_object_get_class(keyView), n);

@@ -27,10 +27,10 @@ internal static unsafe partial class StreamingAssets
             return false;
         nint instance = Memory.Ptr(FieldResolver.Statics(FieldResolver.ClassPointer(Manager)) + SingletonField);
         // A new manager starts its free-slot search from the beginning.
-        if (instance != _bg)
+        if (instance != _manager)
             _next = 0;
-        _bg = instance;
-        return _bg != IntPtr.Zero && Memory.Ptr(_bg + FieldFiles) != IntPtr.Zero;
+        _manager = instance;
+        return _manager != IntPtr.Zero && Memory.Ptr(_manager + FieldFiles) != IntPtr.Zero;
     }
 
     /// <summary>
@@ -48,23 +48,23 @@ internal static unsafe partial class StreamingAssets
         int slot = Find(path);
         if (slot == None)
         {
-            nint files = Memory.Ptr(_bg + FieldFiles);
+            nint files = Memory.Ptr(_manager + FieldFiles);
             while (_next < NativeArray.Length(files) && NativeArray.Get(files, _next) != IntPtr.Zero)
                 _next++;
             if (_next == NativeArray.Length(files))
                 GrowTo(Math.Max(8, _next * 2));
             slot = _next++;
         }
-        NativeArray.Set(Memory.Ptr(_bg + FieldFiles), slot, IL2CPP.ManagedStringToIl2Cpp(path));
-        *(long*)NativeArray.At(Memory.Ptr(_bg + FieldLengths), slot) = new FileInfo(path).Length;
-        *(int*)NativeArray.At(Memory.Ptr(_bg + FieldFlags), slot, 4) = flags;
-        *(int*)NativeArray.At(Memory.Ptr(_bg + FieldChunks), slot, 4) = None;
+        NativeArray.Set(Memory.Ptr(_manager + FieldFiles), slot, IL2CPP.ManagedStringToIl2Cpp(path));
+        *(long*)NativeArray.At(Memory.Ptr(_manager + FieldLengths), slot) = new FileInfo(path).Length;
+        *(int*)NativeArray.At(Memory.Ptr(_manager + FieldFlags), slot, 4) = flags;
+        *(int*)NativeArray.At(Memory.Ptr(_manager + FieldChunks), slot, 4) = None;
         return true;
     }
 
     private static int Find(string name)
     {
-        nint files = Memory.Ptr(_bg + FieldFiles);
+        nint files = Memory.Ptr(_manager + FieldFiles);
         for (int i = 0; i < NativeArray.Length(files); i++)
             if (IL2CPP.Il2CppStringToManaged(NativeArray.Get(files, i)) == name)
                 return i;
@@ -74,9 +74,9 @@ internal static unsafe partial class StreamingAssets
     /// <summary>The four arrays grow together, so an index means the same entry in each.</summary>
     private static void GrowTo(int length)
     {
-        *(nint*)(_bg + FieldFiles) = NativeArray.Grow(Memory.Ptr(_bg + FieldFiles), length);
-        *(nint*)(_bg + FieldLengths) = NativeArray.Grow(Memory.Ptr(_bg + FieldLengths), length);
-        *(nint*)(_bg + FieldFlags) = NativeArray.Grow(Memory.Ptr(_bg + FieldFlags), length, 4);
-        *(nint*)(_bg + FieldChunks) = NativeArray.Grow(Memory.Ptr(_bg + FieldChunks), length, 4);
+        *(nint*)(_manager + FieldFiles) = NativeArray.Grow(Memory.Ptr(_manager + FieldFiles), length);
+        *(nint*)(_manager + FieldLengths) = NativeArray.Grow(Memory.Ptr(_manager + FieldLengths), length);
+        *(nint*)(_manager + FieldFlags) = NativeArray.Grow(Memory.Ptr(_manager + FieldFlags), length, 4);
+        *(nint*)(_manager + FieldChunks) = NativeArray.Grow(Memory.Ptr(_manager + FieldChunks), length, 4);
     }
 }

@@ -16,7 +16,7 @@ internal static partial class StreamingAssets
     /// </summary>
     private const int None = -1;
 
-    private static nint _bg;
+    private static nint _manager;
     private static int _next;
 
     /// <summary>

@@ -103,7 +103,7 @@ internal sealed class TextChart
         {
             at++;
         }
-        return at < bytes.Length && bytes[at] == (byte)'{';
+        return at < bytes.Length && bytes[at] == '{';
     }
 
     /// <summary>
@@ -136,21 +136,21 @@ internal sealed class TextChart
         // A missing bpm or meter falls back to the same 120 and 4 as the text grammar.
         chart.Bpm = (float)Json.Number(map, "bpm", 120.0);
         chart.Meter = (float)Json.Number(map, "meter", 4.0);
-        var touches = Json.Array(Json.Field(map, "notes"));
-        if (touches == null)
+        var notes = Json.Array(Json.Field(map, "notes"));
+        if (notes == null)
         {
             reason = "the document has no notes array";
             return false;
         }
-        foreach (var item in touches)
+        foreach (var item in notes)
         {
-            var touch = Json.Object(item);
-            if (touch == null)
+            var note = Json.Object(item);
+            if (note == null)
             {
                 continue;
             }
-            var rows = new int[8];
-            var fractions = Json.Array(Json.Field(touch, "fractions"));
+            var plains = new int[8];
+            var fractions = Json.Array(Json.Field(note, "fractions"));
             if (fractions == null || fractions.Count < 4)
             {
                 reason = "a note has no fractions";
@@ -166,55 +166,55 @@ internal sealed class TextChart
                 }
                 // Each of the four pairs is [numerator, denominator] in the same order as
                 // Note.Plains. Pairs beyond the fourth are ignored.
-                rows[row * 2] = (int)Json.Scalar(pair[0]);
-                rows[row * 2 + 1] = (int)Json.Scalar(pair[1]);
+                plains[row * 2] = (int)Json.Scalar(pair[0]);
+                plains[row * 2 + 1] = (int)Json.Scalar(pair[1]);
             }
-            var type = (int)Json.Number(touch, "type", 0);
+            var type = (int)Json.Number(note, "type", 0);
             // Line is replaced by Order or RenumberSkyGroups. Ease is kept only on skyareas.
             chart.Notes.Add(new Note
             {
                 Type = type,
-                Line = (int)Json.Number(touch, "line", 0),
-                Track = (int)Json.Number(touch, "track", 0),
-                Start = (int)Json.Number(touch, "timeMs", 0),
-                End = (int)Json.Number(touch, "endMs", 0),
-                Flags = Has(touch, "flags") ? (int)Json.Number(touch, "flags", 0) : 0,
-                Flick = (int)Json.Number(touch, "flick", 0),
-                LeftEase = type == TypeSkyArea ? EaseBits((int)Json.Number(touch, "leftEase", 0), LeftEaseBits) : 0,
-                RightEase = type == TypeSkyArea ? EaseBits((int)Json.Number(touch, "rightEase", 0), RightEaseBits) : 0,
-                Plains = rows,
+                Line = (int)Json.Number(note, "line", 0),
+                Track = (int)Json.Number(note, "track", 0),
+                Start = (int)Json.Number(note, "timeMs", 0),
+                End = (int)Json.Number(note, "endMs", 0),
+                Flags = Has(note, "flags") ? (int)Json.Number(note, "flags", 0) : 0,
+                Flick = (int)Json.Number(note, "flick", 0),
+                LeftEase = type == TypeSkyArea ? EaseBits((int)Json.Number(note, "leftEase", 0), LeftEaseBits) : 0,
+                RightEase = type == TypeSkyArea ? EaseBits((int)Json.Number(note, "rightEase", 0), RightEaseBits) : 0,
+                Plains = plains,
             });
         }
-        var ruptures = Json.Array(Json.Field(map, "events"));
-        if (ruptures != null)
+        var events = Json.Array(Json.Field(map, "events"));
+        if (events != null)
         {
-            foreach (var item in ruptures)
+            foreach (var item in events)
             {
-                var rupture = Json.Object(item);
-                if (rupture == null)
+                var evt = Json.Object(item);
+                if (evt == null)
                 {
                     continue;
                 }
                 var one = new Event
                 {
-                    Type = (int)Json.Number(rupture, "type", 0),
-                    TimeMs = (int)Json.Number(rupture, "timeMs", 0),
-                    Flags = (int)Json.Number(rupture, "flags", 0),
+                    Type = (int)Json.Number(evt, "type", 0),
+                    TimeMs = (int)Json.Number(evt, "timeMs", 0),
+                    Flags = (int)Json.Number(evt, "flags", 0),
                 };
                 // When both are present, bpm takes precedence over value.
-                if (Has(rupture, "bpm"))
+                if (Has(evt, "bpm"))
                 {
-                    one.Number = Json.Number(rupture, "bpm", 0);
+                    one.Number = Json.Number(evt, "bpm", 0);
                     one.HasNumber = true;
                 }
-                else if (Has(rupture, "value"))
+                else if (Has(evt, "value"))
                 {
-                    one.Number = Json.Number(rupture, "value", 0);
+                    one.Number = Json.Number(evt, "value", 0);
                     one.HasNumber = true;
                 }
-                if (Has(rupture, "speed"))
+                if (Has(evt, "speed"))
                 {
-                    one.Speed = (float)Json.Number(rupture, "speed", 0);
+                    one.Speed = (float)Json.Number(evt, "speed", 0);
                     one.HasSpeed = true;
                 }
                 chart.Events.Add(one);
@@ -352,7 +352,7 @@ internal sealed class TextChart
         BoundFractions(chart);
         var encoded = Icp1Writer.Build(chart, seed);
         var groups = new Dictionary<long, int>();
-        var primaries = new Dictionary<long, long>();
+        var skyGroups = new Dictionary<long, long>();
         for (var at = 0; at < chart.Notes.Count; at++)
         {
             var one = chart.Notes[at];
@@ -363,21 +363,21 @@ internal sealed class TextChart
             }
             if (one.Type == TypeSkyArea)
             {
-                primaries[at] = (uint)one.Line;
+                skyGroups[at] = (uint)one.Line;
             }
         }
-        foreach (var rupture in chart.Events)
+        foreach (var evt in chart.Events)
         {
             // Every base speed change is also published as a group 0 speed directive, with the
             // multiplier in X. BPM events are not.
-            if (rupture.Type == 0 && rupture.HasNumber)
+            if (evt.Type == 0 && evt.HasNumber)
             {
                 chart.Directives.Add(new SceneDirectives.Entry
                 {
                     Kind = SceneDirectives.Kind.GroupSpeed,
-                    Time = rupture.TimeMs,
+                    Time = evt.TimeMs,
                     Group = 0,
-                    X = (float)rupture.Number,
+                    X = (float)evt.Number,
                 });
             }
         }
@@ -410,7 +410,7 @@ internal sealed class TextChart
         // Sky notes are appended after the join, so they are never linked to an area or to each
         // other.
         background.AddRange(chart.SkyNotes);
-        SceneDirectives.Publish(seed, chart.Directives, groups, primaries, background, chart.Lyrics);
+        SceneDirectives.Publish(seed, chart.Directives, groups, skyGroups, background, chart.Lyrics);
         return encoded;
     }
 
@@ -448,7 +448,7 @@ internal sealed class TextChart
             {
                 var index = list[row];
                 var visual = visuals[index];
-                var predecessor = -1;
+                var successor = -1;
                 var lo = 0f;
                 var hi = 0f;
                 var overlap = -1f;
@@ -483,12 +483,12 @@ internal sealed class TextChart
                     {
                         continue;
                     }
-                    predecessor = candidateIndex;
+                    successor = candidateIndex;
                     lo = lower;
                     hi = upper;
                     overlap = width;
                 }
-                if (predecessor < 0)
+                if (successor < 0)
                 {
                     continue;
                 }
@@ -496,15 +496,15 @@ internal sealed class TextChart
                 // first. The current visual receives it as its Next span and stops being last. If
                 // several visuals end into one later visual, the last one processed sets its Prev
                 // span.
-                var previous = visuals[predecessor];
-                previous.PrevLo = lo;
-                previous.PrevHi = hi;
-                previous.IsFirst = false;
+                var next = visuals[successor];
+                next.PrevLo = lo;
+                next.PrevHi = hi;
+                next.IsFirst = false;
                 visual.NextLo = lo;
                 visual.NextHi = hi;
                 visual.IsLast = false;
                 visuals[index] = visual;
-                visuals[predecessor] = previous;
+                visuals[successor] = next;
             }
         }
     }
@@ -566,18 +566,18 @@ internal sealed class TextChart
                 continue;
             }
             var scale = (double)FractionCeiling / peak;
-            var numerator2 = (long)Math.Round(over * scale);
-            var denominator2 = (long)Math.Round(under * scale);
+            var scaledNumerator = (long)Math.Round(over * scale);
+            var scaledDenominator = (long)Math.Round(under * scale);
             // Scaling can round a small denominator to zero. For 90000000/1 the scale is about
             // 0.093, so the denominator rounds to 0. It is forced to ±1 to keep the fraction
             // defined.
-            if (denominator2 == 0)
+            if (scaledDenominator == 0)
             {
-                denominator2 = under < 0 ? -1 : 1;
+                scaledDenominator = under < 0 ? -1 : 1;
             }
-            divisor = Gcd(numerator2, denominator2);
-            plains[pair * 2] = (int)(numerator2 / divisor);
-            plains[pair * 2 + 1] = (int)(denominator2 / divisor);
+            divisor = Gcd(scaledNumerator, scaledDenominator);
+            plains[pair * 2] = (int)(scaledNumerator / divisor);
+            plains[pair * 2 + 1] = (int)(scaledDenominator / divisor);
         }
         return plains;
     }
@@ -606,7 +606,7 @@ internal sealed class TextChart
 
         // Named timing groups are numbered after the highest numeric one. The headers
         // are read before any command row, so a name resolves wherever it is used.
-        var towerNumbers = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var groupNumbers = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // Example: with `timinggroup(3)` and `timinggroup(intro)`, intro becomes 4. Names ignore
         // case, and a repeated name keeps its first number. Int truncates, so a label such as
         // "2.7" counts as the number 2.
@@ -622,9 +622,9 @@ internal sealed class TextChart
         foreach (var row in rows)
         {
             var header = TimingGroupHeader(row);
-            if (header != null && !Int(header, out _) && !towerNumbers.ContainsKey(header))
+            if (header != null && !Int(header, out _) && !groupNumbers.ContainsKey(header))
             {
-                towerNumbers[header] = ++declaredMaximum;
+                groupNumbers[header] = ++declaredMaximum;
             }
         }
 
@@ -637,7 +637,7 @@ internal sealed class TextChart
         var headed = false;
         var offsetChanged = false;
         var hidden = 0;
-        var halted = new HashSet<long>();
+        var noInputLines = new HashSet<long>();
         foreach (var raw in rows)
         {
             var row = Active(raw);
@@ -689,7 +689,7 @@ internal sealed class TextChart
                     {
                         group = numeric;
                     }
-                    else if (towerNumbers.TryGetValue(arguments[0], out var named))
+                    else if (groupNumbers.TryGetValue(arguments[0], out var named))
                     {
                         group = named;
                     }
@@ -715,15 +715,15 @@ internal sealed class TextChart
             {
                 if (command == "track")
                 {
-                    if (arg.Length >= 2 && Int(arg[0], out var notTime) && Num(arg[1], out var notMultiplier))
+                    if (arg.Length >= 2 && Int(arg[0], out var noInputTime) && Num(arg[1], out var noInputMultiplier))
                     {
                         if (group != 0)
                         {
-                            GroupSpeed(chart, group, notTime, notMultiplier);
+                            GroupSpeed(chart, group, noInputTime, noInputMultiplier);
                         }
                         else
                         {
-                            chart.Events.Add(new Event { Type = 0, TimeMs = notTime, Number = notMultiplier, HasNumber = true });
+                            chart.Events.Add(new Event { Type = 0, TimeMs = noInputTime, Number = noInputMultiplier, HasNumber = true });
                         }
                     }
                     continue;
@@ -732,15 +732,15 @@ internal sealed class TextChart
                 {
                     // The ratio uses the chart BPM read so far. With chart(120, 4), a bpm of 180
                     // gives 1.5. A chart row placed later leaves the default of 120 in force here.
-                    if (arg.Length >= 2 && Int(arg[0], out var notKeyTime) && Num(arg[1], out var notBpm) && chart.Bpm > 0f)
+                    if (arg.Length >= 2 && Int(arg[0], out var noInputBpmTime) && Num(arg[1], out var noInputBpm) && chart.Bpm > 0f)
                     {
                         if (group != 0)
                         {
-                            GroupSpeed(chart, group, notKeyTime, notBpm / chart.Bpm);
+                            GroupSpeed(chart, group, noInputBpmTime, noInputBpm / chart.Bpm);
                         }
                         else
                         {
-                            chart.Events.Add(new Event { Type = 0, TimeMs = notKeyTime, Number = notBpm / chart.Bpm, HasNumber = true });
+                            chart.Events.Add(new Event { Type = 0, TimeMs = noInputBpmTime, Number = noInputBpm / chart.Bpm, HasNumber = true });
                         }
                     }
                     continue;
@@ -977,7 +977,7 @@ internal sealed class TextChart
                     {
                         return Fail("noinput(group)", out reason);
                     }
-                    halted.Add(noInputLine);
+                    noInputLines.Add(noInputLine);
                     break;
                 case "hidegroup":
                     if (arg.Length != 2 || !Int(arg[0], out var groupHideTime) || !Int(arg[1], out var groupHideFlag))
@@ -1176,7 +1176,7 @@ internal sealed class TextChart
             return false;
         }
         // Skyareas on a line named by a `noinput(group)` row are drawn, never judged.
-        if (halted.Count > 0)
+        if (noInputLines.Count > 0)
         {
             for (var at = chart.Notes.Count - 1; at >= 0; at--)
             {
@@ -1184,7 +1184,7 @@ internal sealed class TextChart
                 // This matches the line numbers as written or counted in the file.
                 // RenumberSkyGroups has not run yet, so `noinput(group)` names the pre-renumbering
                 // line.
-                if (one.Type == TypeSkyArea && halted.Contains(one.Line))
+                if (one.Type == TypeSkyArea && noInputLines.Contains(one.Line))
                 {
                     chart.Notes.RemoveAt(at);
                     chart.NoInput.Add(one);
@@ -1202,9 +1202,9 @@ internal sealed class TextChart
     /// <summary>A chart with no base speed gets one at time zero.</summary>
     private void SeedScrollSpeed()
     {
-        foreach (var rupture in Events)
+        foreach (var evt in Events)
         {
-            if (rupture.Type == 0)
+            if (evt.Type == 0)
             {
                 return;
             }
@@ -1280,9 +1280,9 @@ internal sealed class TextChart
     /// </summary>
     private void EnsureSpeed()
     {
-        foreach (var rupture in Events)
+        foreach (var evt in Events)
         {
-            if (rupture.Type == 0)
+            if (evt.Type == 0)
             {
                 return;
             }
@@ -1472,7 +1472,7 @@ internal sealed class TextChart
     private static List<string> SplitArguments(string body)
     {
         var arguments = new List<string>();
-        var at = new StringBuilder();
+        var current = new StringBuilder();
         var inside = false;
         for (var index = 0; index < body.Length; index++)
         {
@@ -1483,7 +1483,7 @@ internal sealed class TextChart
                 // the end of the body.
                 if (c == '\\' && index + 1 < body.Length)
                 {
-                    at.Append(body[++index]);
+                    current.Append(body[++index]);
                 }
                 else if (c == '"')
                 {
@@ -1491,7 +1491,7 @@ internal sealed class TextChart
                 }
                 else
                 {
-                    at.Append(c);
+                    current.Append(c);
                 }
                 continue;
             }
@@ -1503,15 +1503,15 @@ internal sealed class TextChart
             }
             else if (c == ',')
             {
-                arguments.Add(at.ToString());
-                at.Clear();
+                arguments.Add(current.ToString());
+                current.Clear();
             }
             else
             {
-                at.Append(c);
+                current.Append(c);
             }
         }
-        arguments.Add(at.ToString());
+        arguments.Add(current.ToString());
         return arguments;
     }
 
