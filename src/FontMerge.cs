@@ -144,10 +144,10 @@ internal static class FontMerge
         int patchGlyphs = U16(patchMaxp, 4);
         bool patchLong = U16(patchHead, 50) != 0;
         int patchMetrics = U16(patchHhea, 34);
-        var patchLoca2 = new int[patchGlyphs + 1];
+        var patchOffsets = new int[patchGlyphs + 1];
         for (int i = 0; i <= patchGlyphs; i++)
         {
-            patchLoca2[i] = patchLong
+            patchOffsets[i] = patchLong
                 ? (int)U32(patchLoca, i * 4)
                 : U16(patchLoca, i * 2) * 2;
         }
@@ -159,8 +159,8 @@ internal static class FontMerge
         int Place(int glyph)
         {
             if (placed.TryGetValue(glyph, out int index)) return index;
-            int from = patchLoca2[glyph];
-            int to = patchLoca2[glyph + 1];
+            int from = patchOffsets[glyph];
+            int to = patchOffsets[glyph + 1];
 
             while ((glyf.Count & 3) != 0) glyf.Add(0);
             // Each added glyph starts on a four-byte boundary, because the base glyf table may end
@@ -212,7 +212,7 @@ internal static class FontMerge
             if (glyph <= 0 || glyph >= patchGlyphs) continue;
             // Glyphs with no outline, such as a space, are skipped, so such characters are never
             // added.
-            if (patchLoca2[glyph + 1] <= patchLoca2[glyph]) continue;
+            if (patchOffsets[glyph + 1] <= patchOffsets[glyph]) continue;
             charCode[code] = Place(glyph);
         }
         if (added.Count == 0) return baseFont;
@@ -235,7 +235,7 @@ internal static class FontMerge
         for (int i = 0; i < metrics.Count; i++)
         {
             WriteU16(hmtxBytes, i * 4, (ushort)metrics[i].Advance);
-            WriteU16(hmtxBytes, i * 4 + 2, (ushort)(short)metrics[i].Lsb);
+            WriteU16(hmtxBytes, i * 4 + 2, (ushort)metrics[i].Lsb);
         }
 
         byte[] maxpBytes = (byte[])baseMaxp.Clone();
@@ -250,7 +250,7 @@ internal static class FontMerge
         byte[] cmapNew = BuildCmap(charCode);
         if (cmapNew == null) return null;
 
-        var files = new Dictionary<uint, byte[]>();
+        var tables = new Dictionary<uint, byte[]>();
         foreach (var entry in baseTables)
         {
             uint tag = entry.Key;
@@ -260,16 +260,16 @@ internal static class FontMerge
                 || tag == Tag("hmtx") || tag == Tag("maxp") || tag == Tag("hhea")
                 || tag == Tag("cmap") || tag == Tag("vhea") || tag == Tag("vmtx")
                 || tag == Tag("DSIG")) continue;
-            files[tag] = Slice(baseFont, entry.Value.Offset, entry.Value.Length)!;
+            tables[tag] = Slice(baseFont, entry.Value.Offset, entry.Value.Length)!;
         }
-        files[Tag("glyf")] = glyf.ToArray();
-        files[Tag("loca")] = locaBytes;
-        files[Tag("hmtx")] = hmtxBytes;
-        files[Tag("maxp")] = maxpBytes;
-        files[Tag("hhea")] = hheaBytes;
-        files[Tag("head")] = newHead;
-        files[Tag("cmap")] = cmapNew;
-        return Assemble(files);
+        tables[Tag("glyf")] = glyf.ToArray();
+        tables[Tag("loca")] = locaBytes;
+        tables[Tag("hmtx")] = hmtxBytes;
+        tables[Tag("maxp")] = maxpBytes;
+        tables[Tag("hhea")] = hheaBytes;
+        tables[Tag("head")] = newHead;
+        tables[Tag("cmap")] = cmapNew;
+        return Assemble(tables);
     }
 
     // Reads the first usable format 4 subtable of a Windows Unicode BMP or a
