@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.FieldInfo;
 using UnityEngine;
 
 namespace CustomSong
 {
-    // A row in the STYLE screen's own list of style options, placed below AUTO.
+    // The AUTO row, added to the STYLE screen's own list of style options, below the game's rows.
     internal static partial class AutoRow
     {
         private const string Title = "AUTO";
@@ -141,7 +140,7 @@ namespace CustomSong
                 if (go != null && !go.activeSelf)
                 {
                     go.SetActive(true);
-                    off.Add(((Il2CppObjectBase)go).Pointer);
+                    off.Add(go.Pointer);
                 }
             });
             return off;
@@ -165,7 +164,7 @@ namespace CustomSong
                     return false;
                 for (Transform t = target; t != null; t = t.parent)
                 {
-                    if (((Il2CppObjectBase)t.gameObject).Pointer == ((Il2CppObjectBase)owner).Pointer)
+                    if (t.gameObject.Pointer == owner.Pointer)
                         return true;
                 }
             }
@@ -210,9 +209,9 @@ namespace CustomSong
             {
                 if (c == null)
                     continue;
-                if (ClassName(((Il2CppObjectBase)c).Pointer) != "UIButton")
+                if (ClassName(c.Pointer) != "UIButton")
                     continue;
-                found.Add(((Il2CppObjectBase)c).Pointer);
+                found.Add(c.Pointer);
             }
             return found;
         }
@@ -227,7 +226,7 @@ namespace CustomSong
             catch (Exception) { return IntPtr.Zero; }
         }
 
-        private static bool Media(List<nint> haystack, nint needle)
+        private static bool Contains(List<nint> haystack, nint needle)
         {
             for (int i = 0; i < haystack.Count; i++)
             {
@@ -248,8 +247,7 @@ namespace CustomSong
             // Set before writing, so a label that fails is not retried every frame.
             _labelled = true;
 
-            int wrote = 0;
-            wrote += WriteTitle();
+            WriteTitle();
             WriteCaptions();
         }
 
@@ -342,9 +340,9 @@ namespace CustomSong
             {
                 if (c == null)
                     continue;
-                if (ClassName(((Il2CppObjectBase)c).Pointer) != "Constrained2D")
+                if (ClassName(c.Pointer) != "Constrained2D")
                     continue;
-                found.Add(((Il2CppObjectBase)c).Pointer);
+                found.Add(c.Pointer);
             }
             return found;
         }
@@ -358,8 +356,8 @@ namespace CustomSong
             foreach (var c in all)
             {
                 if (c == null) continue;
-                if (ClassName(((Il2CppObjectBase)c).Pointer) == className)
-                    return ((Il2CppObjectBase)c).Pointer;
+                if (ClassName(c.Pointer) == className)
+                    return c.Pointer;
             }
             return IntPtr.Zero;
         }
@@ -475,7 +473,7 @@ namespace CustomSong
 
         // the STYLE panel; whether it is still alive is checked before it is used
         private static nint _panel;
-        private static bool _openLogged;
+        private static bool _wasOpen;
 
         internal static void Attach(nint panel)
         {
@@ -508,9 +506,9 @@ namespace CustomSong
         {
             bool open = PageIsOpen;
             // Only a change between open and closed is recorded.
-            if (open == _openLogged)
+            if (open == _wasOpen)
                 return;
-            _openLogged = open;
+            _wasOpen = open;
         }
     }
 }

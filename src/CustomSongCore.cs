@@ -8,7 +8,7 @@ namespace CustomSong
         internal const string Version = "1.1.5";
 
         private static bool _registered;
-        private static bool _visualsWaitingLogged;  // the catalogue arrived, but its version rows were not laid out yet
+        private static bool _visualsWaiting;  // the catalogue arrived, but its visual rows were not laid out yet
         private static List<ChartPack> _packs = new List<ChartPack>();
         /// <summary>
         /// Native pointer to the game's song asset table, or zero until the catalogue is found. A
@@ -47,8 +47,6 @@ namespace CustomSong
         {
             try
             {
-                _ = Timing.Now;
-
                 // Without the decoder this returns before any import, so _packs stays empty and
                 // Update never tries to register.
                 if (!ChartCodec.Resolve())
@@ -68,7 +66,6 @@ namespace CustomSong
                 // the mod: the fingerprint poll below remains as the fallback.
                 StartWatcher(_root);
 
-                _ = Timing.Now;
                 // The folder is marked before the import reads it, so a change flagged while it
                 // runs is taken in at the next visit.
                 _chartsDirty = false;
@@ -77,15 +74,11 @@ namespace CustomSong
                     _fingerprint = Fingerprint(_root);
                 _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
 
-                _ = Timing.Now;
-
                 // The font is only installed if a chart actually uses it: the default build pays nothing.
                 try { if (SongFont.Detect(_packs)) Hooks.InstallFont(); }
                 catch (System.Exception e) { ModLog.Error("the song font could not be installed: " + ModLog.Describe(e)); }
 
-                _ = Timing.Now;
                 ChartPoolPatch.Apply();
-                _ = Timing.Now;
             }
             catch (System.Exception ex)
             {
@@ -155,21 +148,16 @@ namespace CustomSong
         private static void InstallHooks()
         {
             _hooksInstalled = true;
-            _ = Timing.Now;
 
             Hooks.Install();
-            _ = Timing.Now;
 
             AutoSwitchHook.Install();
             AutoRowHooks.Install();
-            _ = Timing.Now;
 
             Auto.AutoHooks.Install();
             Auto.AutoResults.Install();
-            _ = Timing.Now;
 
             Replay.ReplayScreen.Install();
-            _ = Timing.Now;
 
             PackText.Install();
             SceneControl.Install();
@@ -222,7 +210,6 @@ namespace CustomSong
             }
             else
             {
-                _ = Timing.Now;
                 // A folder that is missing gives an empty fingerprint each time, so it never
                 // counts as a change.
                 if (Fingerprint(_root) == _fingerprint)
@@ -232,7 +219,6 @@ namespace CustomSong
             if (!_registered || _songData == System.IntPtr.Zero || _packData == System.IntPtr.Zero)
             {
                 // nothing has been registered, so there is nothing to restore
-                _ = Timing.Now;
                 _chartsDirty = false;
                 if (_watcher == null) _fingerprint = Fingerprint(_root);
                 _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
@@ -253,7 +239,6 @@ namespace CustomSong
                 JacketFactory.Reset();
                 BackgroundCatalog.Reset();
 
-                _ = Timing.Now;
                 _chartsDirty = false;
                 if (_watcher == null) _fingerprint = Fingerprint(_root);
                 _packs = ChartFolderLibrary.ImportPacks(_root, Validate);
@@ -269,7 +254,6 @@ namespace CustomSong
                 RegisterPacks();
                 ScoreStore.Refile();
                 ScoreStore.ScanResults(_songData);
-                _ = Timing.Now;
                 ApplyPackVisuals();
                 JacketCatalog.WarmAll();
                 ModLog.Load("charts reloaded");
@@ -283,7 +267,6 @@ namespace CustomSong
         // Put this run's charts through the settlement and write every registration table from the result.
         private static void RegisterPacks()
         {
-            _ = Timing.Now;
             // Settlement may drop packs. Only the settled list is registered and kept.
             List<ChartPack> settled = SongCatalog.SettlePacks(_packs, _songData);
             if (settled.Count == 0)
@@ -292,10 +275,8 @@ namespace CustomSong
                 ModLog.Error("no custom song could be registered");
                 return;
             }
-            _ = Timing.Now;
             // Audio is registered before the songs are injected into the list.
             int audio = RegisterAudio(settled);
-            _ = Timing.Now;
             int songs = SongCatalog.InjectPacks(_songData, _packData, settled);
             // _packs takes the settled list even when no song could be injected, so the visuals
             // use the settled pack ids.
@@ -318,13 +299,12 @@ namespace CustomSong
             if (!PackText.TryGetVisuals(out nint assets))
             {
                 // The wait is noted once per stretch of waiting; a later success resets it.
-                if (!_visualsWaitingLogged)
-                    _visualsWaitingLogged = true;
+                if (!_visualsWaiting)
+                    _visualsWaiting = true;
                 return;
             }
-            _visualsWaitingLogged = false;
+            _visualsWaiting = false;
 
-            _ = Timing.Now;
             if (!ApplyVisualsTo(assets))
                 return;
             // The lookup is only refreshed after the visuals were actually written.
