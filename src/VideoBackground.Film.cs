@@ -36,9 +36,9 @@ static unsafe partial class VideoBackground
     {
         if (!Memory.LooksLikeObject(_track))
             return double.NaN;
-        if (_engineField < 0 || _gameSceneClass != IL2CPP.il2cpp_object_get_class(_track)) {
-            _gameSceneClass = IL2CPP.il2cpp_object_get_class(_track);
-            _engineField = Offset(_gameSceneClass, "_engine");
+        if (_engineField < 0 || _trackClass != IL2CPP.il2cpp_object_get_class(_track)) {
+            _trackClass = IL2CPP.il2cpp_object_get_class(_track);
+            _engineField = Offset(_trackClass, "_engine");
         }
         var engine = _engineField < 0 ? IntPtr.Zero : Memory.Ptr(_track + _engineField);
         if (_clockField < 0 && Memory.LooksLikeObject(engine))

@@ -30,7 +30,7 @@ static partial class VideoBackground
     static bool _held; // a pause ordered by a freeze trigger, which only Resume clears
     static bool _ended; // the film played through rather than being stopped
     static bool _rewound;
-    static IntPtr _gameSceneClass;
+    static IntPtr _trackClass;
     static bool _clockMissing;
 
     static IntPtr _objectHandle;
@@ -105,10 +105,9 @@ static partial class VideoBackground
     {
         if (_player == IntPtr.Zero || _playing == null)
             return;
-        string unused = null;
         // Parking rewinds to zero and pauses. The film stays armed, so the next non-negative clock
         // starts it again.
-        Park(out unused);
+        Park(out _);
         _armed = true;
         _running = false;
         _held = false;
@@ -255,8 +254,7 @@ static partial class VideoBackground
         // unchanged.
         if (_player == IntPtr.Zero || !_running || _held)
             return;
-        string reason = null;
-        if (!Call("Pause", 0, _player, out reason))
+        if (!Call("Pause", 0, _player, out _))
             return;
         _held = true;
         _heldClock = ChartClock();
@@ -282,8 +280,7 @@ static partial class VideoBackground
         double clock = ChartClock();
         if (!double.IsNaN(clock))
             Place(clock);
-        string reason = null;
-        if (!Call("Play", 0, _player, out reason))
+        if (!Call("Play", 0, _player, out _))
             return;
         Resumes++;
     }
@@ -311,8 +308,7 @@ static partial class VideoBackground
     {
         if (_player == IntPtr.Zero)
             return;
-        string reason = null;
-        Call("Stop", 0, _player, out reason);
+        Call("Stop", 0, _player, out _);
         // Clearing the film name makes Follow and Restart do nothing until a new film is set. The
         // player itself is kept.
         _playing = null;
