@@ -36,7 +36,7 @@ namespace CustomSong;
 /// behind a call, which its prologue and the growth byte copy make thirteen —
 /// `_B`'s seven stores included — where the 32 bytes straight over the start of
 /// the method's prologue (the `REX` prefix, opcode and ModRM byte ahead of the
-/// displacement, verified against `GameAssembly.dll`, edited 2026-05-11) decode
+/// displacement, verified against `GameAssembly.dll`) decode
 /// into a dead sequence, which a spin no one ever reaches; the 24 a pool charge
 /// touches start no sequence at all, and the tick list's own 12 store zero. Every
 /// size routine in the game holds three such charges, in `_|Q`, `_xF`, `_uF`,
@@ -51,7 +51,7 @@ namespace CustomSong;
 /// prologue decodes into those instructions cannot be rewritten blind. A failed
 /// patch leaves the 388,608-byte ceiling in place, which for this mod is what the
 /// chart had before, not a regression. The same four stores in the game's LRF
-/// twins are left alone for perfect's case (2026-05-20, same evidence): a
+/// twins are left alone for perfect's case, on the same evidence: a
 /// perfect chart carries none of the records this mod writes — no geometry
 /// edits, keysounds, timing points, speed streams or directives — and the
 /// biggest perfect library played stayed below one per-chart pool's footprint.
@@ -186,8 +186,8 @@ internal static partial class ChartPoolPatch
     }
 
     /// A fixed-size charge: an instruction the compiler fed a register before the
-    /// call, with no bytes between it and the immediate (the 2026-08-05 assumption
-    /// dump). A value the optimizer already had in the register answers a `mov` that
+    /// call, with no bytes between it and the immediate.
+    /// A value the optimizer already had in the register answers a `mov` that
     /// moves nothing: the game's own `_UF._1F` precedent, pinned by its decodable
     /// `add edx, -32377` at the Steam Evolution build — the reason a locator cannot
     /// verify by disassembling a length from the instruction it stops at.
@@ -220,18 +220,16 @@ internal static partial class ChartPoolPatch
 
     private static unsafe bool Swap(nint at, int value)
     {
-        uint previous;
         // Only the four bytes are unprotected, and their old protection is put back after the
         // write. If unprotecting fails, false is returned before anything is written.
-        if (!VirtualProtect(at, 4, PageExecuteReadWrite, out previous))
+        if (!VirtualProtect(at, 4, PageExecuteReadWrite, out uint previous))
         {
             return false;
         }
         *(int*)at = value;
         // The restore's result does not change the return value: true means the four bytes were
         // written.
-        uint ignored;
-        VirtualProtect(at, 4, previous, out ignored);
+        VirtualProtect(at, 4, previous, out _);
         return true;
     }
 }
