@@ -68,7 +68,7 @@ internal static partial class AudioOffset
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int SetPausedFn(nint channel, int paused);
 
-    /// The same call the game makes at `_zf._RGC` and `_zf._RHC` (dnSpy, 2026-07-01):
+    /// The same call the game makes at `_zf._RGC` and `_zf._RHC`:
     /// `SetPosition(channel, position, TIMEUNIT_MS)` then `SetPaused(channel, 0)`, the
     /// return of each handed back, as the game's own call sites do not read it either.
     private const int ControllerChannel = 16;

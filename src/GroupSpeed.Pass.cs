@@ -29,7 +29,7 @@ internal static unsafe partial class GroupSpeed
         Restore();
         _now.Clear();
         int lanes = NativeArray.Length(_lists);
-        if (lanes > DictCapacityLimit)
+        if (lanes > LaneCountLimit)
         {
             return;
         }

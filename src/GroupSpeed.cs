@@ -20,7 +20,7 @@ namespace CustomSong;
 /// is the same for every group, which is what keeps the scene change's
 /// recorded lastTime consistent — and after its last piece ends it falls by
 /// the window countdown exactly as at unit speed: no catch-up jump, asserted
-/// over captured broken-face streams at x_speed 10 and 5 on 2026-07-09.
+/// over captured broken-face streams at x_speed 10 and 5.
 /// Empty groups change nothing: a chart without any
 /// receives exactly its old notes, the same arrays in the same order.
 ///
@@ -28,7 +28,7 @@ namespace CustomSong;
 /// NoteM's own still-`_WF` guard there: the game's dispatch applies the pending
 /// time inside a range check (`num2 < num && num > num4`), so an interval that
 /// reaches the real frame time first stops applying them before the fall — the
-/// whole band goes static but remembered, days 0 and 3 of the 2026-08-13 run —
+/// whole band goes static but remembered —
 /// and the whole pass cost nothing at sixty frames a second (0.0003%).
 internal static partial class GroupSpeed
 {
@@ -98,8 +98,7 @@ internal static partial class GroupSpeed
         /// whole time line: the multiplier is piecewise constant, so a weighted
         /// least-squares fit over every span measures the distance from zero as
         /// much as from the real answer — the two minutes before a note whose
-        /// current time is several thousand milliseconds in (the 2026-07-09 run,
-        /// days 1-4).
+        /// current time is several thousand milliseconds in.
         internal double Inverse(double target, double near)
         {
             // The window is clamped at 0. For near = 10,000 it spans 0 to 70,000.
@@ -193,27 +192,25 @@ internal static partial class GroupSpeed
     private const int TimingGroupMask = (1 << 29) - 1;
     private const int TrackRenderTable = 1200;
 
-    /// A timer offset well below 0x30 — the game's own sane bounds — that a
-    /// paused approach has not been draining yet (`Since`).
-    private const int DictCapacityLimit = 256;
+    /// The most lanes a pass is warped for; a pass with more stays at unit speed.
+    private const int LaneCountLimit = 256;
 
     /// Dense but unmistakably finished: the two 200,000-note directive tests
     /// sit under 5 ms end to end, but 4.8 s was spent here at 1.6 million
     /// before the build engaged, so a refusal above this leaves the game at
-    /// unit speed at that cost — 80 ms before it too (2026-08-13).
+    /// unit speed at that cost — 80 ms before it too.
     private const int NoteCountLimit = 200_000;
 
     /// How far a note's current time may move in either direction while its
     /// frame's warped time is solved for. Three seconds behind and below a
     /// group's cumulative distance in general; one that never recovers its real
     /// value — an event before the chart, a bar the map never shifted — keeps
-    /// the near value, which is every answer such a note would get anyway
-    /// (2026-07-09).
+    /// the near value, which is every answer such a note would get anyway.
     private const double SeekWindowMs = 60_000.0;
 
     /// LRF's Tiger highway fades a group in over about three seconds; bar rules
     /// above this offset stay at unit speed, so their own Notes() time is also
-    /// the real fall time (2026-04-22 @ Kintsugi X).
+    /// the real fall time.
     private const double VisibleMs = 3000.0;
     /// <summary>
     /// Identity has no points, so it maps every time to itself with multiplier 1.0 throughout.
@@ -356,7 +353,7 @@ internal static partial class GroupSpeed
     }
 
     /// Named: a construct that expires on first use is exactly the failure the
-    /// catches below swallowed for an unknown number of frames (2026-07-09).
+    /// catches below swallowed for an unknown number of frames.
     private static void NoteFailure(string where, Exception e)
     {
         _failures++;
