@@ -14,7 +14,7 @@ internal sealed partial class ReplayRecorder
     private const double AheadMs = 250.0;
 
     private readonly ReplayData _data = new();
-    private CustomSong.Auto.Chart _chart;
+    private Chart _chart;
     private byte _held, _edges;
     /// <summary>
     /// Header sizes this to the chart's note count, and every entry starts as NaN.
@@ -25,7 +25,7 @@ internal sealed partial class ReplayRecorder
     private bool _flickLogged;
     private double _windowMs = double.NegativeInfinity;
 
-    internal ReplayRecorder(CustomSong.Auto.Chart chart)
+    internal ReplayRecorder(Chart chart)
     {
         _chart = chart;
         Header();
@@ -55,7 +55,7 @@ internal sealed partial class ReplayRecorder
     }
 
     /// <summary>The chart this recording belongs to.</summary>
-    internal CustomSong.Auto.Chart Chart => _chart;
+    internal Chart Chart => _chart;
 
     /// <summary>
     /// True when this run can be continued on `chart` as if it had always been one.
@@ -63,7 +63,7 @@ internal sealed partial class ReplayRecorder
     /// header stores), and the new chart appeared no more than three seconds before
     /// the last recorded frame.
     /// </summary>
-    internal bool CanAdopt(CustomSong.Auto.Chart chart, double nowMs)
+    internal bool CanAdopt(Chart chart, double nowMs)
     {
         if (chart == null || !_data.Matches(chart)) return false;
         double last = _data.Ticks.Count > 0 ? _data.Ticks[^1].Ms : double.NegativeInfinity;
@@ -76,7 +76,7 @@ internal sealed partial class ReplayRecorder
     /// Continue on a new instance of the same chart from the next frame on.
     /// Everything already recorded stays.
     /// </summary>
-    internal void Adopt(CustomSong.Auto.Chart chart)
+    internal void Adopt(Chart chart)
     {
         _chart = chart;
         Header();

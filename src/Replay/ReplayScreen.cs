@@ -45,9 +45,9 @@ internal static partial class ReplayScreen
     /// </summary>
     private const int FinishFrames = 600;
     private static bool _skipping;
-    private static int _tabFrames;
-    private static bool _tabLogged;
-    private static bool _tabReported;
+    private static int _returnFrames;
+    private static bool _returnLogged;
+    private static bool _returnReported;
     private static bool _encounterLogged;
     private static byte[] _resultBlock;
     private const int ResultBlockSize = 96;
@@ -124,7 +124,7 @@ internal static partial class ReplayScreen
     private static string Describe(ArrayBlock[] blocks)
     {
         if (blocks == null) return "none";
-        var parts = new System.Collections.Generic.List<string>(blocks.Length);
+        var parts = new List<string>(blocks.Length);
         foreach (var b in blocks) parts.Add(b.Bytes == null ? "none" : b.Length.ToString());
         return string.Join("/", parts);
     }
@@ -147,9 +147,9 @@ internal static partial class ReplayScreen
 
     internal static void Finished()
     {
-        if (_tabFrames > 0 && !_tabLogged)
+        if (_returnFrames > 0 && !_returnLogged)
         {
-            _tabLogged = true;
+            _returnLogged = true;
         }
         _finishing = false;
         _skipping = false;
@@ -162,7 +162,7 @@ internal static partial class ReplayScreen
         _returnRequested = false;
         _finishing = false;
         _skipping = false;
-        _tabFrames = 0; _tabLogged = false; _tabReported = false;
+        _returnFrames = 0; _returnLogged = false; _returnReported = false;
         _encounterLogged = false;
     }
 
@@ -182,8 +182,8 @@ internal static partial class ReplayScreen
         _finishFrames = 0;
         _skipping = true;
         // Starts the frame count, which Poll then increases every frame.
-        _tabFrames = 1;
-        _tabLogged = false; _tabReported = false;
+        _returnFrames = 1;
+        _returnLogged = false; _returnReported = false;
         _encounterLogged = false;
         // The result of the audio seek decides whether Poll retries it later.
         if (ResultsSkip.FinishGameplay())
@@ -199,7 +199,7 @@ internal static partial class ReplayScreen
         // Both ways failed, so every flag set above is undone and the replay keeps playing.
         _finishing = false;
         _skipping = false;
-        _tabFrames = 0;
+        _returnFrames = 0;
         ReplayCore.Playing = true;
     }
 
@@ -222,7 +222,7 @@ internal static partial class ReplayScreen
     internal static void Poll()
     {
         // Counts only after ReturnToResults has set it to 1.
-        if (_tabFrames > 0) _tabFrames++;
+        if (_returnFrames > 0) _returnFrames++;
         if (_returnRequested)
         {
             // The request is cleared before the call, so a return that throws is not tried again
@@ -277,12 +277,11 @@ internal static partial class ReplayScreen
     private static void CheckShift()
     {
         bool down = ShiftHeld;
-        if (down != _lastShift) _lastShift = down;
+        _lastShift = down;
         bool wanted = down && ReplayCore.HasRecording;
         // The label changes only when shift, or the presence of a recording, changes.
         if (wanted == _swapped) return;
-        if (wanted) Swap(replay: true);
-        else Swap(replay: false);
+        Swap(replay: wanted);
     }
 
     private static void Swap(bool replay)
@@ -328,7 +327,7 @@ internal static partial class ReplayScreen
             var go = new Component(_retry).gameObject;
             if (go == null) return;
             // The true argument also includes inactive children.
-            foreach (var c in go.GetComponentsInChildren<UnityEngine.Component>(true))
+            foreach (var c in go.GetComponentsInChildren<Component>(true))
             {
                 if (c == null) continue;
                 nint klass = IL2CPP.il2cpp_object_get_class(c.Pointer);
