@@ -56,9 +56,9 @@ internal sealed class Icp1Reader
         // This must match the writer's seed: same key, same note count. A wrong key is not
         // detected; the fields simply decode to other values.
         var state = Icp1Writer.State.Seed(key, noteCount);
-        var denominators = new int[8];
-        var anchors = new int[8];
-        var plains = new int[4];
+        var fractions = new int[8];
+        var raw = new int[8];
+        var divisors = new int[4];
         for (int i = 0; i < noteCount; i++)
         {
             int at = HeaderSize + i * NoteSize;
@@ -72,13 +72,13 @@ internal sealed class Icp1Reader
             uint flags = (uint)(U32(file, at + 28) - state.Field(i, 5));
             for (int channel = 0; channel < 4; channel++)
             {
-                plains[channel] = (int)(U32(file, at + 32 + 4 * channel)
+                divisors[channel] = (int)(U32(file, at + 32 + 4 * channel)
                                         - state.Field(i, 6 + channel));
             }
-            for (int scale = 0; scale < 8; scale++)
+            for (int half = 0; half < 8; half++)
             {
                 // The eight raw fraction halves are stored without masking.
-                anchors[scale] = (int)U32(file, at + 48 + 4 * scale);
+                raw[half] = (int)U32(file, at + 48 + 4 * half);
             }
             var note = new Note
             {
@@ -93,21 +93,21 @@ internal sealed class Icp1Reader
             for (int channel = 0; channel < 4; channel++)
             {
                 // Each fraction is rebuilt from its stored divisor and its raw halves.
-                ScalePair((int)plains[channel], anchors[2 * channel], anchors[2 * channel + 1],
+                ScalePair(divisors[channel], raw[2 * channel], raw[2 * channel + 1],
                     out note.Num[channel], out note.Den[channel]);
-                denominators[2 * channel] = note.Num[channel];
-                denominators[2 * channel + 1] = note.Den[channel];
+                fractions[2 * channel] = note.Num[channel];
+                fractions[2 * channel + 1] = note.Den[channel];
             }
             result.Notes.Add(note);
             // This must run after each note with the decoded values and in writer order. Otherwise
             // every later note decodes wrong.
-            state.AdvanceNote((ulong)id, (ulong)line, start, end, sideType, flags, denominators,
-                anchors, i);
+            state.AdvanceNote((ulong)id, (ulong)line, start, end, sideType, flags, fractions,
+                raw, i);
         }
-        int base2 = HeaderSize + noteCount * NoteSize;
+        int eventBase = HeaderSize + noteCount * NoteSize;
         for (int i = 0; i < eventCount; i++)
         {
-            int at = base2 + i * EventSize;
+            int at = eventBase + i * EventSize;
             result.Events.Add(new Event
             {
                 Id = (long)U64(file, at),
@@ -127,7 +127,7 @@ internal sealed class Icp1Reader
     {
         // The key is needed only to parse the notes. Events are stored without keystream masking,
         // so they can be patched in place.
-        if (!TryRead(file, key, out Icp1Reader? chart, out string? reason))
+        if (!TryRead(file, key, out Icp1Reader? chart, out _))
         {
             return file;
         }
@@ -146,8 +146,8 @@ internal sealed class Icp1Reader
             if (evt.Type != 5) continue;
             // The low 32 bits of Value2 hold a float, which is truncated toward zero before
             // comparing it with line numbers.
-            int property = (int)BitConverter.Int32BitsToSingle((int)(uint)evt.Value2);
-            if (!usedLines.Contains(property)) flattened.Add(i);
+            int line = (int)BitConverter.Int32BitsToSingle((int)(uint)evt.Value2);
+            if (!usedLines.Contains(line)) flattened.Add(i);
         }
         if (flattened.Count == 0) return file;
         // The input array is returned unchanged when parsing fails or nothing qualifies. Otherwise
@@ -157,11 +157,11 @@ internal sealed class Icp1Reader
         foreach (int index in flattened)
         {
             // Byte 12 of an event record is its 32-bit type.
-            int flags = eventBase + index * EventSize + 12;
-            result[flags] = 0;
-            result[flags + 1] = 0;
-            result[flags + 2] = 0;
-            result[flags + 3] = 0;
+            int typeAt = eventBase + index * EventSize + 12;
+            result[typeAt] = 0;
+            result[typeAt + 1] = 0;
+            result[typeAt + 2] = 0;
+            result[typeAt + 3] = 0;
         }
         return result;
     }

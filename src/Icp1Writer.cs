@@ -177,9 +177,9 @@ internal static class Icp1Writer
             for (int i = 0; i < key.Length; i++)
             {
                 ulong mixed = ((ulong)(uint)i << 32) | (uint)key[i];
-                state.Finalize(mixed, mixed + (ulong)noteCount, 1UL ^ mixed);
+                state.Mix(mixed, mixed + (ulong)noteCount, 1UL ^ mixed);
             }
-            state.Finalize((uint)noteCount, 1UL, (ulong)key.Length);
+            state.Mix((uint)noteCount, 1UL, (ulong)key.Length);
             return state;
         }
 
@@ -215,9 +215,9 @@ internal static class Icp1Writer
         {
             // The three mix steps must run in this order. The step counter selects each step's
             // branch, so reader and writer must call them identically.
-            Finalize(id, line, ((ulong)(uint)end << 32) | (uint)start);
-            Finalize(sideType, flags, Pack(fractions[1], fractions[0]));
-            Finalize(
+            Mix(id, line, ((ulong)(uint)end << 32) | (uint)start);
+            Mix(sideType, flags, Pack(fractions[1], fractions[0]));
+            Mix(
                 Pack(fractions[3], fractions[2]), Pack(fractions[5], fractions[4]),
                 Pack(fractions[7], fractions[6]));
             Record(index, id, Gcd(raw[0], raw[1]), Gcd(raw[2], raw[3]),
@@ -231,7 +231,7 @@ internal static class Icp1Writer
         private static ulong Pack(int high, int low) => ((uint)low) | ((ulong)(uint)high << 32);
 
         // One mix step of the keystream; the step counter picks which word leads.
-        private void Finalize(ulong first, ulong second, ulong third)
+        private void Mix(ulong first, ulong second, ulong third)
         {
             // The counter is shared with Seed, so which word leads depends on the key length plus
             // the three steps taken per note.
@@ -239,36 +239,30 @@ internal static class Icp1Writer
             {
                 case 0:
                     _a += Rol(_d, 7) + first;
-                    ulong next0 = Rol(_a + second, 13);
-                    _b ^= next0;
+                    _b ^= Rol(_a + second, 13);
                     third ^= _b;
                     _c -= third;
                     _d = Rol(_c + _d, 27) ^ _a;
                     break;
                 case 1:
                     _b += Rol(_a, 9) + third;
-                    ulong next1 = Rol(_b + first, 19);
-                    _c ^= next1;
+                    _c ^= Rol(_b + first, 19);
                     second ^= _c;
                     _d -= second;
                     _a = Rol(_d + _a, 31) ^ _b;
                     break;
                 case 2:
                     _c += Rol(_b, 15) + second;
-                    ulong next2 = Rol(_c + third, 23);
-                    _d ^= next2;
+                    _d ^= Rol(_c + third, 23);
                     first ^= _d;
                     _a -= first;
                     _b = Rol(_b + _a, 39) ^ _c;
                     break;
                 default:
-                    ulong prior = _c;
                     _d += Rol(_c, 21) + first;
-                    ulong next3 = Rol(_d + second, 29);
-                    _a ^= next3;
-                    next3 = _a ^ third;
-                    _b -= next3;
-                    _c = Rol(prior + _b, 43) ^ _d;
+                    _a ^= Rol(_d + second, 29);
+                    _b -= _a ^ third;
+                    _c = Rol(_c + _b, 43) ^ _d;
                     break;
             }
             _count++;
@@ -296,6 +290,6 @@ internal static class Icp1Writer
         }
 
         private static ulong Rol(ulong value, int bits)
-            => (ulong)((long)(value << bits) | (long)(value >> (64 - bits)));
+            => (value << bits) | (value >> (64 - bits));
     }
 }
