@@ -58,11 +58,11 @@ internal static partial class NoInputSky
     private const string SceneNamespace = "ifapp.Game.Scenes.Game";
     private const string GameImage = "Game.dll";
 
+    private static nint _kzMethod;
+    private static bool _askedKz;
     /// <summary>
     /// Once set by Disable, the warning is never repeated.
     /// </summary>
-    private static nint _kzMethod;
-    private static bool _askedKz;
     private static bool _unavailable;
 
     private static int _trackWidth;
@@ -163,10 +163,9 @@ internal static partial class NoInputSky
         GameObject copy = UnityEngine.Object.Instantiate(new GameObject(prefab), parent);
         if (copy == null) return nint.Zero;
 
-        GameObject spawned = new GameObject(copy.Pointer);
-        spawned.name = name;
-        if (!spawned.activeSelf) spawned.SetActive(true);
-        return spawned.Pointer;
+        copy.name = name;
+        if (!copy.activeSelf) copy.SetActive(true);
+        return copy.Pointer;
     }
 
     // Forgets every record while keeping the FieldInfo pointers, which stay valid.
@@ -222,7 +221,7 @@ internal static partial class NoInputSky
         // For a value type the reported offset counts the 16-byte object header of the boxed form.
         // Subtracting 0x10 gives the offset inside the bare struct, so 0x18 becomes 0x08.
         int off = (int)IL2CPP.il2cpp_field_get_offset(f);
-        if (IL2CPP.il2cpp_class_is_valuetype(klass)) off -= NoteSide;
+        if (IL2CPP.il2cpp_class_is_valuetype(klass)) off -= 0x10;
         return off;
     }
 

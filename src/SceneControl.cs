@@ -20,8 +20,8 @@ internal static partial class SceneControl
     /// <summary>
     /// Colour entries are 16 bytes apart from 0x18. Entry 5 is at 0x68 and entry 6 at 0x78.
     /// </summary>
-    private const int EdgeCenterRed = 16 * 5 + MainDefault;
-    private const int EdgeGlowRed = 16 * 6 + MainDefault;
+    private const int EdgeCenterRed = ColorStride * 5 + MainDefault;
+    private const int EdgeGlowRed = ColorStride * 6 + MainDefault;
 
     // Track, +712/+720: the two note pools.
     private const int TrackPoolA = 712;
@@ -106,9 +106,8 @@ internal static partial class SceneControl
         nint f = IL2CPP.il2cpp_class_get_field_from_name(klass, name);
         if (f == nint.Zero) return -1;
         int off = (int)IL2CPP.il2cpp_field_get_offset(f);
-        // The same 16-byte header correction as for a boxed value type; ColorStride happens to
-        // equal it.
-        if (IL2CPP.il2cpp_class_is_valuetype(klass)) off -= ColorStride;
+        // The same 16-byte header correction as for a boxed value type.
+        if (IL2CPP.il2cpp_class_is_valuetype(klass)) off -= 0x10;
         return off;
     }
 
@@ -165,8 +164,7 @@ internal static partial class SceneControl
     /// </summary>
     internal static nint ColorFor(long group, double now, nint source)
     {
-        bool edgeGlow;
-        if (!TryColor(group, now, out uint rgba, out edgeGlow)) return nint.Zero;
+        if (!TryColor(group, now, out uint rgba, out bool edgeGlow)) return nint.Zero;
         if (!Memory.LooksLikeObject(source)) return nint.Zero;
         return Clone(source, rgba, edgeGlow);
     }
