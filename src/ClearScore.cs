@@ -19,14 +19,14 @@ internal static partial class ClearScore
     private const int RvaAddRow = 0x6F4EB0;
 
     // The size of one text parameter in the row's span.
+    /// <summary>
+    /// Eighty bytes is 0x50, the same size the text writer uses for one text parameter.
+    /// </summary>
     private const int TextSize = 80;
 
     // Native helpers: add a row to the built settings menu, create a text,
     // set a text.
     private static unsafe delegate* unmanaged[Cdecl]<nint, nint, nint, nint, void> _addRow;
-    /// <summary>
-    /// Eighty bytes is 0x50, the same size the text writer uses for one text parameter.
-    /// </summary>
     private static unsafe delegate* unmanaged[Cdecl]<nint, nint, nint> _createText;
     private static unsafe delegate* unmanaged[Cdecl]<nint, nint, int, void> _setText;
 
@@ -103,11 +103,11 @@ internal static partial class ClearScore
     /// </summary>
     internal static bool Install()
     {
-        MethodInfo? set = HarmonyHooks.Target("TutorialReplayContainer", "_vJ", "ifapp.Game.Scenes");
-        if (set == null) return false;
+        MethodInfo? menuBuild = HarmonyHooks.Target("TutorialReplayContainer", "_vJ", "ifapp.Game.Scenes");
+        if (menuBuild == null) return false;
         // With && short-circuiting, the answer and confirm patches are tried only after the menu
         // patch took.
-        return HarmonyHooks.Patch(set, null, HarmonyHooks.Handler(typeof(ClearScore), nameof(AfterMenuBuilt)), null) && InstallAnswer();
+        return HarmonyHooks.Patch(menuBuild, null, HarmonyHooks.Handler(typeof(ClearScore), nameof(AfterMenuBuilt)), null) && InstallAnswer();
     }
 
     /// <summary>
@@ -126,9 +126,9 @@ internal static partial class ClearScore
     /// </summary>
     private static bool InstallConfirm()
     {
-        MethodInfo? own = HarmonyHooks.Target("TutorialReplayContainer._LB", "_Dk", "ifapp.Game.Scenes");
-        if (own == null) return false;
-        return HarmonyHooks.Patch(own, null, HarmonyHooks.Handler(typeof(ClearScore), nameof(AfterConfirm)), null);
+        MethodInfo? confirm = HarmonyHooks.Target("TutorialReplayContainer._LB", "_Dk", "ifapp.Game.Scenes");
+        if (confirm == null) return false;
+        return HarmonyHooks.Patch(confirm, null, HarmonyHooks.Handler(typeof(ClearScore), nameof(AfterConfirm)), null);
     }
 
     /// <summary>
@@ -169,9 +169,9 @@ internal static partial class ClearScore
     private static nint Modal()
     {
         // Any missing step returns zero.
-        nint instance = FieldResolver.ClassPointer("UiModal");
-        if (instance == IntPtr.Zero) return IntPtr.Zero;
-        nint statics = FieldResolver.Statics(instance);
+        nint modalClass = FieldResolver.ClassPointer("UiModal");
+        if (modalClass == IntPtr.Zero) return IntPtr.Zero;
+        nint statics = FieldResolver.Statics(modalClass);
         if (statics == IntPtr.Zero) return IntPtr.Zero;
         // The first word of the class statics is read as the instance.
         return Memory.Ptr(statics);

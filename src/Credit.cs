@@ -57,8 +57,7 @@ internal static partial class Credit
     {
         // The credit is written only from the transition detour, so without that hook there is
         // nowhere to write it.
-        if (LevelLabelHooks.WatchesTransition) return true;
-        return false;
+        return LevelLabelHooks.WatchesTransition;
     }
     // Whether the copy's transform is parented under the row.
     private static bool ParentedUnder(nint copy, Transform row)
@@ -83,11 +82,11 @@ internal static partial class Credit
         if (owner == null) return;
         nint caption = FirstText(owner);
         if (caption == IntPtr.Zero) return;
-        string caption24 = IllustratorCaption();
+        string illustratorCaption = IllustratorCaption();
         // Already showing the caption: nothing to write.
-        if (WidgetText.Shows(caption, caption24)) return;
+        if (WidgetText.Shows(caption, illustratorCaption)) return;
         LevelLabel.ReleaseFont(caption);
-        SetText(caption, caption24);
+        SetText(caption, illustratorCaption);
     }
 
     private static void Write(string designer)

@@ -21,7 +21,7 @@ internal static class OggDemux
             using FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             // A file shorter than the limit is read whole. A short read trims the buffer so the
             // scan never sees unread zeros.
-            int wanted = (int)Math.Min(stream.Length, (long)InspectBytes);
+            int wanted = (int)Math.Min(stream.Length, InspectBytes);
             byte[] head = new byte[wanted];
             int read = stream.Read(head, 0, wanted);
             if (read < wanted)

@@ -128,7 +128,7 @@ internal static class OverlayText
             {
                 SceneDirectives.Text row = active.Row;
                 // The font never drops below 8.
-                style.fontSize = Math.Max(8, (int)Math.Round((double)(row.Size * active.Scale)));
+                style.fontSize = Math.Max(8, (int)Math.Round(row.Size * active.Scale));
                 GUIContent content = new GUIContent(row.Value ?? "");
                 Vector2 size = style.CalcSize(content);
 

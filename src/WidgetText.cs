@@ -80,9 +80,9 @@ internal static partial class WidgetText
             nint widget = Element(array, i);
             if (!Memory.LooksLikeObject(widget)) continue;
             // Fonts are released for every live text, even when no digits are written.
-            bool recoded = LevelLabel.ReleaseFont(widget);
+            bool released = LevelLabel.ReleaseFont(widget);
             // A text already showing the digits with its font kept is left alone.
-            if (text != null && (recoded || !Shows(widget, text)))
+            if (text != null && (released || !Shows(widget, text)))
             {
                 Write(widget, text);
                 restored++;

@@ -153,7 +153,7 @@ internal static partial class AutoHooks
         catch (Exception e) { JudgementPoint.NoteFailure(e); }
     }
 
-    private static void UpdatePostfix(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase __instance)
+    private static void UpdatePostfix(Il2CppObjectBase __instance)
     {
         Hooks.Alive("Track.Update");
         // As in OnEnable, a failure here leaves autoplay on.
